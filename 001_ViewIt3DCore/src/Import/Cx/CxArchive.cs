@@ -1,0 +1,3 @@
+using System.Numerics;
+
+namespace ViewIt3D.Core.Import.Cx;

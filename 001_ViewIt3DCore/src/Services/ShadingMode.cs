@@ -1,0 +1,20 @@
+using System.Text.Json;
+
+namespace ViewIt3D.Core.Services;
+
+/// <summary>
+/// Shading + grid setting, ordered simpler→more as three distinct modes so the
+/// user can switch through them with the <c>,</c>/<c>.</c> keys.
+/// • <see cref="Shaded"/> — flat shading, grid off (the simplest mode, default).
+/// • <see cref="ShadedEdges"/> — the same shading plus a grid overlay.
+/// • <see cref="Wireframe"/> — feature edges over the surface, with the same grid overlay.
+/// </summary>
+public enum ShadingMode
+{
+    /// <summary>
+    /// Shaded is 0, so a default-initialised setting is the simplest mode.
+    /// </summary>
+    Shaded,
+    ShadedEdges,
+    Wireframe,
+}
