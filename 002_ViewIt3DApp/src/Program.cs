@@ -1,4 +1,3 @@
-using System.Windows;
 using ViewIt3D.App.Services;
 
 namespace ViewIt3D.App;

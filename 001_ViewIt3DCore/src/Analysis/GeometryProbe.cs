@@ -69,7 +69,7 @@ public static class GeometryProbe
             // too.
             if (sought == GeometryKind.Cylinder && surface.CylinderRadiusAt(hit) is { } topology)
             {
-                exact = GeometryFit.Fit(sought, points, directions, false, fixedRadius: topology);
+                exact = GeometryFit.Fit(sought, points, directions, false, knownRadius: topology);
                 // The tolerance scales with the face. A 50 mm face allows an RMS of 0.1 mm.
                 if (exact is null || exact.Rms > Math.Max(noise, extent * 0.002)) exact = null;
                 else bestRadius = topology;
@@ -157,7 +157,7 @@ public static class GeometryProbe
             var grown = surface.Grow(hit, bestRegion, best, greatestHere, cancel);
             if (grown.Vertices.Length < GeometryElement.MinimumPoints(sought)) break;
             var grownPoints = surface.Points(grown);
-            var fit = GeometryFit.Fit(sought, grownPoints, surface.Normals(grown), true, best, fixedRadius: bestRadius);
+            var fit = GeometryFit.Fit(sought, grownPoints, surface.Normals(grown), true, best, knownRadius: bestRadius);
             if (fit is null) break;
             // Settled means the vertex count moved by at most 0.5%, for example ±5 of 1000.
             // Integer division makes the allowance 0 below 200 vertices.

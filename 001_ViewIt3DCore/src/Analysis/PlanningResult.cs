@@ -1,4 +1,3 @@
-using ViewIt3D.Core.Model;
 
 namespace ViewIt3D.Core.Analysis;
 

@@ -1,4 +1,3 @@
-using geometry3Sharp;
 
 namespace ViewIt3D.Core.Analysis;
 

@@ -218,7 +218,7 @@ public static class ScanPlanning
             // Unseen faces, degenerate faces and faces whose normals spread too far keep radius 0.
             // That fails every positive MinRadiusFactor check.
             if (seen[f] == FaceSeen.None) return;
-            if (face.Kind == FaceKind.Plane) { result[f] = double.PositiveInfinity; return; }
+            if (face.Kind == (int)FaceKind.Plane) { result[f] = double.PositiveInfinity; return; }
             if (face.Radius > 0) { result[f] = face.Radius; return; }
             // Flächengewichtete Normale der Fläche; weicht keine Dreiecksnormale weiter davon ab als
             // erlaubt, gilt die Fläche als eben.

@@ -58,7 +58,7 @@ public sealed class DepthMapImporter : IImporter
         {
             Format = L.F("Tiefenbild {0} × {1}, {2}", image.Width, image.Height, image.DataType),
         };
-        info.Notes.Add(p.Projection == DepthMapProjection.CameraPinhole
+        info.Notes.Add(p.Projection == DepthProjection.Perspective
             ? L.F("Kamerabild, Faktor {0}, {1:N0} gültige Punkte", p.DepthScale, cloud.Count)
             : L.F("Höhenraster {0} × {1}, Faktor {2}", p.PixelSizeX, p.PixelSizeY, p.DepthScale));
         return info;
@@ -335,7 +335,7 @@ public sealed class DepthMapImporter : IImporter
                 }
 
                 double x, y, z;
-                if (p.Projection == DepthMapProjection.CameraPinhole)
+                if (p.Projection == DepthProjection.Perspective)
                 {
                     // Camera depth goes along +Y, and image rows running down map to -Z.
                     x = (c - cx) * depth / fx;

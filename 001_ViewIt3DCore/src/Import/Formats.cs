@@ -2,11 +2,9 @@ using System.Buffers.Binary;
 using System.IO.Compression;
 using System.Text.Json;
 using System.Xml.Linq;
-using geometry3Sharp;
 using ViewIt3D.Core.Geometry;
 using ViewIt3D.Core.Import.Csf;
 using ViewIt3D.Core.Localization;
-using ACadSharp.Entities;
 
 namespace ViewIt3D.Core.Import;
 

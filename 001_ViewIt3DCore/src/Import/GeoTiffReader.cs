@@ -261,6 +261,54 @@ public static partial class TiffReader
         return buffer;
     }
 
+    /// <summary>
+    /// TIFF-LZW (Kompression 5): Codes von 9 bis 12 Bit, hoechstes Bit zuerst; 256 leert die
+    /// Tabelle, 257 beendet den Streifen. Fehlende Bytes am Ende bleiben 0.
+    /// </summary>
+    private static byte[] Lzw(ReadOnlySpan<byte> input, int expected)
+    {
+        var output = new byte[expected];
+        // Each entry is its prefix entry plus one byte, so a string is read backwards from its end.
+        var prefix = new short[4096];
+        var suffix = new byte[4096];
+        var first = new byte[4096];
+        var length = new short[4096];
+        for (int i = 0; i < 256; i++) { suffix[i] = first[i] = (byte)i; length[i] = 1; }
+        int next = 258, width = 9, previous = -1, written = 0, bitCount = 0;
+        long bitBuffer = 0;
+        int pos = 0;
+        while (written < expected)
+        {
+            while (bitCount < width && pos < input.Length) { bitBuffer = (bitBuffer << 8) | input[pos++]; bitCount += 8; }
+            if (bitCount < width) break;
+            int code = (int)(bitBuffer >> (bitCount - width)) & ((1 << width) - 1);
+            bitCount -= width;
+            if (code == 257) break;
+            if (code == 256) { next = 258; width = 9; previous = -1; continue; }
+            if (code > next || (code == next && previous < 0))
+                throw new ImportException(L.T("TIFF: LZW-Daten beschädigt."));
+            // A code not yet in the table is the previous string plus its own first byte.
+            if (previous >= 0 && next < 4096)
+            {
+                prefix[next] = (short)previous;
+                first[next] = first[previous];
+                suffix[next] = first[code == next ? previous : code];
+                length[next] = (short)(length[previous] + 1);
+                next++;
+            }
+            int n = Math.Min(length[code], expected - written);
+            // Beyond what the strip needs the string is cut off at its end.
+            int at = code;
+            for (int skip = length[code] - n; skip > 0; skip--) at = prefix[at];
+            for (int i = n - 1; i >= 0; i--) { output[written + i] = suffix[at]; at = prefix[at]; }
+            written += n;
+            previous = code;
+            // Early change: the width grows one code before the table fills it.
+            if (next + 1 >= 1 << width && width < 12) width++;
+        }
+        return output;
+    }
+
     private static void UndoPredictor(byte[] raw, int predictor, int width, int rows, int samples, int bps, bool le)
     {
         if (predictor == 2)

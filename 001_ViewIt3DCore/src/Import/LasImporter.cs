@@ -303,11 +303,11 @@ internal static class LazReader
                     // Flushing at 4 Mi points bounds each worker's buffers.
                     if (o.pos.Count / 3 >= 4 * 1024 * 1024) { Push(ref o); }
                     // Every index divisible by 65,536 adds one block to the progress and checks
-                    // cancellation, so progress is approximate.
+                    // cancellation, so progress is approximate; the block just begun is not yet counted.
                     if ((i & 0xFFFF) == 0)
                     {
                         sink.Cancellation.ThrowIfCancellationRequested();
-                        sink.ReportProgress((double)Interlocked.Add(ref done, block) / count);
+                        sink.ReportProgress((double)(Interlocked.Add(ref done, block) - block) / count);
                     }
                 }
                 Push(ref o);

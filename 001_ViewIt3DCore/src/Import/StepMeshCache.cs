@@ -2,8 +2,6 @@ using System.Buffers.Binary;
 using System.Runtime.InteropServices;
 using System.Security.Cryptography;
 using System.Text;
-using ViewIt3D.Interop;
-using ViewIt3D.Parts;
 
 namespace ViewIt3D.Core.Import;
 

@@ -13,12 +13,12 @@ public sealed class StepProduct
         Name = name;
         // The list starts empty, so every new product counts as a leaf until placements are added.
         // IsLeaf follows the list alone, with no separate flag to keep in step.
-        Children = new List<(StepProduct Child, int Transform)>();
+        Children = new List<(StepProduct Product, int Count)>();
     }
     internal int Entity { get; }  // product entity id (shape→product xref) — parser-internal
     public string Name { get; }
-    /// <summary>Child placements (assembly nodes): component product and its item_defined_transformation id.</summary>
-    public List<(StepProduct Child, int Transform)> Children { get; }
+    /// <summary>Child placements (assembly nodes): component product and how often the assembly uses it.</summary>
+    public List<(StepProduct Product, int Count)> Children { get; }
     /// <summary>Assemblies: Children holds the placements (empty for none). True for leaf B-Rep products.</summary>
     public bool IsLeaf => Children.Count == 0;
 }

@@ -64,8 +64,10 @@ public sealed class XrlImporter : IImporter
             file.Position = chunk.PayloadOffset;
             file.ReadExactly(payload);
             sink.ReportProgress(0.40);
-            decoded = CxProject.Decode(entries[index].Name, payload,
-                sink.ReportProgress, sink.Cancellation);
+            // Meshes written as rfz runs have their own decoder, as in CxProject.ReadMesh.
+            decoded = entries[index].Rfz
+                ? CxLegacyFile.DecodeRfz(entries[index], payload, sink.ReportProgress, sink.Cancellation)
+                : CxProject.Decode(entries[index].Name, payload, sink.ReportProgress, sink.Cancellation);
         }
         catch (System.Exception ex) when (ex is System.IO.InvalidDataException or System.IO.EndOfStreamException)
         {

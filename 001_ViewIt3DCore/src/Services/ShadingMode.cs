@@ -17,4 +17,9 @@ public enum ShadingMode
     Shaded,
     ShadedEdges,
     Wireframe,
+    /// <summary>
+    /// Technical-drawing style: faces leave no colour, only their lines are drawn (CAD edges where
+    /// the object has them, otherwise the triangle wires), in the drawing colours.
+    /// </summary>
+    Drawing,
 }

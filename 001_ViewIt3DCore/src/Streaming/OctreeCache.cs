@@ -252,6 +252,14 @@ public struct PackedPoint
     public uint Color;
     public uint Attr;
 
+    /// <summary>The box around the points; empty for none.</summary>
+    public static Geometry.Bounds3d BoundsOf(ReadOnlySpan<PackedPoint> points)
+    {
+        var b = Geometry.Bounds3d.Empty;
+        foreach (ref readonly var p in points) b.Include(new Geometry.Vec3d(p.X, p.Y, p.Z));
+        return b;
+    }
+
     public static PackedPoint[] FromChunk(Geometry.PointChunk chunk,
         out ushort intensityMin, out ushort intensityMax)
     {

@@ -3,7 +3,6 @@ using System.Windows.Media;
 using Vortice.Direct3D11;
 using ViewIt3D.Core.Analysis;
 using ViewIt3D.Core.Geometry;
-using ViewIt3D.Core.Mesh;
 
 namespace ViewIt3D.App.Rendering;
 

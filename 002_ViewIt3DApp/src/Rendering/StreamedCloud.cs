@@ -163,23 +163,25 @@ public sealed class StreamedCloud : IDisposable
             {
                 // Disk read, decode and GPU upload run outside the lock, so traversal and drawing
                 // are not held up.
-                var nd = Cache.DecodeNode(Cache.ReadRecord(node));
-                byte[] raw = new byte[nd.Count * RdExtents.Stride];
-                MemoryMarshal.Cast<RdExtents, byte>(nd.Extents).CopyTo(raw);
+                // The node's points come off the disk in the 20-byte PackedPoint layout that PointVS
+                // reads, so they go up unchanged.
+                var points = Cache.ReadNode(node);
+                byte[] raw = new byte[points.Length * PackedPoint.Size];
+                MemoryMarshal.AsBytes(points.AsSpan()).CopyTo(raw);
                 var buffer = _device.CreateBuffer(raw, BindFlags.ShaderResource, ResourceUsage.Default,
-                    CpuAccessFlags.None, ResourceOptionFlags.BufferStructured, RdExtents.Stride);
+                    CpuAccessFlags.None, ResourceOptionFlags.BufferStructured, PackedPoint.Size);
                 var view = _device.CreateShaderResourceView(buffer, new ShaderResourceViewDescription
                 {
                     Format = Vortice.DXGI.Format.Unknown,
                     ViewDimension = ShaderResourceViewDimension.Buffer,
-                    BufferEx = { FirstElement = 0, NumElements = (uint)nd.Count, Flags = BufferExtendedShaderResourceViewFlags.None },
+                    BufferEx = { FirstElement = 0, NumElements = (uint)points.Length, Flags = BufferExtendedShaderResourceViewFlags.None },
                 });
                 lock (_sync)
                 {
                     // After Dispose nothing else frees these buffers, so they are released here.
                     // The finally block still clears _loading.
                     if (_disposed) { view.Dispose(); buffer.Dispose(); break; }
-                    _resident[node] = new ResidentNode(buffer, view, nd.Count);
+                    _resident[node] = new ResidentNode(buffer, view, (uint)points.Length);
                     _residentBytes += (long)raw.Length;
                 }
                 NodeLoaded?.Invoke();

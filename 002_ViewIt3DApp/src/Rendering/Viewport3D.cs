@@ -15,7 +15,7 @@ using Vortice.DXGI;
 using ViewIt3D.App.Services;
 using ViewIt3D.Core.Analysis;
 using ViewIt3D.Core.Geometry;
-using ViewIt3D.Core.IO;
+using System.IO;
 using ViewIt3D.Core.Localization;
 
 namespace ViewIt3D.App.Rendering;

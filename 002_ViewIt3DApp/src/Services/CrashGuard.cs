@@ -7,6 +7,7 @@ using System.Windows.Automation;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using System.Windows.Threading;
+using ViewIt3D.App.Views;
 using ViewIt3D.Core.Services;
 
 namespace ViewIt3D.App.Services;
@@ -188,6 +189,27 @@ internal static class CrashGuard
         // handledEventsToo is true, so clicks that a handler marked handled are still logged.
         EventManager.RegisterClassHandler(typeof(ButtonBase), ButtonBase.ClickEvent, new RoutedEventHandler(OnClick), true);
         EventManager.RegisterClassHandler(typeof(MenuItem), MenuItem.ClickEvent, new RoutedEventHandler(OnClick), true);
+    }
+
+    /// <summary>
+    /// Announces the crash reports of earlier runs not shown yet: the newest in the notice, with the
+    /// count of the others. Unclean ends that no watchdog reported get their report first.
+    /// </summary>
+    public static void AnnounceEarlierCrashes(Window owner)
+    {
+        try
+        {
+            Store.CollectOrphans(ErrorLog.FilePath);
+            var pending = Store.Pending();
+            if (pending.Count > 0)
+            {
+                new CrashNoticeWindow(pending[0], pending.Count - 1, CrashMail.IsOffered) { Owner = owner }.Show();
+            }
+        }
+        catch (Exception e) when (e is IOException or UnauthorizedAccessException)
+        {
+            ErrorLog.Write("Absturzhinweis", e);
+        }
     }
 
     public static void Status(string text)

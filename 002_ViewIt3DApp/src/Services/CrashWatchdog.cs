@@ -198,9 +198,9 @@ internal sealed class CrashWatchdog
         if (!_crashed && !cleanEnd) PromoteToCrash();
         // Crashed comes first. A clean end yields Hang, then Severe, or no report at all. An
         // unclean end without a known crash yields Stopped.
-        CrashKind? verdict = _crashed ? CrashKind.Crashed : cleanEnd
-            ? _hangs.Count > 0 ? CrashKind.Hang : _severe.Count > 0 ? CrashKind.Severe : (CrashKind?)null
-            : CrashKind.Stopped;
+        CrashKind? verdict = _crashed ? CrashKind.Crash : cleanEnd
+            ? _hangs.Count > 0 ? CrashKind.Hang : _severe.Count > 0 ? CrashKind.Swallowed : (CrashKind?)null
+            : CrashKind.Aborted;
         if (verdict is { } kind) WriteReport(kind, true);
         _store.Prune(30, 15);
     }
@@ -234,7 +234,7 @@ internal sealed class CrashWatchdog
         finally { Marshal.FreeHGlobal(context); }
         // The report is written at once with ended false, so it exists even if the watchdog dies.
         // Watch rewrites it at the end with the exit code.
-        WriteReport(CrashKind.Crashed, false);
+        WriteReport(CrashKind.Crash, false);
     }
 
     /// <summary>Hält eine schwere Ausnahme in nativem Code schon bei der ersten Chance fest, mit Stapel und für die ersten Fälle mit Abbild.</summary>
@@ -271,7 +271,7 @@ internal sealed class CrashWatchdog
         }
         finally { Marshal.FreeHGlobal(context); }
         _severe.Add(new Severe(DateTime.Now, head, stack, dumpName));
-        WriteReport(CrashKind.Severe, false);
+        WriteReport(CrashKind.Swallowed, false);
     }
 
     /// <summary>Macht aus der zuletzt bei der ersten Chance festgehaltenen Ausnahme den Absturz, wenn der Prozess kurz danach ohne geordnetes Ende endete; sonst erkennt es ein FailFast am Exit-Code.</summary>

@@ -88,12 +88,12 @@ public static class ThemeService
         // Zuvor gesetzte Markenfarben entfernen, damit die Werte von WPF-UI wieder greifen.
         var resources = System.Windows.Application.Current.Resources;
         // The key list comes from BrandBrushes, so every brand key written by an earlier Light or
-        // Dark call is removed here. In Auto mode the keys stay removed.
+        // Dark call is removed here. In System mode the keys stay removed.
         foreach (var key in BrandKeys)
             resources.Remove(key);
 
-        // This detaches a watcher left by an earlier Auto call so that system changes no longer
-        // override a fixed theme. Only the Auto branch registers it again.
+        // This detaches a watcher left by an earlier System call so that system changes no longer
+        // override a fixed theme. Only the System branch registers it again.
         if (window != null)
             SystemThemeWatcher.UnWatch(window);
 
@@ -104,9 +104,9 @@ public static class ThemeService
             // Otherwise repeated calls would stack handlers.
             ApplicationThemeManager.Changed += (current, _) =>
             {
-                // In Auto only the scan and icon brushes follow the system. The brand keys keep
+                // In System only the scan and icon brushes follow the system. The brand keys keep
                 // WPF-UI's own values.
-                if (Current == AppTheme.Auto)
+                if (Current == AppTheme.System)
                     SetProgramBrushes(current == global::Wpf.Ui.Appearance.ApplicationTheme.Dark ? Dark : Light);
             };
             _changedHooked = true;

@@ -2,20 +2,10 @@ using System.Windows;
 using Microsoft.Win32;
 using ViewIt3D.App.Mvvm;
 using ViewIt3D.App.Rendering;
-using ViewIt3D.App.Import;
-using ViewIt3D.App.Import.Xyz;
 using ViewIt3D.Core.Geometry;
 using ViewIt3D.Core.Import;
 using ViewIt3D.Core.Import.Cx;
-using ViewIt3D.Core.Import.Pods;
-using ViewIt3D.Core.Import.Pos;
 using ViewIt3D.Core.Import.Xrl;
-using ViewIt3D.Core.Import.Stl;
-using ViewIt3D.Core.Import.Obj;
-using ViewIt3D.Core.Import.Ply;
-using ViewIt3D.Core.Import.Rws;
-using ViewIt3D.Core.Import.Shtractor;
-using ViewIt3D.Core.Scene;
 
 namespace ViewIt3D.App.ViewModels;
 

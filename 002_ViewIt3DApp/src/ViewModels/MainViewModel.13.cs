@@ -10,14 +10,10 @@ using ViewIt3D.App.Mvvm;
 using ViewIt3D.App.Rendering;
 using ViewIt3D.App.Views;
 using ViewIt3D.Core.Analysis;
-using ViewIt3D.Core.Layout;
 using ViewIt3D.Core.Export;
 using ViewIt3D.Core.Geometry;
 using ViewIt3D.Core.Localization;
 using ViewIt3D.Core.Meshing;
-using ViewIt3D.Core.PartList;
-using ViewIt3D.Core.Printing;
-using ViewIt3D.Core.Selection;
 using ViewIt3D.Core.Services;
 
 namespace ViewIt3D.App.ViewModels;

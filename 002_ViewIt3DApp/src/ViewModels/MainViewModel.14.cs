@@ -11,15 +11,9 @@ using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using ViewIt3D.App.Mvvm;
-using ViewIt3D.Core.Units;
-using ViewIt3D.Render;
 using ViewIt3D.Core.Geometry;
-using ViewIt3D.Core.Scene;
 using ViewIt3D.Core.Services;
-using ViewIt3D.Core.Settings;
 using ViewIt3D.Core.Localization;
-using ViewIt3D.Core.ScanFormat;
-using ViewIt3D.Core.Tessellation;
 
 namespace ViewIt3D.App.ViewModels;
 

@@ -11,11 +11,9 @@ using ViewIt3D.App.Rendering;
 using ViewIt3D.App.Views;
 
 using ViewIt3D.Core.Analysis;
-using ViewIt3D.Core.Formats;
 using ViewIt3D.Core.Geometry;
 using ViewIt3D.Core.Import;
 using ViewIt3D.Core.Localization;
-using ViewIt3D.Core.Rendering;
 using ViewIt3D.Core.Services;
 using L = ViewIt3D.Core.Localization.L;
 

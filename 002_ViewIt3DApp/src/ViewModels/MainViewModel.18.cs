@@ -16,11 +16,8 @@ using ViewIt3D.App.Mvvm;
 using ViewIt3D.App.Rendering;
 using ViewIt3D.App.Services;
 using ViewIt3D.App.Views;
-using ViewIt3D.App.Import;
 using ViewIt3D.Core.Analysis;
-using ViewIt3D.Core.Data;
 using ViewIt3D.Core.Import;
-using ViewIt3D.Core.Interaction;
 using ViewIt3D.Core.Localization;
 
 namespace ViewIt3D.App.ViewModels;

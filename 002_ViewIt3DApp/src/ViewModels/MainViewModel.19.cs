@@ -10,16 +10,11 @@ using System.Windows.Automation.Peers;
 using System.Windows.Controls;
 using System.Windows.Input;
 using Vortice.Mathematics;
-using ViewIt3D.App.Actions;
 using ViewIt3D.App.Mvvm;
-using ViewIt3D.App.Project;
 using ViewIt3D.App.Rendering;
 using ViewIt3D.Core.Analysis;
 using ViewIt3D.Core.Geometry;
-using ViewIt3D.Core.IO;
 using ViewIt3D.Core.Localization;
-using ViewIt3D.Core.Measurement;
-using ViewIt3D.Core.Primitives;
 
 namespace ViewIt3D.App.ViewModels;
 

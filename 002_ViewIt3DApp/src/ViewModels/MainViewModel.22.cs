@@ -6,7 +6,6 @@ using System.Threading.Tasks;
 using System.Windows.Input;
 using ViewIt3D.App.Mvvm;
 using ViewIt3D.Core.Analysis;
-using ViewIt3D.Core.Data;
 using ViewIt3D.Core.Localization;
 using ViewIt3D.Core.Services;
 

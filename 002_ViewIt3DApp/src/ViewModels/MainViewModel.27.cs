@@ -8,17 +8,10 @@ using System.Windows.Input;
 using ViewIt3D.App.Mvvm;
 using ViewIt3D.App.Rendering;
 using ViewIt3D.Core.Analysis;
-using ViewIt3D.Core.Annotations;
 using ViewIt3D.Core.Geometry;
-using ViewIt3D.Core.History;
 using ViewIt3D.Core.Export;
-using ViewIt3D.Core.IO;
 using ViewIt3D.Core.Localization;
-using ViewIt3D.Core.Model;
-using ViewIt3D.Core.Measure;
-using ViewIt3D.Core.Save;
 using ViewIt3D.Core.Services;
-using ViewIt3D.Core.Storage;
 using ViewIt3D.Core.Streaming;
 
 namespace ViewIt3D.App.ViewModels;

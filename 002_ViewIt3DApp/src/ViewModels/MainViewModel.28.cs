@@ -8,13 +8,10 @@ using System.Windows.Media;
 using ViewIt3D.App.Mvvm;
 using ViewIt3D.App.Rendering;
 using ViewIt3D.App.Services;
-using ViewIt3D.App.Windows;
 using ViewIt3D.Core.Export;
-using ViewIt3D.Core.Formats;
 using ViewIt3D.Core.Geometry;
 using ViewIt3D.Core.Import;
 using ViewIt3D.Core.Localization;
-using ViewIt3D.Core.Models;
 using ViewIt3D.Core.Streaming;
 using Wpf.Ui.Controls;
 

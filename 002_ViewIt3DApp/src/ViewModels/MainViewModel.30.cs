@@ -6,11 +6,8 @@ using ViewIt3D.App.Rendering;
 using ViewIt3D.App.Services;
 using ViewIt3D.App.Views;
 using ViewIt3D.Core.Analysis;
-using ViewIt3D.Core.Cad;
 using ViewIt3D.Core.Geometry;
 using ViewIt3D.Core.Import;
-using ViewIt3D.Core.Meshes;
-using ViewIt3D.Core.MeshProcessing;
 using ViewIt3D.Core.Services;
 
 namespace ViewIt3D.App.ViewModels;

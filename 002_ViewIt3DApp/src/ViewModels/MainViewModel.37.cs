@@ -1,12 +1,9 @@
 using System.Collections.Generic;
 using System.Windows;
 using System.Windows.Media.Media3D;
-using ViewIt3D.App.Dialogs;
 using ViewIt3D.App.Mvvm;
 using ViewIt3D.Core.Analysis;
-using ViewIt3D.Core.Models;
 using ViewIt3D.Core.Services;
-using ViewIt3D.Rendering;
 
 namespace ViewIt3D.App.ViewModels;
 

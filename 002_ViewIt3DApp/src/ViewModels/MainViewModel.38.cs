@@ -5,7 +5,6 @@ using ViewIt3D.Core.Analysis;
 using ViewIt3D.Core.Geometry;
 using ViewIt3D.Core.Import;
 using ViewIt3D.Core.Import.Cx;
-using ViewIt3D.Core.Scene;
 
 namespace ViewIt3D.App.ViewModels;
 

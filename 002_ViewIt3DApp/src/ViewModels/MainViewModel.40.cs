@@ -11,7 +11,6 @@ using ViewIt3D.App.Services;
 using ViewIt3D.Core.Analysis;
 using ViewIt3D.Core.Geometry;
 using ViewIt3D.Core.Import;
-using ViewIt3D.Core.Rendering;
 using ViewIt3D.Core.Streaming;
 
 namespace ViewIt3D.App.ViewModels;

@@ -4,11 +4,9 @@ using System.Windows;
 using ViewIt3D.App.Mvvm;
 using ViewIt3D.App.Rendering;
 using ViewIt3D.Core.Analysis;
-using ViewIt3D.Core.Converters;
 using ViewIt3D.Core.Geometry;
 using ViewIt3D.Core.Import;
 using ViewIt3D.Core.Import.Csf;
-using ViewIt3D.Core.Scene;
 
 namespace ViewIt3D.App.ViewModels;
 

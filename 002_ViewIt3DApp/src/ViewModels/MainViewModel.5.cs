@@ -10,7 +10,6 @@ using ViewIt3D.App.Mvvm;
 using ViewIt3D.App.Rendering;
 using ViewIt3D.Core;
 using ViewIt3D.Core.Analysis;
-using ViewIt3D.Core.Cad;
 using ViewIt3D.Core.Geometry;
 using ViewIt3D.Core.Import;
 using ViewIt3D.Core.Import.Cx;

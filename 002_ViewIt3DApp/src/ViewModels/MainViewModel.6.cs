@@ -12,10 +12,8 @@ using System.Windows.Threading;
 using ViewIt3D.App.Mvvm;
 using ViewIt3D.App.Rendering;
 using ViewIt3D.Core.Analysis;
-using ViewIt3D.Core.File3d;
 using ViewIt3D.Core.Geometry;
 using ViewIt3D.Core.Localization;
-using ViewIt3D.Core.Loading;
 using ViewIt3D.Core.Services;
 
 namespace ViewIt3D.App.ViewModels;

@@ -4,14 +4,11 @@ using System.IO;
 using System.Numerics;
 using System.Windows;
 using System.Windows.Input;
-using ViewIt3D.App.Dialogs;
-using ViewIt3D.App.Export;
 using ViewIt3D.App.Mvvm;
 using ViewIt3D.App.Rendering;
 using ViewIt3D.App.Views;
 using ViewIt3D.Core.Analysis;
 using ViewIt3D.Core.Localization;
-using ViewIt3D.Core.Model;
 using ViewIt3D.Core.Services;
 
 namespace ViewIt3D.App.ViewModels;

@@ -8,7 +8,6 @@ using ViewIt3D.App.Views;
 using ViewIt3D.Core.Analysis;
 using ViewIt3D.Core.Geometry;
 using ViewIt3D.Core.Localization;
-using ViewIt3D.Core.Models;
 using ViewIt3D.Core.Services;
 
 namespace ViewIt3D.App.ViewModels;

@@ -2,15 +2,12 @@ using System.Text;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
-using ViewIt3D.App.Analysis;
-using ViewIt3D.App.LastOpen;
 using ViewIt3D.App.Mvvm;
 using ViewIt3D.App.Rendering;
 using ViewIt3D.App.Services;
 using ViewIt3D.Core.Analysis;
 using ViewIt3D.Core.Geometry;
 using ViewIt3D.Core.Localization;
-using ViewIt3D.Core.Scene;
 using ViewIt3D.Core.Services;
 
 namespace ViewIt3D.App.ViewModels;

@@ -31,8 +31,8 @@ public partial class DepthMapDialog : Wpf.Ui.Controls.FluentWindow
             : L.F("{0} × {1} Pixel · {2} · Werte {3:G6} … {4:G6} · {5:N0} gültige Pixel",
                 image.Width, image.Height, L.T(image.DataType), _range.Min, _range.Max, _range.Valid);
 
-        ModeCamera.IsChecked = last.Projection == DepthProjection.Camera;
-        ModeGrid.IsChecked = last.Projection == DepthProjection.OrthogonalGrid;
+        ModeCamera.IsChecked = last.Projection == DepthProjection.Perspective;
+        ModeGrid.IsChecked = last.Projection == DepthProjection.Orthographic;
         DepthScale.Text = Fmt(last.DepthScale);
         DepthOffset.Text = Fmt(last.DepthOffset);
         MinDepth.Text = last.MinDepth != 0 ? Fmt(last.MinDepth) : "";
@@ -227,7 +227,7 @@ public partial class DepthMapDialog : Wpf.Ui.Controls.FluentWindow
         // Result must be set before DialogResult, which closes the window.
         Result = new DepthMapParameters
         {
-            Projection = camera ? DepthProjection.Camera : DepthProjection.OrthogonalGrid,
+            Projection = camera ? DepthProjection.Perspective : DepthProjection.Orthographic,
             DepthScale = depthScale,
             DepthOffset = depthOffset,
             MinDepth = minDepth,

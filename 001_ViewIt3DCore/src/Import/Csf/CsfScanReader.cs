@@ -122,6 +122,36 @@ public static partial class CsfScanReader
         return scan;
     }
 
+    /// <summary>
+    /// Streams the laser points of the frames that <paramref name="wanted"/> accepts, in the file's
+    /// coordinates as the records hold them, with the share of the file read so far.
+    /// </summary>
+    /// <remarks>
+    /// A points record (section 1, kind 2) belongs to the <c>&lt;ScanCloud&gt;</c> record before it,
+    /// so the n-th cloud's points belong to <see cref="CsfScan.Frames"/>[n], the same order
+    /// <see cref="FrameState"/> keeps. Each point is three floats, x, y and z.
+    /// </remarks>
+    internal static IEnumerable<(int Frame, Vector3[] Points, double Progress)> LaserClouds(
+        CsfScan scan, Func<int, bool> wanted, CancellationToken cancel = default)
+    {
+        using var reader = new CsfRecordReader(scan.Path, 0);
+        int frame = -1;
+        while (reader.MoveNext(out var record)) {
+            cancel.ThrowIfCancellationRequested();
+            if (record.Section is not 1) continue;
+            // The same XML records Read looks at; a cloud counts whether or not it has a pose.
+            if (record.Kind is 1 && record.Length is > 0 and <= 8 * 1024 * 1024) {
+                if (reader.ReadBytes().AsSpan().StartsWith("<ScanCloud"u8)) frame++;
+            }
+            else if (record.Kind is 2 && frame >= 0 && frame < scan.Frames.Length && wanted(frame)) {
+                // Records of unwanted frames are left unread; MoveNext skips them. A trailing
+                // partial point is dropped.
+                var points = MemoryMarshal.Cast<float, Vector3>(reader.ReadArray<float>().AsSpan()).ToArray();
+                yield return (frame, points, reader.Progress);
+            }
+        }
+    }
+
     /// <summary>A frame's timestamp and counter, and the block it belongs to.</summary>
     internal readonly record struct FrameStamp(double Stamp, long Counter, int Block);
 
@@ -261,6 +291,21 @@ public static partial class CsfScanReader
     }
 
     static double Number(ReadOnlySpan<byte> text) => Tokens.TryDouble(text, out var value) ? value : 0;
+
+    /// <summary>
+    /// A sensor pose as six numbers: the position, then the rotation angles. False, with zero
+    /// vectors, when the element is missing or holds fewer numbers.
+    /// </summary>
+    static bool ParsePose(ReadOnlySpan<byte> text, out Vector3 position, out Vector3 angles)
+    {
+        Span<float> v = stackalloc float[6];
+        int n = 0;
+        while (n < 6 && Tokens.NextWs(ref text, out var token) && Tokens.TryDouble(token.Trim("\r\n,;"u8), out var value))
+            v[n++] = (float)value;
+        position = n == 6 ? new Vector3(v[0], v[1], v[2]) : Vector3.Zero;
+        angles = n == 6 ? new Vector3(v[3], v[4], v[5]) : Vector3.Zero;
+        return n == 6;
+    }
 
     /// <summary>
     /// Surveyed target positions, twenty whitespace separated numbers per point, starting with the

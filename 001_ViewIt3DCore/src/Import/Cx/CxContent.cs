@@ -13,3 +13,10 @@ public enum CxNodeKind
 }
 
 public enum CxMeshKind { Scan, Cad }
+
+/// <summary>Chunk types of the project's data records, as other records compare them.</summary>
+public static class CxType
+{
+    /// <summary>The scan data record with its tolerance limits; references name it with code 51.</summary>
+    public const uint ScanData = 170000;
+}

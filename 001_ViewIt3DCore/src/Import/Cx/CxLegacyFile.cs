@@ -2,7 +2,6 @@ using System.Buffers;
 using System.Buffers.Binary;
 using System.IO;
 using System.Text;
-using ViewIt3D.Core.Import.Cx.Protobuf;
 using ViewIt3D.Core.Import.Xrl;
 
 namespace ViewIt3D.Core.Import.Cx;
@@ -299,7 +298,7 @@ public static class CxLegacyFile
                 continue;
             var face = BinaryPrimitives.ReadUInt32LittleEndian(around.AsSpan(i - 4));
             if (BinaryPrimitives.ReadUInt32LittleEndian(around.AsSpan(i - 8)) == 1 && face <= 1)
-                kind = face == 1 ? CxMeshKind.Attribute : CxMeshKind.Net;
+                kind = face == 1 ? CxMeshKind.Cad : CxMeshKind.Scan;
         }
         (int Position, string Name, CxMeshKind Kind)? prefixed = null;
         for (var i = around.Length - 8; i >= 5 && prefixed is null; i--)
@@ -314,7 +313,7 @@ public static class CxLegacyFile
             if (count is 0 or > 0x00FFFFFF || bytes is < 2 or > 512 || (bytes & 1) != 0 || i + 8 + bytes > around.Length)
                 continue;
             if (Text(around, i + 8, (int)bytes) is { } name)
-                prefixed = (i, name, around[i - 1] == 1 ? CxMeshKind.Attribute : CxMeshKind.Net);
+                prefixed = (i, name, around[i - 1] == 1 ? CxMeshKind.Cad : CxMeshKind.Scan);
         }
         // The text ends right before the marker 1, 13, 0 and is preceded by its byte count.
         (int Position, string Name)? sized = null;
@@ -336,7 +335,7 @@ public static class CxLegacyFile
         // pair overrides the flag byte.
         if (prefixed is { } before && (sized is null || before.Position > sized.Value.Position))
             return (before.Name, kind ?? before.Kind);
-        return (sized?.Name, kind ?? CxMeshKind.Net);
+        return (sized?.Name, kind ?? CxMeshKind.Scan);
     }
 
     private static string? Text(byte[] bytes, int at, int length)

@@ -112,9 +112,9 @@ public static class CxProject
             var name = FindMeshName(container, chunk) ?? $"Netz {entries.Count + 1}";
 
             var small = Small(container, chunk, MeshKindType, 5);
-            // minLength 5 guarantees that byte 4 exists. Only the value 1 there means FreeForm.
+            // minLength 5 guarantees that byte 4 exists. Only the value 1 there means FreeForm, the CAD reference.
             var kind = small != null && small[4] == 1
-                     ? CxMeshKind.FreeForm : CxMeshKind.Scan;
+                     ? CxMeshKind.Cad : CxMeshKind.Scan;
 
             // Index is the position in this list, which is the index ReadMesh expects.
             entries.Add(new CxMeshEntry(entries.Count, name, chunk,

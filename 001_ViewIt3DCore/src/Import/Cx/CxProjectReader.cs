@@ -212,7 +212,7 @@ public static class CxProjectReader
             Detail = L.T("Älteres Format (bis Control X 2023): nur die Netze gelesen"),
         };
         foreach (var mesh in meshes)
-            tree.Children.Add(new CxNode(mesh.Name, mesh.Kind == CxMeshKind.Cad ? CxNodeKind.Cad : CxNodeKind.Scan)
+            tree.Children.Add(new CxNode(mesh.Name, mesh.Kind == CxMeshKind.Cad ? CxNodeKind.CadMesh : CxNodeKind.ScanMesh)
             {
                 MeshIndex = mesh.Index,
                 Detail = $"{mesh.VertexCount:N0} · {mesh.TriangleCount:N0}",
@@ -451,7 +451,7 @@ public static class CxProjectReader
         // the node keeps the section's own name.
         var task = Targets(section, 80, byId).FirstOrDefault();
         var sectionName = task?.Name ?? section.Name;
-        var sectionKind = sectionName.StartsWith("Result Data", StringComparison.Ordinal) ? CxNodeKind.AnalysisData
+        var sectionKind = sectionName.StartsWith("Result Data", StringComparison.Ordinal) ? CxNodeKind.ResultSet
             : sectionName == "Input Data" ? CxNodeKind.InputData
             : sectionName == "Scan Process" ? CxNodeKind.ScanProcess
             : CxNodeKind.Folder;
@@ -576,7 +576,7 @@ public static class CxProjectReader
             ImageLength = data.ImageLength,
         };
         foreach (var e in entries)
-            folder.Children.Add(new CxNode(e.Name, e.Kind == CxMeshKind.Cad ? CxNodeKind.Cad : CxNodeKind.Scan)
+            folder.Children.Add(new CxNode(e.Name, e.Kind == CxMeshKind.Cad ? CxNodeKind.CadMesh : CxNodeKind.ScanMesh)
             {
                 MeshIndex = e.Index,
                 Detail = e.VertexCount > 0 ? $"{e.VertexCount:N0} · {e.TriangleCount:N0}" : "",

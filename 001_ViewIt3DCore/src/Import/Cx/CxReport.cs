@@ -3,7 +3,6 @@ using System.Text;
 using System.Xml;
 using System.Xml.Linq;
 
-using ViewIt3D.Core.Model;
 
 namespace ViewIt3D.Core.Import.Cx;
 
