@@ -262,8 +262,8 @@ public static partial class TiffReader
     }
 
     /// <summary>
-    /// TIFF-LZW (Kompression 5): Codes von 9 bis 12 Bit, hoechstes Bit zuerst; 256 leert die
-    /// Tabelle, 257 beendet den Streifen. Fehlende Bytes am Ende bleiben 0.
+    /// TIFF LZW (compression 5): codes of 9 to 12 bits, highest bit first; 256 clears the table,
+    /// 257 ends the strip. Bytes missing at the end stay 0.
     /// </summary>
     private static byte[] Lzw(ReadOnlySpan<byte> input, int expected)
     {

@@ -40,7 +40,7 @@ public sealed partial class MainViewModel : ObservableObject
         foreach (var o in current) Remove(o);              // nothing of the old scene may linger
 
         // the groups first, so that the objects arrive in them straight away
-        var groups = document.Groups.Select(e => new SceneGroupViewModel(e.Name)).ToList();
+        var groups = document.Groups.Select(e => new SceneGroupViewModel(this, e.Name)).ToList();
         for (var i = 0; i < groups.Count; i++) groups[i].SetExpandedQuietly(document.Groups[i].Expanded);
 
         // bring the objects into the order they were saved in, then give them their settings

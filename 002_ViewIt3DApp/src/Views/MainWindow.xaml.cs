@@ -10,18 +10,16 @@ using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Threading;
 using System.Windows.Controls.Primitives;
-using ViewIt3D.App.Commands;
 using ViewIt3D.App.Rendering;
 using ViewIt3D.App.Services;
 using ViewIt3D.App.ViewModels;
-using ViewIt3D.App.Localization;
-using ViewIt3D.Core.Math;
 using ViewIt3D.Core.Services;
 using MenuItem = System.Windows.Controls.MenuItem;
 using ContextMenu = System.Windows.Controls.ContextMenu;
 using KeyEventHandler = System.Windows.Input.KeyEventHandler;
 using TextBox = System.Windows.Controls.TextBox;
 using TextBlock = System.Windows.Controls.TextBlock;
+using Viewport3D = ViewIt3D.App.Rendering.Viewport3D;
 
 namespace ViewIt3D.App.Views;
 

@@ -41,10 +41,10 @@ public static partial class Rfz
     }
 
     /// <summary>
-    /// Entpackt die Nutzlast eines Blocks zu <paramref name="length"/> Bytes. Sie ist ein zlib-Strom:
-    /// zwei Byte Kopf (das erste ist das `H`, auf das die Blocksuche prüft: Deflate mit 4-KiB-Fenster),
-    /// Deflate-Blöcke nach RFC 1951, deren Bits ab dem niedrigsten gelesen werden, zuletzt die
-    /// Adler-32-Summe des Klartexts.
+    /// Unpacks a block's payload to <paramref name="length"/> bytes. The payload is read as a zlib
+    /// stream (an assumption: the `H` that the block search checks for is its first header byte,
+    /// Deflate with a 4 KiB window): two header bytes, Deflate blocks after RFC 1951 read lowest bit
+    /// first, then the Adler-32 sum of the plain text.
     /// </summary>
     public static byte[] DecodeBlock(ReadOnlySpan<byte> data, int length)
     {
