@@ -1,3 +1,7 @@
+using System.Buffers.Binary;
+using System.IO.Compression;
+using ViewIt3D.Core.Import.Cx;
+using ViewIt3D.Core.Import.Xrl;
 using System.Text;
 using ViewIt3D.Core.Geometry;
 using ViewIt3D.Core.Import;
@@ -298,5 +302,203 @@ public sealed class StepTests : IDisposable
         Assert.False(StepImporter.TryLicenseStatus(false, out var locked, out _, out _, out var licensed, out _));
         Assert.True(locked);
         Assert.False(licensed);
+    }
+}
+
+public class CxXrlGeoTiffTests
+{
+    // ---------------------------------------------------------------- GeoTIFF
+
+    /// <summary>A little-endian one-strip 8-bit TIFF with a tie point at (1000, 2000) and 0.5 pixels.</summary>
+    private static byte[] Tiff(int width, int height, byte[] strip, int compression)
+    {
+        const int entries = 10, scaleAt = 8 + 2 + entries * 12 + 4, tieAt = scaleAt + 24, stripAt = tieAt + 48;
+        var data = new byte[stripAt + strip.Length];
+        "II*\0"u8.CopyTo(data);
+        BinaryPrimitives.WriteUInt32LittleEndian(data.AsSpan(4), 8);
+        BinaryPrimitives.WriteUInt16LittleEndian(data.AsSpan(8), entries);
+        (int Tag, int Type, int Count, int Value)[] tags =
+        [
+            (256, 3, 1, width), (257, 3, 1, height), (258, 3, 1, 8), (259, 3, 1, compression), (273, 4, 1, stripAt),
+            (277, 3, 1, 1), (278, 3, 1, height), (279, 4, 1, strip.Length), (33550, 12, 3, scaleAt), (33922, 12, 6, tieAt),
+        ];
+        for (int i = 0; i < tags.Length; i++)
+        {
+            var entry = data.AsSpan(10 + i * 12);
+            BinaryPrimitives.WriteUInt16LittleEndian(entry, (ushort)tags[i].Tag);
+            BinaryPrimitives.WriteUInt16LittleEndian(entry[2..], (ushort)tags[i].Type);
+            BinaryPrimitives.WriteUInt32LittleEndian(entry[4..], (uint)tags[i].Count);
+            BinaryPrimitives.WriteUInt32LittleEndian(entry[8..], (uint)tags[i].Value);
+        }
+        double[] geo = [0.5, 0.5, 0, 0, 0, 0, 1000, 2000, 0];
+        for (int i = 0; i < geo.Length; i++) BinaryPrimitives.WriteDoubleLittleEndian(data.AsSpan(scaleAt + i * 8), geo[i]);
+        strip.CopyTo(data, stripAt);
+        return data;
+    }
+
+    /// <summary>TIFF LZW as libtiff writes it: codes highest bit first, one width step early, a clear code when the table is full.</summary>
+    private static byte[] Lzw(byte[] data)
+    {
+        var output = new List<byte>();
+        long buffer = 0;
+        int bits = 0, width = 9, next = 258, prefix = data[0];
+        void Put(int code)
+        {
+            buffer = buffer << width | (uint)code;
+            for (bits += width; bits >= 8; bits -= 8) output.Add((byte)(buffer >> (bits - 8)));
+        }
+        var table = new Dictionary<(int, byte), int>();
+        Put(256);
+        foreach (var b in data.Skip(1))
+        {
+            if (table.TryGetValue((prefix, b), out var code)) { prefix = code; continue; }
+            Put(prefix);
+            table[(prefix, b)] = next++;
+            if (next == 4094) { Put(256); table.Clear(); next = 258; width = 9; }
+            else if (next > (1 << width) - 1) width++;
+            prefix = b;
+        }
+        Put(prefix);
+        if (++next > (1 << width) - 1 && width < 12) width++;
+        Put(257);
+        if (bits > 0) output.Add((byte)(buffer << (8 - bits)));
+        return output.ToArray();
+    }
+
+    private static byte[] Pixels(int count)
+    {
+        // Pseudo-random values, so the LZW table fills, clears and passes every code width.
+        var pixels = new byte[count];
+        for (int i = 0, x = 1; i < count; i++) pixels[i] = (byte)((x = x * 1103515245 + 12345) >> 16);
+        return pixels;
+    }
+
+    [Fact]
+    public void Registry_finds_the_importers_of_geotiff_xrl_and_cxproj()
+    {
+        Assert.IsType<DepthMapImporter>(ImporterRegistry.Find("a.tif"));
+        Assert.IsType<DepthMapImporter>(ImporterRegistry.Find("a.TIFF"));
+        Assert.IsType<XrlImporter>(ImporterRegistry.Find("a.xrl"));
+        Assert.IsType<CxProjImporter>(ImporterRegistry.Find("a.CXProj"));
+    }
+
+    [Fact]
+    public void GeoTiff_uncompressed_and_lzw_give_the_same_raster()
+    {
+        using var dir = new TempDir();
+        var pixels = Pixels(128 * 64);
+        foreach (var (name, data) in new[] { ("raw.tif", Tiff(128, 64, pixels, 1)), ("lzw.tif", Tiff(128, 64, Lzw(pixels), 5)) })
+        {
+            var path = dir.File(name, data);
+            Assert.True(TiffReader.IsGeoReferenced(path));
+            var image = TiffReader.TryRead(path)!;
+            Assert.Equal((128, 64), (image.Width, image.Height));
+            Assert.Equal(pixels.Select(p => (float)p), image.Values);
+            Assert.Equal((1000.25, 1999.75), image.Geo!.PixelCenter(0, 0));
+        }
+    }
+
+    [Fact]
+    public void GeoTiff_with_broken_lzw_is_refused()
+    {
+        using var dir = new TempDir();
+        // After the clear code, 0x3FF as a nine-bit code lies far beyond the table.
+        var path = dir.File("bad.tif", Tiff(4, 4, [0x80, 0x7F, 0xFF, 0xFF], 5));
+        var error = Assert.Throws<AggregateException>(() => TiffReader.TryRead(path));
+        Assert.IsType<ImportException>(error.InnerException);
+    }
+
+    // ---------------------------------------------------------------- Rfz / XRL
+
+    /// <summary>An rfz block: "rfz", unpacked and packed length, then a zlib stream whose first byte is 'H' (4-KiB window).</summary>
+    private static byte[] RfzBlock(byte[] plain, CompressionLevel level = CompressionLevel.SmallestSize)
+    {
+        var packed = new MemoryStream();
+        using (var zlib = new ZLibStream(packed, level, leaveOpen: true)) zlib.Write(plain);
+        var payload = packed.ToArray();
+        payload[0] = (byte)'H';
+        payload[1] = 0x0D;                                                     // 0x480D is a multiple of 31
+        var block = new byte[16 + payload.Length];
+        "rfz"u8.CopyTo(block);
+        BinaryPrimitives.WriteInt32LittleEndian(block.AsSpan(4), plain.Length);
+        BinaryPrimitives.WriteInt32LittleEndian(block.AsSpan(8), payload.Length);
+        payload.CopyTo(block, 16);
+        return block;
+    }
+
+    private static byte[] Le(params int[] values) => values.SelectMany(v => BitConverter.GetBytes(v)).ToArray();
+
+    private static byte[] Floats(IEnumerable<float> values) => values.SelectMany(BitConverter.GetBytes).ToArray();
+
+    [Fact]
+    public void Rfz_run_and_blocks_decode()
+    {
+        var text = Encoding.ASCII.GetBytes(string.Concat(Enumerable.Range(0, 300).Select(i => $"Punkt {i % 17};")));
+        var zeros = new byte[5000];
+        byte[] data = [.. RfzBlock(text), .. RfzBlock(zeros), .. "rfz?"u8];
+        Assert.Equal([.. text, .. zeros], Rfz.DecodeRun(data, 0, out var end));
+        Assert.Equal(data.Length - 4, end);
+        // Stored blocks do not shrink, so they are decoded block by block.
+        var stored = RfzBlock(text[..100], CompressionLevel.NoCompression);
+        Assert.Equal(text[..100], Rfz.DecodeBlock(stored.AsSpan(16), 100));
+    }
+
+    [Fact]
+    public void Rfz_block_with_wrong_checksum_or_header_is_refused()
+    {
+        var block = RfzBlock(new byte[1000]);
+        block[^1] ^= 1;
+        Assert.Throws<InvalidDataException>(() => Rfz.DecodeBlock(block.AsSpan(16), 1000));
+        block = RfzBlock(new byte[1000]);
+        block[16] = (byte)'x';
+        Assert.Throws<InvalidDataException>(() => Rfz.DecodeBlock(block.AsSpan(16), 1000));
+    }
+
+    /// <summary>An old Design X file: a named CAD mesh of 8 × 8 points as four rfz runs, then a Parasolid transport file.</summary>
+    private static byte[] Xrl()
+    {
+        var head = new byte[256];
+        "XRL Format"u8.CopyTo(head);
+        Encoding.Unicode.GetBytes("Geomagic Design X Build Version: 2024.1").CopyTo(head, 16);
+        var points = Floats(Enumerable.Range(0, 64).SelectMany(i => new float[] { i % 8, i / 8, 0 }));
+        var faces = Le(Enumerable.Range(0, 49).SelectMany(c => new[] { c + c / 7, c + c / 7 + 1, c + c / 7 + 9, c + c / 7, c + c / 7 + 9, c + c / 7 + 8 })
+            .Select(i => i + 1).ToArray());
+        var partition = Encoding.ASCII.GetBytes("B\0\0\0\0: TRANSMIT FILE (partition) " + new string('x', 200));
+        var tail = Encoding.ASCII.GetBytes(new string('y', 100));
+        byte[] name = [.. Le(6), 1, .. Le(1, 8), .. Encoding.Unicode.GetBytes("Teil")];
+        return [.. head, .. name, .. Le(1, 1, 64, 98),
+            .. Le(64), .. RfzBlock(points), .. Le(64), .. RfzBlock(new byte[768]), .. Le(64), .. RfzBlock(new byte[128]),
+            .. Le(98), .. RfzBlock(faces), .. Le(1), .. RfzBlock([.. Le(partition.Length), .. partition, .. Le(tail.Length), .. tail])];
+    }
+
+    [Fact]
+    public void Xrl_mesh_opens_and_its_cad_partition_is_found()
+    {
+        using var dir = new TempDir();
+        var path = dir.File("p.xrl", Xrl());
+        var mesh = Assert.Single(XrlImporter.ListMeshes(path));
+        Assert.Equal(("Teil", CxMeshKind.Cad, true), (mesh.Name, mesh.Kind, mesh.Rfz));
+        var (info, sink) = Open.File(path);
+        Assert.Equal("Design X XRL", info.Format);
+        Assert.Equal(98, sink.TriangleCount);
+        Assert.Contains(Open.World(sink), p => p == new Vec3d(7, 7, 0));
+
+        var content = XrlFile.Read(path);
+        Assert.Equal("Geomagic Design X 2024.1", content.Version);
+        var cad = Assert.Single(content.Cad).Partition;
+        Assert.StartsWith("B\0\0\0\0: TRANSMIT FILE (partition) xx", Encoding.ASCII.GetString(cad));
+        Assert.EndsWith("xy", Encoding.ASCII.GetString(cad[..^99]));
+    }
+
+    [Fact]
+    public void Xrl_with_a_broken_mesh_block_is_refused()
+    {
+        using var dir = new TempDir();
+        var data = Xrl();
+        // The last byte of the points' block is its checksum.
+        var points = data.AsSpan().IndexOf("rfz"u8);
+        data[points + 16 + BinaryPrimitives.ReadInt32LittleEndian(data.AsSpan(points + 8)) - 1] ^= 1;
+        var error = Assert.Throws<ImportException>(() => Open.File(dir.File("b.xrl", data)));
+        Assert.Equal("Das ist keine lesbare Projektdatei von Design X (XRL).", error.Message);
     }
 }
