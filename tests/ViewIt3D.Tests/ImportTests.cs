@@ -502,3 +502,84 @@ public class CxXrlGeoTiffTests
         Assert.Equal("Das ist keine lesbare Projektdatei von Design X (XRL).", error.Message);
     }
 }
+
+/// <summary>LAS and LAZ point clouds, written by the tests as LAS 1.2, point format 2 (with colour).</summary>
+public sealed class LasTests : IDisposable
+{
+    private readonly string _dir = Directory.CreateTempSubdirectory("las").FullName;
+
+    public void Dispose() => Directory.Delete(_dir, true);
+
+    [Fact]
+    public void Las_OpensWithScaleOffsetAndColours()
+    {
+        var path = WriteLas("cloud.las", 1000, 2);
+        var (_, sink) = Open.File(path);
+        AssertPoints(sink, 1000);
+    }
+
+    [Fact]
+    public void Laz_ReadsInSeveralRanges()
+    {
+        // 500,000 points give LazReader two ranges of 250,000 (on three or more processors).
+        var path = WriteLas("cloud.laz", 500_000, 2);
+        var (_, sink) = Open.File(path);
+        AssertPoints(sink, 500_000);
+    }
+
+    [Fact]
+    public void Laz_CompressedData_GivesImportError()
+    {
+        var path = WriteLas("packed.laz", 10, 2 | 0x80);
+        var e = Assert.Throws<ImportException>(() => Open.File(path));
+        Assert.Contains("LAZ", e.Message);
+    }
+
+    // Point i: X = i, Y = i % 1000, Z = -i (scale 0.01, offset 500000/5400000/100), 16-bit colour ((i & 255) << 8, 0x8000, 0).
+    private string WriteLas(string name, int count, byte format)
+    {
+        var bytes = new byte[227 + 26L * count];
+        var h = bytes.AsSpan();
+        "LASF"u8.CopyTo(h);
+        (h[24], h[25], h[104]) = (1, 2, format);
+        BinaryPrimitives.WriteUInt16LittleEndian(h[94..], 227);
+        BinaryPrimitives.WriteUInt32LittleEndian(h[96..], 227);
+        BinaryPrimitives.WriteUInt16LittleEndian(h[105..], 26);
+        BinaryPrimitives.WriteUInt32LittleEndian(h[107..], (uint)count);
+        double top = (count - 1) * 0.01;
+        // Scale, offset, then max/min per axis.
+        double[] fields = [0.01, 0.01, 0.01, 500000, 5400000, 100,
+            500000 + top, 500000, 5400000 + Math.Min(top, 9.99), 5400000, 100, 100 - top];
+        for (int f = 0; f < fields.Length; f++) BinaryPrimitives.WriteDoubleLittleEndian(h[(131 + 8 * f)..], fields[f]);
+        for (int i = 0; i < count; i++)
+        {
+            var r = h.Slice(227 + 26 * i, 26);
+            BinaryPrimitives.WriteInt32LittleEndian(r, i);
+            BinaryPrimitives.WriteInt32LittleEndian(r[4..], i % 1000);
+            BinaryPrimitives.WriteInt32LittleEndian(r[8..], -i);
+            BinaryPrimitives.WriteUInt16LittleEndian(r[20..], (ushort)((i & 255) << 8));
+            BinaryPrimitives.WriteUInt16LittleEndian(r[22..], 0x8000);
+        }
+        var path = Path.Combine(_dir, name);
+        File.WriteAllBytes(path, bytes);
+        return path;
+    }
+
+    /// <summary>Every point once, in world coordinates, with its colour reduced to the high bytes; progress within 0..1.</summary>
+    private static void AssertPoints(CollectingSink sink, int count)
+    {
+        var seen = new bool[count];
+        foreach (var c in sink.Points)
+            for (int k = 0; k < c.VertexCount; k++)
+            {
+                int i = (int)Math.Round((sink.Origin.X + c.Positions[3 * k] - 500000) / 0.01);
+                Assert.False(seen[i]);
+                seen[i] = true;
+                Assert.Equal(5400000 + i % 1000 * 0.01, sink.Origin.Y + c.Positions[3 * k + 1], 3);
+                Assert.Equal(100 - i * 0.01, sink.Origin.Z + c.Positions[3 * k + 2], 3);
+                Assert.Equal((uint)((i & 255) | 128 << 8 | 255 << 24), c.Colors![k]);
+            }
+        Assert.DoesNotContain(false, seen);
+        Assert.InRange(sink.Progress, 0, 1);
+    }
+}

@@ -26,7 +26,9 @@ public sealed class CollectingSink : IImportSink
     public void AddEdges(EdgeChunk chunk) { lock (Edges) Edges.Add(chunk); }
     public void AddDirections(DirectionChunk chunk) { lock (Directions) Directions.Add(chunk); }
     public void AddTexture(int id, TextureImage image) => Textures[id] = image;
-    public void ReportProgress(double fraction) { }
+    /// <summary>The highest progress reported.</summary>
+    public double Progress { get; private set; }
+    public void ReportProgress(double fraction) { lock (Points) Progress = Math.Max(Progress, fraction); }
     public void ReportStatus(string text) => Statuses.Add(text);
 }
 

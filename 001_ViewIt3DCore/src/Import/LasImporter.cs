@@ -287,6 +287,13 @@ internal static class LazReader
                 for (long i = from; i < to; i++)
                 {
                     if (rr.read_point() != 0) throw new ImportException(L.F("LAZ: Punkt nicht lesbar – {0}", rr.error));
+                    // Every index divisible by 65,536 adds one block to the progress and checks
+                    // cancellation, before thinning, so progress is approximate; the block just begun is not yet counted.
+                    if ((i & 0xFFFF) == 0)
+                    {
+                        sink.Cancellation.ThrowIfCancellationRequested();
+                        sink.ReportProgress((double)(Interlocked.Add(ref done, block) - block) / count);
+                    }
                     // Testing the absolute index keeps the thinning identical however the ranges
                     // are cut.
                     if (keepEvery > 1 && i % keepEvery != 0) continue;
@@ -302,13 +309,6 @@ internal static class LazReader
                     }
                     // Flushing at 4 Mi points bounds each worker's buffers.
                     if (o.pos.Count / 3 >= 4 * 1024 * 1024) { Push(ref o); }
-                    // Every index divisible by 65,536 adds one block to the progress and checks
-                    // cancellation, so progress is approximate; the block just begun is not yet counted.
-                    if ((i & 0xFFFF) == 0)
-                    {
-                        sink.Cancellation.ThrowIfCancellationRequested();
-                        sink.ReportProgress((double)(Interlocked.Add(ref done, block) - block) / count);
-                    }
                 }
                 Push(ref o);
 
