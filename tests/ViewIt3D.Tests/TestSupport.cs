@@ -2,7 +2,17 @@ using System.Text;
 using ViewIt3D.Core.Geometry;
 using ViewIt3D.Core.Import;
 
+// Some tests switch the language; the others expect the German source texts.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace ViewIt3D.Tests;
+
+/// <summary>The tests read the German source texts, whatever the machine's language.</summary>
+internal static class GermanTexts
+{
+    [System.Runtime.CompilerServices.ModuleInitializer]
+    internal static void Init() => ViewIt3D.Core.Localization.L.SetLanguage("de");
+}
 
 /// <summary>Collects what an importer hands to its sink.</summary>
 public sealed class CollectingSink : IImportSink

@@ -16,11 +16,11 @@ public abstract class ProbeSurface
     public abstract Vec3d Point(int vertex);
     public abstract double? DistanceTo(Vec3d point, double maxDistance);
 
-    public abstract ProbeRegion Seed(Vec3d hit, int target);
+    public abstract ProbeRegion? Seed(Vec3d hit, int target);
 
     public abstract ProbeRegion Grow(Vec3d hit, ProbeRegion seed, GeometryElement model, double tolerance, CancellationToken cancel);
 
-    public virtual ProbeRegion FaceAt(Vec3d hit) => null;
+    public virtual ProbeRegion? FaceAt(Vec3d hit) => null;
 
     public virtual double? CylinderRadiusAt(Vec3d hit) => null;
 

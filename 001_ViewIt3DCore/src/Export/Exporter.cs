@@ -33,8 +33,8 @@ public static class Exporter
    /// </summary>
    public static ExportFormat FormatOf(string path) => Path.GetExtension(path).ToLowerInvariant() switch
    {
-      ".stl" => ExportFormat.StlBinary,
-      ".ply" => ExportFormat.PlyBinary,
+      ".stl" => ExportFormat.Stl,
+      ".ply" => ExportFormat.Ply,
       ".step" or ".stp" => ExportFormat.Step,
       _ => ExportFormat.Xyz
    };

@@ -10,4 +10,4 @@ public sealed record MeshPart(float[] Positions, uint[] Indices);
 /// Points for export: <paramref name="Positions"/> as the x/y/z triples, <paramref name="Colors"/> the
 /// 0x00bbggrr colors per point, or null when the points have none.
 /// </summary>
-public sealed record PointPart(float[] Positions, uint[] Colors);
+public sealed record PointPart(float[] Positions, uint[]? Colors = null);

@@ -37,8 +37,12 @@ public static class L
         Changed?.Invoke();
     }
 
-    /// <summary>Translates a German source text.</summary>
-    public static string T(string text) => _table.TryGetValue(text, out var t) ? t : text;
+    /// <summary>
+    /// Translates a German source text. A context before "::" ("CSF-Karte::Abdeckung") only tells
+    /// equal words apart for the tables and is never shown.
+    /// </summary>
+    public static string T(string text) =>
+        _table.TryGetValue(text, out var t) ? t : text.IndexOf("::", StringComparison.Ordinal) is var i and >= 0 ? text[(i + 2)..] : text;
 
     /// <summary>Translates a German format text, then formats it with the current culture.</summary>
     public static string F(string format, params object?[] args) =>
