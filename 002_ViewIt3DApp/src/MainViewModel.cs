@@ -2,7 +2,7 @@ using ViewIt3D.App.Mvvm;using ViewIt3D.App.Rendering;using ViewIt3D.App.Services
 public sealed partial class MainViewModel:ObservableObject{
 /// <summary>Lädt eine Datei (oder ein schon benanntes Teil daraus) als neues Objekt in die Szene.
 /// Sehr große Punktwolken werden über einen Cache von der Platte nachgeladen.</summary>
-private async Task Open(string path,LoadPart? part=null)
+private async Task LoadAsync(string path,LoadPart? part=null)
 {var group=_dropGroup;var importer=ImporterRegistry.Find(path);DepthMapParameters? depthMap=null;
 // Cancelling the depth-map dialog returns before any object is created.
 if(importer is DepthMapImporter){depthMap=_sceneDepthMaps.GetValueOrDefault(path)??AskDepthMap(path);if(depthMap==null)return;}
@@ -46,14 +46,14 @@ long points=part==null?(depthMap==null?PointCountEstimator.Estimate(path):-1):pa
 bool streamed=points>_settings.StreamThresholdMillions*1e6||points>_renderer.PointBudget;
 ImportInfo info;
 if(streamed){
-var (cache,created)=await Task.Run(()=>OctreeCache.OpenOrBuild(path,model.Cancellation),model.Cancellation);
+var (cache,created)=await Task.Run(()=>OpenOrBuildCache(path,part?.Index,importer,model,vm),model.Cancellation);
 // Converts gigabytes to bytes using 2^30. For example, 2.5 GB gives 2,684,354,560 bytes.
 var cloud=new StreamedCloud(_renderer.Device,cache,(long)(_settings.GpuCacheGigabytes*1073741824.0));
 model.ChunkAdded+=_=>vm.Refresh();model.AttachStream(cloud);
 info=new ImportInfo{Format=cache.Header.Format};
 info.Notes.Add(created?L.F("Von der Platte nachgeladen – Cache angelegt ({0:N0} MB).",new FileInfo(cache.Path).Length/1048576.0)
 :L.T("Von der Platte nachgeladen – vorhandener Cache verwendet."));}
-else info=await Task.Run(()=>importer.Import(path,options,model.Cancellation),model.Cancellation);
+else info=await Task.Run(()=>importer.Import(path,model,options),model.Cancellation);
 // The object may have been removed while importing. Returning here still runs the finally block,
 // which balances the load counter.
 if(!Objects.Contains(vm))return;
@@ -128,6 +128,6 @@ report.AppendLine($"Doppelklick: {Marks()}, Fenster {(_partWindow==null?"zu":"of
 IsIsolated=false;ClearMarks();
 return report.ToString();
 // Yielding at background priority lets the viewport render the new marks before the screenshot.
-async Task<byte[]> Shot(string name){await Dispatcher.Yield(DispatcherPriority.Background);return ViewportShot(stem+"_"+name+".png");}
+async Task<byte[]> Shot(string name){await Dispatcher.Yield(DispatcherPriority.Background);return File.ReadAllBytes(ViewportShot(stem+"_"+name+".png"));}
 string Marks()=>string.Join(" ",owner.AnalysisRows.Select(r=>r.IsMarked?"x":"-"));}
 }}

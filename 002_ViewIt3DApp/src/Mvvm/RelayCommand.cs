@@ -9,12 +9,16 @@ namespace ViewIt3D.App.Mvvm;
 public sealed class RelayCommand : ICommand
 {
     private readonly Action<object?> _execute;
-    private readonly Func<bool>? _canExecute;
+    private readonly Func<object?, bool>? _canExecute;
 
     public RelayCommand(Action execute, Func<bool>? canExecute = null, bool viewAction = false)
         : this(_ => execute(), canExecute, viewAction) { }
 
     public RelayCommand(Action<object?> execute, Func<bool>? canExecute = null, bool viewAction = false)
+        : this(execute, canExecute is null ? null : _ => canExecute(), viewAction) { }
+
+    /// <summary>A command whose availability depends on its parameter (a row of a list, a menu's target).</summary>
+    public RelayCommand(Action<object?> execute, Func<object?, bool>? canExecute, bool viewAction = false)
     {
         _execute = execute;
         _canExecute = canExecute;
@@ -31,7 +35,7 @@ public sealed class RelayCommand : ICommand
         remove => CommandManager.RequerySuggested -= value;
     }
 
-    public bool CanExecute(object? parameter) => _canExecute?.Invoke() ?? true;
+    public bool CanExecute(object? parameter) => _canExecute?.Invoke(parameter) ?? true;
 
     public void Execute(object? parameter) => _execute(parameter);
 }

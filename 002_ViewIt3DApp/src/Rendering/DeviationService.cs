@@ -66,11 +66,9 @@ public sealed class DeviationService
     /// </summary>
     private RigidTransform FullTransform(SceneObject obj)
     {
-        var full = obj.Pose;
         // The placement offset is applied before the pose: the result maps x to Pose(x + offset),
         // because the pose's rotation also turns the offset.
-        full.T = obj.Pose.Apply(_scene.OffsetOf(obj));
-        return full;
+        return obj.Pose with { T = obj.Pose.Apply(_scene.OffsetOf(obj)) };
     }
 
     /// <summary>

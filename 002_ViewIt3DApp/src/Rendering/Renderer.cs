@@ -11,6 +11,7 @@ using Vortice.Direct3D;
 using Vortice.Direct3D11;
 using Vortice.DXGI;
 using Vortice.Mathematics;
+using MapFlags = Vortice.Direct3D11.MapFlags;
 using ViewIt3D.App.Services;
 using ViewIt3D.Core.Analysis;
 using ViewIt3D.Core.Geometry;
@@ -422,7 +423,7 @@ public sealed class Renderer : IDisposable
             OutlineColor = dark ? new Vector4(0.01f, 0.02f, 0.04f, 0.9f) : new Vector4(0.08f, 0.1f, 0.13f, 0.75f),
             DrawingColor = dark ? Rgb(0xE8EEF4) : Rgb(0x111820),
         };
-        ctx.UpdateSubresource(ref frame, _frameCb);
+        ctx.UpdateSubresource(in frame, _frameCb);
 
         ctx.OMSetRenderTargets([t.ColorMsRtv, t.DepthKindRtv], t.Dsv);
         // Depth is reversed, so clearing to 0 puts everything at the far end.
@@ -1192,7 +1193,7 @@ public sealed class Renderer : IDisposable
             OitDepthRef = _oitDepthRef,
             HasTexture = obj.HasTexture && !obj.MapVisible && !obj.ShowDeviation && !obj.UseOwnColor && !obj.ColorByHeight && colorOverride is null ? 1u : 0u,
         };
-        Context.UpdateSubresource(ref constants, _objectCb);
+        Context.UpdateSubresource(in constants, _objectCb);
     }
 
     private void DrawObjectMeshes(Scene scene, SceneObject obj, bool exceptSelected = false, MeshFilter only = MeshFilter.All, ViewSettings? settings = null)
@@ -2151,7 +2152,7 @@ public sealed class Renderer : IDisposable
         }
 
         var strokes = TransformGizmo.Strokes(in view, gizmo.Center, k);
-        var holding = gizmo.Active != TransformGizmo.Part.None;
+        var holding = gizmo.Active != GizmoPart.None;
 
         // Drehringe: verdeckte Abschnitte dünn und gedämpft.
         foreach (var s in strokes.Where(s => !TransformGizmo.IsMove(s.Part)))
@@ -2463,7 +2464,7 @@ public sealed class Renderer : IDisposable
             Hover = new Vector4(0.35f, 0.69f, 0.88f, 1f),
             Text = dark ? new Vector4(0.06f, 0.12f, 0.19f, 1f) : new Vector4(0.05f, 0.33f, 0.50f, 1f),
         };
-        ctx.UpdateSubresource(ref constants, _cubeCb);
+        ctx.UpdateSubresource(in constants, _cubeCb);
 
         ctx.OMSetRenderTargets(output, (ID3D11DepthStencilView?)null);
         ctx.OMSetDepthStencilState(_dsCube);
@@ -2531,8 +2532,9 @@ public sealed class Renderer : IDisposable
         _partDepth?.Dispose();
     }
 
-    /// <summary>Topmost mesh under a screen point (viewport-local pixels), with its scene depth in [0,1];
-    /// hidden parts are never picked.</summary>
+    /// <summary>Topmost mesh under a screen point (viewport-local pixels), with its view depth (the
+    /// distance along the view direction, as PartIdPS writes it in raw float bits), the same measure
+    /// that <see cref="PickDepth"/> returns; hidden parts are never picked.</summary>
     public unsafe (SceneObject Obj, int Part, double Depth)? PickPart(int width, int height, Camera camera, Scene scene, Vector4 clipPlane, int x, int y, float globalTransparency = 0f)
     {
         // No part is picked while a part is focused.
@@ -2551,7 +2553,7 @@ public sealed class Renderer : IDisposable
             ClipPlane = clipPlane,
             HeightMax = 1f,
         };
-        ctx.UpdateSubresource(ref frame, _frameCb);
+        ctx.UpdateSubresource(in frame, _frameCb);
         ctx.OMSetRenderTargets(_partRtv, _partDsv);
         ctx.OMSetBlendState(null);
         ctx.OMSetDepthStencilState(_dsWrite);
@@ -2616,7 +2618,7 @@ public sealed class Renderer : IDisposable
                         // Ids start at 1 so that 0 means nothing was hit; id n maps to drawn[n −
                         // 1].
                         var idc = new PartPickConstants { Id = (uint)drawn.Count };
-                        ctx.UpdateSubresource(ref idc, _partPickCb);
+                        ctx.UpdateSubresource(in idc, _partPickCb);
                         DrawMesh(mesh);
                     }
                 }

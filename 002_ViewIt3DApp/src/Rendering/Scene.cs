@@ -138,7 +138,7 @@ public sealed class Scene
     {
         // Pose.Apply of the offset is R·offset + T, so the matrix maps x to pose(x + offset). That
         // is the same mapping ToScene uses for points.
-        var t = obj.Pose; t.T = obj.Pose.Apply(OffsetOf(obj));
+        var t = obj.Pose with { T = obj.Pose.Apply(OffsetOf(obj)) };
         return t.ToMatrix(Vec3d.Zero);
     }
 

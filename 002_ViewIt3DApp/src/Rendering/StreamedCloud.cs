@@ -1,4 +1,5 @@
 using System.Runtime.InteropServices;
+using Vortice.Direct3D;
 using Vortice.Direct3D11;
 using ViewIt3D.Core.Streaming;
 using static Vortice.Direct3D11.D3D11;

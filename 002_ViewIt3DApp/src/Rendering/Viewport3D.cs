@@ -12,6 +12,7 @@ using SharpGen.Runtime;
 using Vortice.Direct3D;
 using Vortice.Direct3D11;
 using Vortice.DXGI;
+using ResultCode = Vortice.DXGI.ResultCode;
 using ViewIt3D.App.Services;
 using ViewIt3D.Core.Analysis;
 using ViewIt3D.Core.Geometry;
@@ -141,6 +142,11 @@ public sealed class Viewport3D : HwndHost
 
     public bool UserMovedCamera { get; set; }
     public double LastFrameMs { get; private set; }
+    /// <summary>Timestamp queries around each frame's drawing.</summary>
+    public GpuTimer Gpu => _gpu ??= new GpuTimer(_renderer.Device, _renderer.Context);
+    private GpuTimer? _gpu;
+    /// <summary>GPU time of the last measured frame; 0 without timestamps.</summary>
+    public double LastFrameGpuMs => Gpu.LastMs;
     public long LastPointsDrawn => _renderer.LastPointsDrawn;
     public long LastPointsTotal => _renderer.LastPointsTotal;
     public event Action<string[]>? FilesDropped;
@@ -295,6 +301,8 @@ public sealed class Viewport3D : HwndHost
         _backBuffer = null;
         _swapChain?.Dispose();
         _swapChain = null;
+        _gpu?.Dispose();
+        _gpu = null;
     }
 
     private void Resize(int width, int height)
@@ -406,7 +414,9 @@ public sealed class Viewport3D : HwndHost
         Result presented;
         try
         {
+            Gpu.Begin();
             _renderer.Render(_targets, _backBuffer, Camera, _scene, settings);
+            Gpu.End();
         }
         catch (Exception exception)
         {
@@ -924,6 +934,339 @@ public sealed class Viewport3D : HwndHost
         for (int i = 0; i < frames; i++)
             _renderer.RenderOffscreen(Math.Max(1, _width), Math.Max(1, _height), Camera, _scene, _settings);
         return clock.Elapsed.TotalMilliseconds / frames;
+    }
+
+    // ---- Window messages: size, mouse, keyboard, dropped files ----------------
+
+    private const int MkShift = 4, MkControl = 8;
+    /// <summary>Orbit speed: 0.008 rad per pixel, so a 400-pixel drag turns about 183°.</summary>
+    private const double OrbitPerPixel = 0.008;
+
+    /// <summary>The flag label under a pixel, the last drawn (topmost) first.</summary>
+    private FlagPlacement? FlagAt(int x, int y)
+    {
+        var placements = _renderer.FlagPlacements;
+        for (int i = placements.Count - 1; i >= 0; i--)
+        {
+            var f = placements[i];
+            if (x >= f.X && x < f.X + f.Width && y >= f.Y && y < f.Y + f.Height) return f;
+        }
+        return null;
+    }
+
+    /// <summary>The user moved the view: a reduced frame now, full detail once it rests.</summary>
+    private void CameraMoved()
+    {
+        UserMovedCamera = true;
+        _renderFullDetail = false;
+        if (_targets is not null) _targets.Settled = false;
+        Invalidate();
+    }
+
+    protected override nint WndProc(nint hwnd, int msg, nint wParam, nint lParam, ref bool handled)
+    {
+        // Client coordinates are signed 16-bit words: y in the high word, x in the low one.
+        int x = (short)(lParam & 0xFFFF), y = (short)((lParam >> 16) & 0xFFFF);
+        int mods = (int)(wParam & 0xFFFF);
+        switch (msg)
+        {
+            case 0x0005: // WM_SIZE: the swap chain follows the window
+                Resize((int)(lParam & 0xFFFF), (int)((lParam >> 16) & 0xFFFF));
+                return base.WndProc(hwnd, msg, wParam, lParam, ref handled);
+            case 0x000F: // WM_PAINT: DefWindowProc validates; the picture comes from the swap chain
+                Invalidate();
+                return base.WndProc(hwnd, msg, wParam, lParam, ref handled);
+            case 0x0014: // WM_ERASEBKGND: nothing to erase under the swap chain
+                handled = true;
+                return 1;
+            case 0x0020 when (lParam & 0xFFFF) == 1: // WM_SETCURSOR over the client area
+                NativeMethods.SetCursor(NativeMethods.LoadCursor(IntPtr.Zero,
+                    ShowsPickCursor ? NativeMethods.IDC_CROSS
+                    : _flagHover || _flagDrag is not null || _gizmoHover != GizmoPart.None || _gizmoDrag is not null
+                        ? NativeMethods.IDC_HAND
+                        : NativeMethods.IDC_ARROW));
+                handled = true;
+                return 1;
+            case 0x0200: OnMouseMove(x, y, mods); break;
+            case 0x0201: OnLeftDown(x, y, mods, false); break;
+            case 0x0203: OnLeftDown(x, y, mods, true); break;
+            case 0x0202: OnLeftUp(x, y, mods); break;
+            case 0x0204: OnPanDown(x, y, true); break;
+            case 0x0207: OnPanDown(x, y, false); break;
+            case 0x0205: OnPanUp(x, y, true); break;
+            case 0x0208: OnPanUp(x, y, false); break;
+            case 0x020A: OnWheel(x, y, (short)((wParam >> 16) & 0xFFFF)); break; // screen coordinates
+            case 0x02A3: OnLeave(); break;
+            case 0x0215 when lParam != _hwnd: OnCaptureLost(); break;
+            case 0x0100: OnKeyDown((int)wParam); break;
+            case 0x0101 when (int)wParam == 0x11 && (SelectionPending?.Invoke() ?? false):
+                // Releasing Ctrl closes a selection stroke that was kept open.
+                SelectionInput?.Invoke(new SelectionInput(SelectionInputKind.Finish, _last.X, _last.Y, false));
+                break;
+            case 0x0233: OnDropFiles(wParam); break;
+            default:
+                return base.WndProc(hwnd, msg, wParam, lParam, ref handled);
+        }
+        handled = true;
+        return 0;
+    }
+
+    private void OnMouseMove(int x, int y, int mods)
+    {
+        if (!_tracking)
+        {
+            // The first move after entering asks for WM_MOUSELEAVE (TME_LEAVE).
+            _tracking = true;
+            var track = new NativeMethods.TRACKMOUSEEVENT
+            {
+                cbSize = Marshal.SizeOf<NativeMethods.TRACKMOUSEEVENT>(), dwFlags = 2, hwndTrack = _hwnd,
+            };
+            NativeMethods.TrackMouseEvent(ref track);
+            if (FocusOnHover) TakeFocus();
+            PointerEntered?.Invoke();
+        }
+        int dx = x - _last.X, dy = y - _last.Y;
+        _last = new NativeMethods.POINT { X = x, Y = y };
+        // More than 3 pixels from the press makes a drag out of a click.
+        if (Math.Abs(x - _down.X) + Math.Abs(y - _down.Y) > 3)
+        {
+            _clickCandidate = false;
+            _rightClickCandidate = false;
+        }
+        switch (_drag)
+        {
+            case DragMode.Orbit:
+                if (_clickCandidate || (dx == 0 && dy == 0)) return;
+                Camera.Orbit(-dx * OrbitPerPixel, -dy * OrbitPerPixel, _pivot);
+                CameraMoved();
+                return;
+            case DragMode.Pan:
+                if (_rightClickCandidate || (dx == 0 && dy == 0)) return;
+                Camera.Pan(dx, dy, _panDepth, Math.Max(1, _height));
+                CameraMoved();
+                return;
+            case DragMode.Gizmo when _gizmoDrag is { } drag:
+                // Shift snaps to whole metres and five degrees.
+                double value = drag.Value(Camera.GizmoView(_width, _height), x, y);
+                GizmoDragChanged?.Invoke(drag.Part, (mods & MkShift) != 0 ? TransformGizmo.Snap(drag.Part, value) : value);
+                Invalidate();
+                return;
+            case DragMode.Flag when _flagDrag is { } flag:
+                FlagDragChanged?.Invoke(flag.Object, new Vector2(flag.PrevX + x - flag.X, flag.PrevY + y - flag.Y));
+                Invalidate();
+                return;
+            case DragMode.Select:
+                SelectionInput?.Invoke(new SelectionInput(SelectionInputKind.Move, x, y, (mods & MkShift) != 0));
+                return;
+        }
+        var gizmoHover = GizmoPartAt(x, y);
+        int cube = CubeRegionAt(x, y);
+        _flagHover = FlagAt(x, y) is not null;
+        if (gizmoHover != _gizmoHover || cube != _renderer.ViewCubeHover)
+        {
+            _gizmoHover = gizmoHover;
+            _renderer.ViewCubeHover = cube;
+            Invalidate();
+        }
+        // The coordinate readout reads the depth back, so it follows the pointer every 40 ms at most.
+        if (HoverChanged is not null && _hoverClock.ElapsedMilliseconds >= 40)
+        {
+            _hoverClock.Restart();
+            HoverChanged(PickScene(x, y, 2) is { } p ? _scene.ToWorld(p) : null);
+        }
+    }
+
+    private void OnLeftDown(int x, int y, int mods, bool doubleClick)
+    {
+        TakeFocus();
+        NativeMethods.SetCapture(_hwnd);
+        _down = _last = new NativeMethods.POINT { X = x, Y = y };
+        _clickCandidate = true;
+        var flag = FlagAt(x, y);
+        if (doubleClick && flag is { Tag: { } doubled })
+        {
+            _clickCandidate = false;
+            FlagDoubleClicked?.Invoke(doubled);
+            return;
+        }
+        // A press on the view cube becomes a view change on release.
+        if (CubeRegionAt(x, y) != ViewCube.NoRegion) return;
+        if (GizmoPartAt(x, y) is var part && part != GizmoPart.None && GizmoCenter?.Invoke() is { } center)
+        {
+            _clickCandidate = false;
+            _gizmoDrag = new GizmoDrag(part, center, Camera.GizmoView(_width, _height), x, y, GizmoScale);
+            _drag = DragMode.Gizmo;
+            GizmoDragStarted?.Invoke(part, center);
+            Invalidate();
+            return;
+        }
+        if (flag is { Tag: { } tag } placed)
+        {
+            // The flag keeps its offset from the anchor; the drag adds the pointer's travel to it.
+            _clickCandidate = false;
+            var offset = new Vector2(placed.X - placed.AnchorX, placed.Y - placed.AnchorY);
+            _flagDrag = (tag, x, y, offset.X, offset.Y);
+            _drag = DragMode.Flag;
+            FlagDragStarted?.Invoke(tag, offset);
+            return;
+        }
+        if ((mods & MkControl) != 0 && (SelectionActive?.Invoke() ?? false))
+        {
+            // Ctrl with a selection tool open draws the selection; Shift takes away.
+            _clickCandidate = false;
+            _drag = DragMode.Select;
+            SelectionInput?.Invoke(new SelectionInput(SelectionInputKind.Down, x, y, (mods & MkShift) != 0));
+            return;
+        }
+        // The orbit turns about a pinned pivot, else the surface under the pointer, else the last
+        // look-at point or the scene's centre.
+        var bounds = _scene.Bounds(true);
+        _pivot = _pinnedPivot ?? PickScene(x, y) ?? PivotFallback
+                 ?? (_pivot == default && !bounds.IsEmpty ? bounds.Center : _pivot);
+        _drag = DragMode.Orbit;
+    }
+
+    private void OnLeftUp(int x, int y, int mods)
+    {
+        var drag = _drag;
+        _drag = DragMode.None;
+        NativeMethods.ReleaseCapture();
+        switch (drag)
+        {
+            case DragMode.Gizmo: FinishGizmoDrag(true); return;
+            case DragMode.Flag: FinishFlagDrag(true); return;
+            case DragMode.Select:
+                SelectionInput?.Invoke(new SelectionInput(SelectionInputKind.Up, x, y, (mods & MkShift) != 0));
+                return;
+        }
+        if (!_clickCandidate) return;
+        _clickCandidate = false;
+        int region = CubeRegionAt(x, y);
+        if (region != ViewCube.NoRegion)
+        {
+            AnimateToRegion(region);
+            return;
+        }
+        LastClickPixel = (x, y);
+        if (AlignOnNextClick)
+        {
+            AlignOnNextClick = false;
+            LookAtSurface(x, y);
+            return;
+        }
+        Clicked?.Invoke(PickScene(x, y, 3) is { } hit ? _scene.ToWorld(hit) : null);
+    }
+
+    /// <summary>Right or middle button: pans at the depth of the surface under the pointer; a
+    /// right click without moving opens the pivot menu.</summary>
+    private void OnPanDown(int x, int y, bool right)
+    {
+        TakeFocus();
+        NativeMethods.SetCapture(_hwnd);
+        _down = _last = new NativeMethods.POINT { X = x, Y = y };
+        _rightClickCandidate = right;
+        _panDepth = PickScene(x, y) is { } hit
+            ? Math.Max(1e-6, Vec3d.Dot(hit - Camera.Eye, Camera.Forward))
+            : Camera.FocusDistance;
+        _drag = DragMode.Pan;
+    }
+
+    private void OnPanUp(int x, int y, bool right)
+    {
+        if (_drag == DragMode.Pan) _drag = DragMode.None;
+        NativeMethods.ReleaseCapture();
+        if (right && _rightClickCandidate && ContextMenuEnabled) ShowContextMenu(x, y);
+        _rightClickCandidate = false;
+    }
+
+    private void ShowContextMenu(int x, int y)
+    {
+        var hit = PickScene(x, y, 3);
+        var pin = new MenuItem { Header = L.T("Drehpunkt hier setzen"), IsEnabled = hit is not null };
+        pin.Click += (_, _) => { if (hit is { } p) PinPivot(p); };
+        var unpin = new MenuItem { Header = L.T("Drehpunkt lösen"), IsEnabled = _pinnedPivot is not null };
+        unpin.Click += (_, _) => UnpinPivot();
+        var menu = new ContextMenu
+        {
+            PlacementTarget = this,
+            Placement = System.Windows.Controls.Primitives.PlacementMode.MousePoint,
+        };
+        menu.Items.Add(pin);
+        menu.Items.Add(unpin);
+        LastContextMenu = menu;
+        menu.IsOpen = true;
+    }
+
+    private void OnWheel(int screenX, int screenY, int delta)
+    {
+        var p = new NativeMethods.POINT { X = screenX, Y = screenY };
+        NativeMethods.ScreenToClient(_hwnd, ref p);
+        var (ndcX, ndcY) = Ndc(p.X, p.Y);
+        // One notch (120) zooms 15 % towards the surface under the pointer, or towards the
+        // pointer's ray at the focus distance when nothing is there.
+        double factor = Math.Clamp(delta / 120.0 * 0.15, -0.6, 0.6);
+        var target = PickScene(p.X, p.Y) ?? Camera.PointAt(ndcX, ndcY, Camera.FocusDistance, Aspect);
+        Camera.ZoomTowards(target, ndcX, ndcY, factor, Aspect);
+        CameraMoved();
+    }
+
+    private void OnLeave()
+    {
+        _tracking = false;
+        _flagHover = false;
+        if (_gizmoHover != GizmoPart.None || _renderer.ViewCubeHover != ViewCube.NoRegion)
+        {
+            _gizmoHover = GizmoPart.None;
+            _renderer.ViewCubeHover = ViewCube.NoRegion;
+            Invalidate();
+        }
+        HoverChanged?.Invoke(null);
+    }
+
+    /// <summary>Another window took the mouse mid-drag: gizmo and flag drags are undone, a
+    /// selection stroke ends where the pointer last was.</summary>
+    private void OnCaptureLost()
+    {
+        var drag = _drag;
+        _drag = DragMode.None;
+        _clickCandidate = _rightClickCandidate = false;
+        if (drag == DragMode.Gizmo) FinishGizmoDrag(false);
+        else if (drag == DragMode.Flag) FinishFlagDrag(false);
+        else if (drag == DragMode.Select)
+            SelectionInput?.Invoke(new SelectionInput(SelectionInputKind.Up, _last.X, _last.Y, false));
+    }
+
+    private void OnKeyDown(int virtualKey)
+    {
+        var key = KeyInterop.KeyFromVirtualKey(virtualKey);
+        if (key == Key.Escape)
+        {
+            // Escape drops whatever the mouse is doing before the view model sees the key.
+            FinishGizmoDrag(false);
+            FinishFlagDrag(false);
+            if (_drag == DragMode.Select || (SelectionPending?.Invoke() ?? false))
+            {
+                _drag = DragMode.None;
+                NativeMethods.ReleaseCapture();
+                SelectionInput?.Invoke(new SelectionInput(SelectionInputKind.Cancel, _last.X, _last.Y, false));
+            }
+        }
+        KeyPressed?.Invoke(key, Keyboard.Modifiers);
+    }
+
+    private void OnDropFiles(nint drop)
+    {
+        // Index 0xFFFFFFFF asks for the count; a null buffer for one name's length.
+        uint count = NativeMethods.DragQueryFile(drop, 0xFFFFFFFF, null, 0);
+        var files = new string[count];
+        for (uint i = 0; i < count; i++)
+        {
+            var buffer = new char[NativeMethods.DragQueryFile(drop, i, null, 0) + 1];
+            uint length = NativeMethods.DragQueryFile(drop, i, buffer, (uint)buffer.Length);
+            files[i] = new string(buffer, 0, (int)length);
+        }
+        NativeMethods.DragFinish(drop);
+        if (files.Length > 0) FilesDropped?.Invoke(files);
     }
 
     protected override void Dispose(bool disposing)

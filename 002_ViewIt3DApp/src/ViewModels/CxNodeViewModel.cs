@@ -47,6 +47,9 @@ public sealed class CxNodeViewModel : Mvvm.ObservableObject
 
     public bool HasImage => Node.HasImage;
 
+    /// <summary>The node has a comparison (a colour map) in the project.</summary>
+    public bool HasCompare => Node.CompareIndex >= 0;
+
     /// <summary>Der Text des Farbchips am Knoten.</summary>
     public string Tag => Node.Kind switch
     {
@@ -67,42 +70,42 @@ public sealed class CxNodeViewModel : Mvvm.ObservableObject
 
     public SymbolRegular Symbol => Node.Kind switch
     {
-        CxNodeKind.Root or CxNodeKind.FileInput or CxNodeKind.Scan or CxNodeKind.Folder
+        CxNodeKind.Section or CxNodeKind.InputData or CxNodeKind.ScanProcess or CxNodeKind.Folder
             => SymbolRegular.Folder24,
         CxNodeKind.ResultSet => SymbolRegular.DataLine24,
         CxNodeKind.Dimension => SymbolRegular.Ruler24,
-        CxNodeKind.FileScan => SymbolRegular.Document24,
-        CxNodeKind.FileCad => SymbolRegular.Cube24,
-        CxNodeKind.Cloud => SymbolRegular.Cloud24,
-        CxNodeKind.Comparision => SymbolRegular.MathSymbols24,
-        CxNodeKind.Comparison => SymbolRegular.CubeMultiple24,
-        CxNodeKind.GraphicalGDT => SymbolRegular.Target24,
-        CxNodeKind.Navigator or CxNodeKind.Image => SymbolRegular.GridDots24,
+        CxNodeKind.File => SymbolRegular.Document24,
+        CxNodeKind.CadMesh => SymbolRegular.Cube24,
+        CxNodeKind.ScanMesh => SymbolRegular.Cloud24,
+        CxNodeKind.Geometry => SymbolRegular.MathSymbols24,
+        CxNodeKind.Compare => SymbolRegular.CubeMultiple24,
+        CxNodeKind.Gdt => SymbolRegular.Target24,
+        CxNodeKind.View or CxNodeKind.ReportImage => SymbolRegular.GridDots24,
         CxNodeKind.Report => SymbolRegular.DocumentBulletList24,
-        CxNodeKind.Table => SymbolRegular.Table24,
+        CxNodeKind.ReportTable => SymbolRegular.Table24,
         _ => SymbolRegular.Document24,
     };
 
     /// <summary>Etikett am Knoten (40.3.4) – der Knotentyp, nicht das Ergebnis daran.</summary>
     public string KindText => Node.Kind switch
     {
-        CxNodeKind.Root => L.T(""),
-        CxNodeKind.FileInput => L.T("CX::Abschnitt Input Data: die eingelesenen Dateien und Netze"),
-        CxNodeKind.Scan => L.T("CX::Abschnitt Scan Process"),
+        CxNodeKind.Section => L.T(""),
+        CxNodeKind.InputData => L.T("CX::Abschnitt Input Data: die eingelesenen Dateien und Netze"),
+        CxNodeKind.ScanProcess => L.T("CX::Abschnitt Scan Process"),
         CxNodeKind.ResultSet => L.T("CX::Result Set: Messdaten gegen Referenzdaten samt Auswertungen"),
         CxNodeKind.Dimension => L.T("CX::Maß"),
         CxNodeKind.Folder => L.T("CX::Ordner"),
-        CxNodeKind.FileScan => L.T("CX::Quelldatei"),
-        CxNodeKind.FileCad => L.T("CX::Netz aus dem CAD-Modell (Referenz)"),
-        CxNodeKind.Cloud => L.T("CX::Netz aus Scandaten (Messdaten)"),
-        CxNodeKind.Comparision => L.T("CX::Konstruierte Geometrie"),
-        CxNodeKind.Comparison => L.T("CX::Vergleich"),
-        CxNodeKind.GraphicalGDT => L.T("CX::3D-GD&T"),
-        CxNodeKind.Navigator => L.T("CX::Ansicht des Result Navigators"),
+        CxNodeKind.File => L.T("CX::Quelldatei"),
+        CxNodeKind.CadMesh => L.T("CX::Netz aus dem CAD-Modell (Referenz)"),
+        CxNodeKind.ScanMesh => L.T("CX::Netz aus Scandaten (Messdaten)"),
+        CxNodeKind.Geometry => L.T("CX::Konstruierte Geometrie"),
+        CxNodeKind.Compare => L.T("CX::Vergleich"),
+        CxNodeKind.Gdt => L.T("CX::3D-GD&T"),
+        CxNodeKind.View => L.T("CX::Ansicht des Result Navigators"),
         CxNodeKind.Report => L.T("CX::Report"),
-        CxNodeKind.Text => L.T("CX::Text im Report"),
-        CxNodeKind.Table => L.T("CX::Tabelle im Report"),
-        CxNodeKind.Image => L.T("CX::Bild im Report"),
+        CxNodeKind.ReportText => L.T("CX::Text im Report"),
+        CxNodeKind.ReportTable => L.T("CX::Tabelle im Report"),
+        CxNodeKind.ReportImage => L.T("CX::Bild im Report"),
         _ => "",
     };
 

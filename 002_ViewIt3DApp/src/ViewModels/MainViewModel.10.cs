@@ -1,3 +1,4 @@
+using System.IO;
 using System.Windows;
 using System.Windows.Input;
 using Microsoft.Win32;
@@ -186,8 +187,7 @@ public sealed partial class MainViewModel : ObservableObject
         // The pose acts on coordinates relative to the scene origin o, so world = R(p − o) + T + o
         // = Rp + (T + o − Ro). For a 90° turn about Z with o = (100, 0, 0), Ro = (0, 100, 0), so T
         // grows by (100, −100, 0).
-        pose.T = pose.T + origin - pose.Rotate(origin);
-        return pose;
+        return pose with { T = pose.T + origin - pose.Rotate(origin) };
     }
 
     private async Task<ExportOutcome> ExportStepAsync(SceneObjectViewModel vm, string path, bool cad)
@@ -247,7 +247,7 @@ public sealed partial class MainViewModel : ObservableObject
     /// <summary>Schreibt ein Objekt ohne Speicher-Dialog in die angegebene Datei.</summary>
     internal async Task<string> ExportForTestAsync(int index, string path)
     {
-        if (Exporter.FormatOf(path) == ExportFormat.Step) return await ExportStepForTestAsync(Objects[index], path);
+        if (Exporter.FormatOf(path) == ExportFormat.Step) return await SelfTestStepExportAsync(Objects[index], path);
         var obj = Objects[index].Model;
         var meshParts = _renderer.ReadKeptMeshes(obj).Select(m => new MeshPart(m.Positions, m.Indices)).ToList();
         var pointParts = ReadPointParts(obj);

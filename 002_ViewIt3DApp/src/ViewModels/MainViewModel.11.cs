@@ -247,14 +247,14 @@ public sealed partial class MainViewModel : ObservableObject
                 double diag = was.Hull.Size.Length;
                 // Drift is the larger of the two hull-corner shifts. It may be at most 0.0005 of
                 // the diagonal, so a 200 mm diagonal allows 0.1 mm.
-                double drift = Math.Max((now.Hull.Min - was.Hull.Min).Length, (now.Hull.Max - was.Hull.Max).Length);
+                double drift = Math.Max((now.Bounds.Min - was.Hull.Min).Length, (now.Bounds.Max - was.Hull.Max).Length);
                 // the export writes the object as it lies in the scene, so the reloaded object's hull
                 // matches the old one and it has no pose of its own
                 ExpectEq(Path.GetFileName(p.View.Path)
                     + ": Datei neu geschrieben, Hülle wie vorher in der Szene, ohne eigene Lage",
                     File.GetLastWriteTimeUtc(p.View.Path) > was.Date && drift <= 0.0005 * diag
                     && fresh.Model.Pose.IsIdentity,
-                    $"{drift:0.####} mm daneben bei {diag:0.#} mm Diagonale, Dreiecke {now.Tris:N0} gegen {was.Tris:N0}");
+                    $"{drift:0.####} mm daneben bei {diag:0.#} mm Diagonale, Dreiecke {now.Triangles:N0} gegen {was.Tris:N0}");
             }
         }
         ExpectEq("Überschreiben: keine unerwarteten Probleme",
@@ -438,7 +438,7 @@ public sealed partial class MainViewModel : ObservableObject
         await FilmMoveAsync(1, 8);
         await AnalyzeScanAsync();
         text.AppendLine(ScanResultText);
-        foreach (var kind in new[] { CsfMapKind.Overlap, CsfMapKind.Cross })
+        foreach (var kind in new[] { CsfMapKind.Coverage, CsfMapKind.Distance })
         {
             ScanMap = kind;
             await FilmMoveAsync(2.5, 20);

@@ -477,7 +477,11 @@ public sealed partial class MainViewModel : ObservableObject
         if (IsMeasurePanelOpen || _reportOverlay)
         {
             var origin = _scene.Origin ?? Vec3d.Zero;
-            System.Numerics.Vector3 ToRender(Vec3d world) => _viewport.Camera.ToRender(world - origin);
+            System.Numerics.Vector3 ToRender(Vec3d world)
+            {
+                var p = world - origin;
+                return new System.Numerics.Vector3((float)p.X, (float)p.Y, (float)p.Z);
+            }
 
             foreach (var item in GeometryItems)
             {
@@ -489,7 +493,7 @@ public sealed partial class MainViewModel : ObservableObject
                 // Fit points are shown only for picked items, and never in the report overlay.
                 if (!_reportOverlay && item.Picked)
                     foreach (var point in item.Points)
-                        dots.Add(new GeometryDot(ToRender(point), color, IsProbe: false));
+                        dots.Add(new GeometryDot(ToRender(point), color, Large: false));
                 labels.Add(new FlagLabel(ToRender(item.Element.Center), item.Label, item.Color));
             }
 

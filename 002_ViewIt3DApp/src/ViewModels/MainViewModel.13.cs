@@ -227,12 +227,12 @@ public sealed partial class MainViewModel
     /// Quick mode ignores fillHoles, so it shares a single history key.
     /// </summary>
     internal static string ReduceKey(MeshReduceMode mode, bool fillHoles)
-        => mode == MeshReduceMode.Quick ? "#reduzieren-schnell"
+        => mode == MeshReduceMode.Fast ? "#reduzieren-schnell"
             : fillHoles ? "#reduzieren-druck-fuellen" : "#reduzieren-druck";
 
     private static double ReduceDefaultRate(MeshReduceMode mode, bool fillHoles)
     {
-        return mode == MeshReduceMode.Quick ? 0.0000015 : 0.000008;
+        return mode == MeshReduceMode.Fast ? 0.0000015 : 0.000008;
     }
 
     internal static double ReduceFraction(double elapsed, double estimate)
@@ -278,7 +278,7 @@ public sealed partial class MainViewModel
     {
         // Writing over a file that is loaded in the scene is refused. Windows paths ignore case,
         // so the comparison does too.
-        if (Objects.Any(o => string.Equals(o.Model.FilePath, path, StringComparison.OrdinalIgnoreCase)))
+        if (Objects.Any(o => string.Equals(o.Model.Path, path, StringComparison.OrdinalIgnoreCase)))
         {
             ShowErrorMessage(L.T("Die Zieldatei ist in der Szene geladen. Bitte einen anderen Namen wählen."));
             return null;
@@ -308,15 +308,26 @@ public sealed partial class MainViewModel
         timer.Tick += (_, _) => { ReducePercent = ReduceFraction(watch.Elapsed.TotalSeconds, estimate) * 100; StatusText = $"{step} {ReducePercent:0} %"; };
         ReducePercent = 0;
         IsReducing = true;
-        _renderer.ShowOnly(model);
         timer.Start();
+        // The tolerance is meant in the scene; the mesh is in model units, so a scaled pose scales
+        // it back (a pose scaled by 2 halves the cell in model units).
+        var scale = Math.Cbrt(Math.Abs(pose.Determinant));
+        var modelTolerance = scale > 0 ? tolerance / scale : tolerance;
         MeshReduceResult result;
         try
         {
-            result = await System.Threading.Tasks.Task.Run(() => MeshReducer.Reduce(parts, target =>
-                dispatcher.InvokeAsync(() => { var fill = mode != MeshReduceMode.Print || fillHoles; step = fill
-                    ? L.F("Netz reduzieren: {0} von {1} Dreiecken …", target, triangles)
-                    : L.T("Netz reduzieren: doppelte Punkte zusammenführen …"); }).Task.Wait(), mode == MeshReduceMode.Print, tolerance, triangles * model.Pose.Size, fillHoles));
+            result = await System.Threading.Tasks.Task.Run(() =>
+            {
+                var reduced = MeshReducer.Reduce(parts, target =>
+                    dispatcher.InvokeAsync(() => { var fill = mode != MeshReduceMode.Print || fillHoles; step = fill
+                        ? L.F("Netz reduzieren: {0} von {1} Dreiecken …", target, triangles)
+                        : L.T("Netz reduzieren: doppelte Punkte zusammenführen …"); }).Task.Wait(),
+                    mode == MeshReduceMode.Print, modelTolerance, fillHoles);
+                // Written as the object lies in the scene: pose and offset applied, and the origin
+                // added back when the data is far from zero.
+                Exporter.WriteStl(path, reduced.Parts, p => toWorld(pose.Apply(p + offset)));
+                return reduced;
+            });
         }
         catch (Exception ex)
         {

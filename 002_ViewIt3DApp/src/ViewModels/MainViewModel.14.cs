@@ -118,8 +118,8 @@ public sealed partial class MainViewModel : ObservableObject
             case "Cx":
                 {
                     var c = ActiveCx;
-                    // The Cx object is matched through its Csf.
-                    return c == null ? null : Objects.FirstOrDefault(o => o.ScanFile?.Cx?.Csf == c.Csf);
+                    // The first object of the active project.
+                    return c == null ? null : Objects.FirstOrDefault(o => ReferenceEquals(o.ScanFile?.Cx, c));
                 }
             case "PartList":
                 return PartListOwner;

@@ -345,7 +345,7 @@ public sealed partial class MainViewModel : ObservableObject
         {
             clicked.SetAllPartsVisible(true);
         }
-    }, null, true);
+    }, viewAction: true);
 
     public ICommand HideAllPartsCommand => _hideAllPartsCommand ??= new RelayCommand(p =>
     {
@@ -354,7 +354,7 @@ public sealed partial class MainViewModel : ObservableObject
         {
             clicked.SetAllPartsVisible(false);
         }
-    }, null, true);
+    }, viewAction: true);
 
     internal string AutoColorPartsForTest()
     {
@@ -367,6 +367,9 @@ public sealed partial class MainViewModel : ObservableObject
 
         return $"Teile eingefärbt: {colored}";
     }
+
+    /// <summary>The entries of the viewport's pivot menu.</summary>
+    private enum PivotItem { Set, Clear }
 
     internal async Task<string> PivotPinForTestAsync(string stem)
     {
@@ -381,6 +384,25 @@ public sealed partial class MainViewModel : ObservableObject
 
             text.AppendLine((ok ? "  OK    " : "  FEHLER " + (detail == "" ? "" : detail + "  ·  ")) + what);
         }
+        // A right click opens the viewport's menu; its entries are read from the menu it shows.
+        async Task<List<MenuItem>> OpenContextMenu(int x, int y)
+        {
+            _viewport.RightClickForTest(x, y);
+            await Task.Delay(300);
+            return _viewport.LastContextMenu?.Items.OfType<MenuItem>().ToList() ?? [];
+        }
+        // Clicks an entry of the menu (set comes first, clear second) and closes the menu.
+        async Task ClickMenu(List<MenuItem> items, PivotItem item)
+        {
+            items[item == PivotItem.Set ? 0 : 1].RaiseEvent(new RoutedEventArgs(MenuItem.ClickEvent));
+            if (_viewport.LastContextMenu is { } menu) menu.IsOpen = false;
+            await Task.Delay(200);
+        }
+        // How far a scene point moved on screen since it was at <before>, in pixels.
+        double ScreenShift(Vec3d point, (double X, double Y)? before) =>
+            _viewport.ProjectForTest(point) is { } now && before is { } was
+                ? Math.Sqrt((now.X - was.X) * (now.X - was.X) + (now.Y - was.Y) * (now.Y - was.Y))
+                : double.PositiveInfinity;
 
         _viewport.FitAll();
         await _viewport.WaitForFullDetailAsync(TimeSpan.FromSeconds(20));
@@ -449,7 +471,7 @@ public sealed partial class MainViewModel : ObservableObject
 
         ContextMenu? menuBefore = _viewport.LastContextMenu;
         var eyeBefore = _viewport.Camera.Eye;
-        _viewport.RightClickForTest(w / 2, h / 2, 60, FilmRate);
+        _viewport.RightClickForTest(w / 2, h / 2, 60, 30);
         await Task.Delay(300);
         Check("Rechts ziehen verschiebt, ohne Menü", ReferenceEquals(_viewport.LastContextMenu, menuBefore) && (_viewport.Camera.Eye - eyeBefore).Length > 0);
 

@@ -397,7 +397,7 @@ public sealed partial class MainViewModel : ObservableObject
                 var cls = owner.AnalysisRows.Where(r => r.Diagonal >= low && r.Diagonal < high).ToList();
                 var label = double.IsInfinity(high) ? L.F("ab {0:0}", low) : L.F("{0:0} bis {1:0}", low, high);
                 // Face counts are summed as long so large assemblies cannot overflow int.
-                Row($"{label};{cls.Count};{cls.Sum(r => r.Instances)};{cls.Sum(r => (long)r.Faces)}");
+                Row($"{label};{cls.Count};{cls.Sum(r => r.Count)};{cls.Sum(r => (long)r.Faces)}");
                 low = high;
             }
         }

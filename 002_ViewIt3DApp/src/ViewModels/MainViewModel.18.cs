@@ -47,7 +47,7 @@ public sealed partial class MainViewModel : ObservableObject
             images.Add(await CaptureReportViewAsync(
                 Path.Combine(Path.GetTempPath(), $"viewit3d_report_{Environment.ProcessId}.png")));
         }
-        else { images = _reportViews; }
+        else { images = ReportViews.Select(v => v.File).ToList(); }
         var imagePath = images[0];
         // flagSets must have one entry per image, because flagSets[i] is read for image i below.
         // Without flags, each image gets an empty list so that indexing still holds.
@@ -94,6 +94,38 @@ public sealed partial class MainViewModel : ObservableObject
             y += 13;
             g.DrawLine(new XPen(line, 0.6), 40, y, 555, y);
             y += 8;
+        }
+        // A label in grey, its value beside it, wrapped up to maxRight; a new page when the row
+        // would run past the body.
+        void DrawRow(string label, string value, double labelWidth, XFont? valueFont, double maxRight)
+        {
+            var font = valueFont ?? fText;
+            var lines = WrapPdfText(g, value, font, maxRight - 40 - labelWidth);
+            if (y + 13 * lines.Count > 800) DrawTop();
+            g.DrawString(label, fText, new XSolidBrush(grey), 40, y);
+            foreach (var text in lines)
+            {
+                g.DrawString(text, font, XBrushes.Black, 40 + labelWidth, y);
+                y += 13;
+            }
+        }
+        // The x position of a deviation on the legend strip (40 … 555), clamped to the strip.
+        double Map(double value) =>
+            40 + 515 * Math.Clamp((value + s.RangeBelow) / Math.Max(1e-12, s.RangeAbove + s.RangeBelow), 0, 1);
+        // The flags of one view: number in the flag's colour, value and place.
+        void PdfFlagBlock(IReadOnlyList<ReportFlag> flags, string title)
+        {
+            if (flags.Count == 0) return;
+            Section(title);
+            foreach (var flag in flags)
+            {
+                if (y > 790) DrawTop();
+                g.DrawString(flag.Number.ToString(ci), fHead, new XSolidBrush(XColor.FromArgb(255, flag.Color.R, flag.Color.G, flag.Color.B)), 40, y);
+                g.DrawString(SignedLength(flag.Value), fMono, XBrushes.Black, 74, y);
+                g.DrawString(string.Create(ci, $"X {flag.World.X:0.###}   Y {flag.World.Y:0.###}   Z {flag.World.Z:0.###}"), fSmall, new XSolidBrush(grey), 170, y);
+                y += 13;
+            }
+            y += 4;
         }
 
         DrawTop();

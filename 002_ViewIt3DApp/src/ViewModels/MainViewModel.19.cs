@@ -58,6 +58,18 @@ public sealed partial class MainViewModel : ObservableObject
         }
 
         var main = System.Windows.Application.Current.MainWindow;
+        // A named element of the window that is on screen.
+        bool Named(string name) => main?.FindName(name) is FrameworkElement { IsVisible: true };
+        // Each choice list holds its own role and lacks the other one.
+        bool RoleChoicesExclusive() => Reference is { } r && Measured is { } m
+            && ReferenceChoices.Contains(r) && !ReferenceChoices.Contains(m)
+            && MeasuredChoices.Contains(m) && !MeasuredChoices.Contains(r);
+        // Everything except the scan and the CAD model is hidden.
+        bool AllButScanHidden() => Objects.Where(o => o != scan && o != cad).All(o => !o.Visible);
+        // Everything except the reference is shown.
+        bool EverythingButReferenceVisible() => Objects.Where(o => o != Reference).All(o => o.Visible);
+        // Which objects are shown, for the report line of a failed check.
+        string ExtraVisibility() => string.Join(", ", Objects.Select(o => o.Name + (o.Visible ? " an" : " aus")));
 
         // ----- Richtig herum: CAD ist Referenz, der Scan Messdaten -----
         ActivePanel = "Deviation";
@@ -79,7 +91,7 @@ public sealed partial class MainViewModel : ObservableObject
         long pointsRight = _stats?.Count ?? 0;
         var statsRight = _stats;
         Check("Richtig herum: Ergebnis da", HasDeviation, $"{pointsRight:N0} Punkte");
-        _viewport.SaveScreenshot(stem + "_rollen_richtig.png", render: false);
+        _viewport.SaveScreenshot(stem + "_rollen_richtig.png");
         ClearDeviationResult();
 
         // ----- Messdaten auf das andere Objekt stellen: Rollen tauschen von selbst -----
@@ -115,7 +127,7 @@ public sealed partial class MainViewModel : ObservableObject
             HasDeviation && Reference == scan && Measured == cad
             && pointsSwapped != pointsRight, $"{pointsSwapped:N0} Punkte");
         await _viewport.WaitForFullDetailAsync(TimeSpan.FromSeconds(3));
-        _viewport.SaveScreenshot(stem + "_rollen_vertauscht.png", render: false);
+        _viewport.SaveScreenshot(stem + "_rollen_vertauscht.png");
 
         // ----- Der Knopf selbst -----
         var swapButton = (main as Window)?.FindName("SwapRolesButton") as Button;

@@ -41,7 +41,6 @@ public sealed partial class MainViewModel : ObservableObject
     private string _recentOpened = "";
     public ObservableCollection<CxNodeViewModel> CxRows { get; } = [];
     private List<CxNodeViewModel> _cxRoots = [];
-    internal ViewIt3D.Core.Services.FormatLogStore FormatLog { get; set; } = new(ViewIt3D.Core.Services.FormatLogStore.DefaultFilePath);
     private Task _cxShowing = Task.CompletedTask;
     public ObservableCollection<CxMeasureRow> CxMeasureRows { get; } = new();
     private string _cxMeasureSearch = "";
@@ -189,8 +188,6 @@ public sealed partial class MainViewModel : ObservableObject
         InitScan();
         InitGizmo();
         PruneRecentAsync();
-        // The update check is skipped in non-interactive mode.
-        if (!NonInteractive) CheckForUpdateAsync(false, null);
 
         // These three handlers run in subscription order on every change to Objects, including
         // clears.
@@ -324,7 +321,7 @@ public sealed partial class MainViewModel : ObservableObject
         // Captured before SetProperty, because the refreshes below replace these fields and the
         // follow-up needs the old values.
         var previousMesh = _scanMesh;
-        var previousCx = _cxShown;
+        var previousCx = _selected?.ScanFile?.Cx;
         // Both the outgoing and the incoming object are remembered, before the selection changes.
         RememberPanelObjects(_selected); RememberPanelObjects(value);
         if (SetProperty(ref _selected, value))

@@ -250,8 +250,7 @@ public sealed partial class MainViewModel : ObservableObject
         string source = Path.GetFileName(scan.Path);
         // Als Einzelstuecke: ein von Hand zusammengehaengtes Netz liesse sich nicht mehr auseinandernehmen.
         for (int k = 1; k < scan.Meshes.Count; k++)
-            LoadAsync(scan.Path, new LoadPart(k, source + " · " + scan.Meshes[k].Name, -1L, scan.Meshes[k],
-                Show: true, Scan: session));
+            LoadAsync(scan.Path, new LoadPart(k, source + " · " + scan.Meshes[k].Name, -1L, scan.Meshes[k], Session: session));
         // Die Punkte wandern in die Szene, der Scan haelt am Auszug fest (seine Bloecke
         // bleiben fuer den Pfad-Scan und das Auslesen der Roboterdaten zugaenglich)
         scan.Meshes.Clear();
@@ -267,16 +266,14 @@ public sealed partial class MainViewModel : ObservableObject
         string source = Path.GetFileName(scan.Path);
         session.PathPoints = scan.ScanPath();
         if (session.PathPoints.Positions.Length > 0)
-            LoadAsync(scan.Path, new LoadPart(-1, source + " · Scanbahn", -1L, session.PathPoints,
-                Show: true, Scan: session));
+            LoadAsync(scan.Path, new LoadPart(-1, source + " · Scanbahn", -1L, session.PathPoints, Session: session));
         if (scan.Targets.Length > 0)
         {
             // One tag per target, three floats each, matching the count shown in the summary.
             var tags = new uint[scan.Targets.Length / 3];
             Array.Fill(tags, uint.MaxValue);
             session.TargetPoints = new CsfPointSet(scan.Targets, tags);
-            LoadAsync(scan.Path, new LoadPart(-2, source + " · Targets", -1L, session.TargetPoints,
-                Show: true, Scan: session));
+            LoadAsync(scan.Path, new LoadPart(-2, source + " · Targets", -1L, session.TargetPoints, Session: session));
         }
     }
 

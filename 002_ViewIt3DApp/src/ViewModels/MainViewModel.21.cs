@@ -185,17 +185,17 @@ public sealed partial class MainViewModel : ObservableObject
 
         // A scan file is one row in the scene tree, collapsed by default, with its meshes beneath.
         var row = session.Row;
-        var members = Objects.Where(o => o.ScanMesh is { } e && e.Session == session).ToList();
+        var members = Objects.Where(o => session.Meshes.Any(m => ReferenceEquals(m.Owner, o))).ToList();
         var main = Application.Current.MainWindow;
         // Every scan mesh in the scene must belong to this session, so the check assumes only this
         // one scan file is open.
         Check("Alle Objekte der Datei gehören zu ihrer Zeile",
-            members.Count == Objects.Count(o => o.ScanMesh is not null)
+            members.Count == Objects.Count(o => _scanSessions.Any(s => s.Meshes.Any(m => ReferenceEquals(m.Owner, o))))
             && members.Count >= session.Meshes.Count, $"{members.Count} Objekte");
         Check("Eine Zeile für die Datei, zugeklappt, keine Objektzeilen",
             SceneRows.Count(r => r is SceneGroupViewModel g && g == row.Group) == 1
             && !row.IsExpanded
-            && !SceneRows.Any(r => r != (object)row && r is SceneObjectViewModel o && o.ScanMesh?.Session == session), Dump());
+            && !SceneRows.Any(r => r != (object)row && r is SceneObjectViewModel o && session.Meshes.Any(m => ReferenceEquals(m.Owner, o))), Dump());
         Check("Mitglieder der Zeile = Objekte der Datei", row.Members.SequenceEqual(members), "");
 
         SelectedRow = row;
@@ -282,7 +282,10 @@ public sealed partial class MainViewModel : ObservableObject
         SelectedRow = row;
         return text.ToString();
 
-        void Check(string name, bool ok, string detail) => Mark(name, ok, detail);
+        void Check(string name, bool ok, string detail) =>
+            text.AppendLine((ok ? "  ok      " : "  FEHLER  ") + name + (detail.Length > 0 ? "   " + detail : ""));
+        // The tree's rows as they stand, one per line.
+        System.Text.StringBuilder Lines() => new(Dump());
         string Dump() => string.Join("\n", SceneRows.Select(r => r switch
         {
             SceneObjectViewModel o => "   " + o.TreeName,

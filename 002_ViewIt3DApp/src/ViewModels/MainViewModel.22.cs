@@ -226,10 +226,10 @@ public sealed partial class MainViewModel : ObservableObject
         // file.
         var label = kind switch
         {
-            CsfMapKind.AngleAverage => "Mittlerer_Winkel",
-            CsfMapKind.AngleBest => "Bester_Winkel",
+            CsfMapKind.MeanAngle => "Mittlerer_Winkel",
+            CsfMapKind.BestAngle => "Bester_Winkel",
             CsfMapKind.Coverage => "Abdeckung",
-            CsfMapKind.MeasurementOrder => "Reihenfolge",
+            CsfMapKind.FirstSeen => "Reihenfolge",
             _ => "Abstand"
         };
         return $"{prefix}_{label}.png";
@@ -494,7 +494,7 @@ public sealed partial class MainViewModel : ObservableObject
                 }
                 // The shares above 60° and 45° are computed only for the angle maps and are null
                 // for the others.
-                var valueScale = kind is CsfMapKind.AngleAverage or CsfMapKind.AngleBest;
+                var valueScale = kind is CsfMapKind.MeanAngle or CsfMapKind.BestAngle;
                 maps.Add(new ReportMap(kind, image, statistics, _mapMin, _mapMax, legend, histogram,
                     valueScale ? CsfMaps.ShareAbove(_mapValues!, 60f) : null,
                     valueScale ? CsfMaps.ShareAbove(_mapValues!, 45f) : null));

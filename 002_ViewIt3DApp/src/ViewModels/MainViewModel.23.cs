@@ -217,7 +217,7 @@ public sealed partial class MainViewModel : ObservableObject
 
         var rows = ScanFacts(session);
         // One label width for all keys, including "Datei", keeps the values in a single column.
-        double labelW = PdfLabelWidth(g!, rows.Select(r => r.Key).Append(L.T("Datei")), fText, 120, 8);
+        double labelW = PdfLabelWidth(g!, rows.Select(r => r.Item1).Append(L.T("Datei")), fText, 120, 8);
         Row(L.T("Datei"), Path.GetFileName(session.Scan.Path), 40, labelW, null, 555, true);
         foreach (var (k, v) in rows)
         {
@@ -231,7 +231,7 @@ public sealed partial class MainViewModel : ObservableObject
         if (usage.Count > 0)
         {
             Section(L.T("Aufbau der Datei"), usage.Count * 13 + 40);
-            double useW = PdfLabelWidth(g!, usage.Select(u => u.Key), fText, 150, 8);
+            double useW = PdfLabelWidth(g!, usage.Select(u => u.Item1), fText, 150, 8);
             foreach (var (k, v) in usage)
             {
                 Row(k, v, 40, useW, null, 555, true);
@@ -369,18 +369,18 @@ public sealed partial class MainViewModel : ObservableObject
         NewPage();
         foreach (var map in maps)
         {
-            Section(CsfMaps.Title(map.Kind), MinViewportWidth);
+            Section(CsfMaps.Title(map.Kind), 515);
             double top = y;
             double imageBottom;
             using (var img = PdfSharpImage.FromFile(map.Image))
             {
-                double w = MinViewportWidth;
-                // The image is as wide as MinViewportWidth unless its height would exceed
-                // MinToolPanel. In that case the width is recomputed from the pixel aspect ratio
-                // and the image is centred in the MinViewportWidth band.
-                double h = System.Math.Min(MinToolPanel, w * img.PixelHeight / img.PixelWidth);
+                double w = 515;
+                // The image is as wide as the text column (515 pt) unless its height would exceed
+                // 340 pt. In that case the width is recomputed from the pixel aspect ratio
+                // and the image is centred in the column.
+                double h = System.Math.Min(340, w * img.PixelHeight / img.PixelWidth);
                 w = h * img.PixelWidth / img.PixelHeight;
-                double x = 40 + (MinViewportWidth - w) / 2;
+                double x = 40 + (515 - w) / 2;
                 g!.DrawImage(img, x, top - 6, w, h);
                 g!.DrawRectangle(new PdfSharp.Drawing.XPen(line, .6), x, top - 6, w, h);
                 imageBottom = top - 6 + h;
@@ -393,21 +393,21 @@ public sealed partial class MainViewModel : ObservableObject
                 // overlap and no gap shows between them.
                 g!.DrawRectangle(
                     new PdfSharp.Drawing.XSolidBrush(map.Legend[i]),
-                    40 + MinViewportWidth * i / map.Legend.Length,
+                    40 + 515 * i / map.Legend.Length,
                     stripTop,
-                    MinViewportWidth / map.Legend.Length + .4,
+                    515 / map.Legend.Length + .4,
                     9);
             }
-            g!.DrawRectangle(new PdfSharp.Drawing.XPen(line, .5), 40, stripTop, MinViewportWidth, 9);
+            g!.DrawRectangle(new PdfSharp.Drawing.XPen(line, .5), 40, stripTop, 515, 9);
             g!.DrawString(CsfMaps.Text(map.Kind, CsfMaps.ValueAt(map.Kind, 0, map.Min, map.Max)),
                 fSmall, PdfSharp.Drawing.XBrushes.Black, 40, stripTop + 9 + 9);
             g!.DrawString(CsfMaps.Text(map.Kind, CsfMaps.ValueAt(map.Kind, .5, map.Min, map.Max)),
                 fSmall, PdfSharp.Drawing.XBrushes.Black,
-                new PdfSharp.Drawing.XRect(40, stripTop + 10, MinViewportWidth, 10),
+                new PdfSharp.Drawing.XRect(40, stripTop + 10, 515, 10),
                 PdfSharp.Drawing.XStringFormats.TopCenter);
             g!.DrawString(CsfMaps.Text(map.Kind, CsfMaps.ValueAt(map.Kind, 1, map.Min, map.Max)),
                 fSmall, PdfSharp.Drawing.XBrushes.Black,
-                new PdfSharp.Drawing.XRect(40, stripTop + 10, MinViewportWidth, 10),
+                new PdfSharp.Drawing.XRect(40, stripTop + 10, 515, 10),
                 PdfSharp.Drawing.XStringFormats.TopRight);
 
             // The text and histogram column starts at x = 356. 356 + 199 ends at the 555 pt right

@@ -74,8 +74,11 @@ public sealed partial class MainViewModel : ObservableObject
         SectionChanged();
 
         var deviation = document.Deviation;
-        Reference = Objects.FirstOrDefault(o => o.Name == deviation.Reference);
-        Measured = Objects.FirstOrDefault(o => o.Name == deviation.Measured);
+        // Reference and measured data are stored as indices into the saved object list.
+        SceneObjectViewModel? Saved(int? index) =>
+            index is { } i && i >= 0 && i < document.Objects.Count && byEntry.TryGetValue(document.Objects[i], out var vm) ? vm : null;
+        Reference = Saved(deviation.Reference);
+        Measured = Saved(deviation.Measured);
         Range = deviation.Range;
         SetTolerances(deviation.Tolerance, deviation.ToleranceBelow ?? deviation.Tolerance);  // older files: one value for both sides
         Range = deviation.Range;
@@ -199,7 +202,7 @@ public sealed partial class MainViewModel : ObservableObject
         group.IsExpanded = false;
         Shading = ShadingMode.Shaded;
         PointSize = 6.5;
-        ColorScale = ColorScale.Custom;
+        ColorScale = ColorScale.Viridis;
         MeasureForTest();
         ActivePanel = "Measure";
         SectionAxis = 0; SectionPosition = 0.8; SectionEnabled = true;
@@ -222,7 +225,7 @@ public sealed partial class MainViewModel : ObservableObject
         check("Datei klein (unter 64 KB)", sceneBytes < 64 * 1024);
 
         // wipe the screen back first, then open the file again
-        SectionEnabled = false; Shading = ShadingMode.Wireframe; PointSize = 2.5; ColorScale = ColorScale.Flat;
+        SectionEnabled = false; Shading = ShadingMode.Wireframe; PointSize = 2.5; ColorScale = ColorScale.Turbo;
         ActivePanel = ""; Tolerance = 0.1;               // nothing of what was set before may survive
         var notice = await OpenSceneAsync(scenePath);
         check("keine Hinweise beim Öffnen: „" + notice + "“", notice.Length == 0);
@@ -234,7 +237,7 @@ public sealed partial class MainViewModel : ObservableObject
         check("Gruppe mit Name, zugeklappt, gleiche Objekte",
             blue2.Group is { Name: "Prüfgruppe", IsExpanded: false } && ReferenceEquals(blue2.Group, imported2.Group) && hidden2.Group is null);
         check("Zeilen im Baum: Gruppe und ein Objekt", SceneRows.Count == 2 && SceneRows[0] is SceneGroupViewModel && ReferenceEquals(SceneRows[1], hidden2));
-        check("Darstellung", Shading == ShadingMode.Shaded && PointSize == 6.5 && ColorScale == ColorScale.Custom);
+        check("Darstellung", Shading == ShadingMode.Shaded && PointSize == 6.5 && ColorScale == ColorScale.Viridis);
         check("Maß", Measurements.Count == 1);
         check("Schnitt", SectionEnabled && SectionAxis == 0 && SectionPosition == 0.8);
         check("Panel", ActivePanel == "Measure");
@@ -313,5 +316,15 @@ public sealed partial class MainViewModel : ObservableObject
         while (_openingScene) await Task.Delay(50);
         check($"Öffnen über LoadFiles: {Objects.Count} Objekte", Objects.Count == 3);
         return text.ToString();
+    }
+
+    /// <summary>Opens a moved scene and tells whether it found every object in <paramref name="folder"/>
+    /// without a notice.</summary>
+    private async Task<bool> SceneFileForTestAsync2(string scenePath, string folder)
+    {
+        var notice = await OpenSceneAsync(scenePath);
+        var expected = Path.GetFullPath(folder);
+        return notice.Length == 0 && Objects.Count > 0 && Objects.All(o =>
+            string.Equals(Path.GetDirectoryName(Path.GetFullPath(o.Path)), expected, StringComparison.OrdinalIgnoreCase));
     }
 }

@@ -124,8 +124,8 @@ public sealed partial class MainViewModel : ObservableObject
 
     private static int DifferentPixels(string pathA, string pathB)
     {
-        var a = Png(pathA, out _, out var heightA);
-        var b = Png(pathB, out _, out var heightB);
+        var a = LoadBgraPixels(pathA, out _, out var heightA);
+        var b = LoadBgraPixels(pathB, out _, out var heightB);
         // Images of different sizes count as completely different. int.MaxValue can never pass the
         // "== 0" check.
         if (a.Length != b.Length)
@@ -357,7 +357,7 @@ public sealed partial class MainViewModel : ObservableObject
             // The slider changes the selection of the last click tool live.
             if (_liveOperation == LiveOperation.Click
                 && _liveClick is { Tool: SelectionTool.SuddenChange or SelectionTool.SimilarCurvature or SelectionTool.SimilarNormal })
-                RunClickLiveAsync();
+                RunClickLiveAsync(fresh: false);
         }
     }
 

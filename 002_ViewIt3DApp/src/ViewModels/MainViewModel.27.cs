@@ -42,92 +42,39 @@ public sealed partial class MainViewModel : ObservableObject
         return created;
     }
 
-    /// <summary>Builds the picking data of a mesh and its point runs on the thread pool.</summary>
+    /// <summary>
+    /// Builds the picking data of an object: its meshes and point chunks are read back from the
+    /// graphics card (on the UI thread, where the renderer works), the triangle neighbourhood is
+    /// built on the thread pool.
+    /// </summary>
     private async Task<ObjectSelection?> BuildSelectionDataAsync(SceneObjectViewModel vm)
     {
-        Scene.Snapshot snap;
-        do
-        {
-            // Polls every 60 ms and has no time limit.
-            while (vm.Model.Generation != _scene.Generation)
-                await Task.Delay(60); // the placed-model merge has not settled yet
-            snap = _scene.Snapshot();
-        }
-        while (!ReferenceEquals(snap.Items.FirstOrDefault(i => i.Model == vm.Model).Model, vm.Model)); // it is being removed; nothing picks from it any longer
-        // The drag lease starts before the thread-pool work. The finally block below always ends
-        // it, also after a failed read.
-        Task<uint[]>? lease = null;
-        if (vm.Model.Handle is { } dragging)
-            lease = _engine.BeginMeshDrag(dragging, default);
+        var model = vm.Model;
+        var key = SelectionKey(model);
+        var chunks = _renderer.ReadMeshes(model).Select(m => (m.Positions, m.Indices)).ToList();
+        List<int> parts;
+        lock (model.Sync) parts = model.Meshes.Select(m => m.Part).ToList();
+        var points = _renderer.ReadPackedPoints(model);
         try
         {
-            return await Task.Run(async () =>
+            var mesh = await Task.Run(() => new SelectionMesh(chunks));
+            return new ObjectSelection(vm)
             {
-                var meshSource = vm.Model.Source;
-                byte[] chunkBlob;
-                if (vm.Model.Handle is { } owned)
-                {
-                    var dragged = lease is not null ? await lease : null;
-                    // Coalesced chunks come first. The dragged read is only a fallback when it
-                    // holds more than three values; otherwise the throw lands in the catch below.
-                    chunkBlob = _engine.CoalesceMeshChunks(owned, default)
-                        ?? (dragged is { Length: > 3 } read ? TriangleChunkCodec.Encode(read, new byte[VertexFormat.TriBytes])
-                            : throw new InvalidOperationException("The mesh slab was not readable for its selection base."));
-                }
-                else
-                {
-                    var chunks = new List<uint[]>();
-                    meshSource.ReadTriangleSlab(_store, vm.Model.MeshStart, vm.Model.MeshEnd, chunks.Add);
-                    // Chunks are laid end to end in read order. Chunks of 10 and 6 entries take
-                    // byte ranges [0, 10·TriBytes) and [10·TriBytes, 16·TriBytes).
-                    var slab = new byte[chunks.Sum(c => c.Length * VertexFormat.TriBytes)];
-                    var at = 0;
-                    foreach (var chunk in chunks)
-                    {
-                        TriangleChunkCodec.Encode(chunk, slab.AsSpan(at, chunk.Length * VertexFormat.TriBytes));
-                        at += chunk.Length * VertexFormat.TriBytes;
-                    }
-                    chunkBlob = slab;
-                }
-                var geometry = new ProcessedChunk(new ChunkHandle(1UL << 62, chunkBlob), 0);
-                var selection = new SelectionMesh(geometry);
-                var layout = vm.Model.OwnLayout;
-                List<PackedPoint[]> runs;
-                // Point runs are read back from the store only for an object with its own layout
-                // and a point range. Otherwise the in-memory points are used.
-                if (layout is not null && vm.Model.PointsStart > 0)
-                {
-                    runs = [];
-                    var source = vm.Model.Source;
-                    for (var p = (int)vm.Model.PointsStart; p < vm.Model.PointsEnd; p++)
-                        source.ReadPointSlab(_store, p, runs.Add);
-                }
-                else
-                    runs = [.. vm.Model.Points.Select(p => p.Packed)];
-                // One part index per selection chunk. -1 means no layout, or a disk section
-                // outside the layout. AllowedTriangles skips negative entries, so such chunks are
-                // never hidden.
-                var chunkParts = layout is null ? Enumerable.Repeat(-1, selection.Chunks.Count).ToArray()
-                    : selection.TriangleSources(geometry, source =>
-                    {
-                        var hit = layout.IndexOf(p => ReferenceEquals(p.Source, source));
-                        if (hit >= 0) return hit;
-                        return source is DiskMeshData ? -1
-                            : throw new InvalidOperationException("A section that is neither its object's own nor on disk was set where a selection looks only inside.");
-                    });
-                return new ObjectSelection(vm, geometry.Handle, selection, runs.Select(Centres).ToList(), chunkParts);
-            }, default);
+                Mesh = mesh,
+                Chunks = [.. chunks],
+                // One part index per chunk; AllowedTriangles hides the chunks of hidden parts.
+                ChunkPart = [.. parts],
+                Points = points,
+                Built = key,
+                Triangles = new bool[mesh.TriangleCount],
+                PointFlags = points.Select(p => new bool[p.Length]).ToList(),
+            };
         }
-        catch (InvalidOperationException ex) // the mesh was let go between the two steps
+        catch (InvalidOperationException ex)
         {
             // The null result stays cached, and the next SelectionDataAsync call rebuilds it.
-            StatusText = L.F("Selection not possible: {0}", ex.Message);
+            StatusText = L.F("Selektion nicht möglich: {0}", ex.Message);
             return null;
-        }
-        finally
-        {
-            if (lease is not null)
-                _engine.EndMeshDrag((await lease).Length);
         }
     }
 
@@ -315,7 +262,7 @@ public sealed partial class MainViewModel : ObservableObject
                 model.SetMeshSelection(c, null);
             else
             {
-                var source = data.Chunks[c].Corners;
+                var source = data.Chunks[c].Idx;
                 var blob = new uint[selected * 3];
                 var j = 0;
                 for (var t = from; t < from + count; t++)

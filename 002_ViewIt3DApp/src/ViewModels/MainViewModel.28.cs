@@ -153,7 +153,7 @@ namespace ViewIt3D.App.ViewModels
                         baseline[data] = from = data.Triangles;
                 }
                 return (Merge(from, hits(data), how), null);
-            }, live: true);
+            }, keepLive: true);
             // The rerun goes through the public entry points with fresh false, so it reads the
             // current slider value and keeps the baseline.
             if (_livePending)
@@ -171,7 +171,7 @@ namespace ViewIt3D.App.ViewModels
             _ => Task.CompletedTask,
         };
 
-        private void ClearSelection(bool undo)
+        private void ClearSelection(bool undo = false)
         {
             var affected = ReadySelections().Where(s => s.Any).ToList();
             if (affected.Count == 0) return;
@@ -275,7 +275,7 @@ namespace ViewIt3D.App.ViewModels
             if (!Matrix4x4.Invert(_scene.WorldMatrix(model), out var toSource)) return;
             // With System.Numerics row vectors, the leftmost matrix applies first. The chain goes
             // model, then world, then the source's space, where the boxes were measured.
-            var transforms = targets.ToDictionary(vm => vm!, vm => vm!.Model.Transform * _scene.WorldMatrix(vm.Model) * toSource);
+            var transforms = targets.ToDictionary(vm => vm!, vm => _scene.WorldMatrix(vm!.Model) * toSource);
 
             if (await RunSelectionAsync(L.F("Selektion in den Quadern von {0}", source.Name), targets, data =>
             {
@@ -284,8 +284,9 @@ namespace ViewIt3D.App.ViewModels
                 // Each index writes only its own slot. The per-thread list is never used.
                 Parallel.For(0, data.Mesh.TriangleCount, () => new List<int>(64), (i, _, box) =>
                 {
-                    Triangle t = data.Mesh.Triangle(i);
-                    Vector3 a = Vector3.Transform(t.A, m), b = Vector3.Transform(t.B, m), c = Vector3.Transform(t.C, m);
+                    var (ia, ib, ic) = data.Mesh.Triangle(i);
+                    Vector3 a = Vector3.Transform(data.Mesh.Positions[ia], m), b = Vector3.Transform(data.Mesh.Positions[ib], m),
+                        c = Vector3.Transform(data.Mesh.Positions[ic], m);
                     bool hit = false;
                     foreach ((Vector3 min, Vector3 max) in list)
                         if (TriangleTouchesBox(a, b, c, min, max)) { hit = true; break; }

@@ -51,16 +51,16 @@ public sealed partial class MainViewModel : ObservableObject
     public bool DisplayMenuOpen { get => _displayMenuOpen; set => SetProperty(ref _displayMenuOpen, value); }
     public IReadOnlyList<Choice<ToolbarStyle>> ToolbarStyles =>
     [
-        new(ToolbarStyle.Small, () => L.T("Kleine Symbole mit Text daneben")),
-        new(ToolbarStyle.Icons, () => L.T("Kleine Symbole ohne Text")),
-        new(ToolbarStyle.Large, () => L.T("Große Symbole mit Text darunter"))
+        new(ToolbarStyle.SmallWithText, () => L.T("Kleine Symbole mit Text daneben")),
+        new(ToolbarStyle.SmallIcons, () => L.T("Kleine Symbole ohne Text")),
+        new(ToolbarStyle.LargeWithText, () => L.T("Große Symbole mit Text darunter"))
     ];
     public ToolbarStyle ToolbarStyle
     {
         // When no style is stored, it is derived from ToolbarLabels: labels give Small, otherwise
         // Icons.
         get => _settings.ToolbarStyle
-            ?? (_settings.ToolbarLabels ? ToolbarStyle.Small : ToolbarStyle.Icons);
+            ?? (_settings.ToolbarLabels ? ToolbarStyle.SmallWithText : ToolbarStyle.SmallIcons);
         set
         {
             // While the style is unset, the first assignment is always stored, even if it equals
@@ -70,7 +70,7 @@ public sealed partial class MainViewModel : ObservableObject
             _settings.ToolbarStyle = value;
             // Keeps both stored fields in agreement, so ToolbarLabels matches the style on the
             // next read.
-            _settings.ToolbarLabels = value != ToolbarStyle.Icons;
+            _settings.ToolbarLabels = value != ToolbarStyle.SmallIcons;
             OnPropertyChanged();
             OnPropertyChanged(nameof(ToolbarLabels));
             OnPropertyChanged(nameof(ToolbarLarge));
@@ -79,10 +79,10 @@ public sealed partial class MainViewModel : ObservableObject
     }
     public bool ToolbarLabels
     {
-        get => ToolbarStyle != ToolbarStyle.Icons;
-        set { if (value != ToolbarLabels) ToolbarStyle = value ? ToolbarStyle.Small : ToolbarStyle.Icons; }
+        get => ToolbarStyle != ToolbarStyle.SmallIcons;
+        set { if (value != ToolbarLabels) ToolbarStyle = value ? ToolbarStyle.SmallWithText : ToolbarStyle.SmallIcons; }
     }
-    public bool ToolbarLarge => ToolbarStyle == ToolbarStyle.Large;
+    public bool ToolbarLarge => ToolbarStyle == ToolbarStyle.LargeWithText;
     /// <summary>
     /// Null leaves the add button without a label in icon-only mode.
     /// </summary>
@@ -161,10 +161,10 @@ public sealed partial class MainViewModel : ObservableObject
         new(PointColorMode.Intensity, () => L.T("Intensität")),
         new(PointColorMode.Height, () => L.T("Höhe")),
         new(PointColorMode.Classification, () => L.T("Klassifikation")),
-        new(PointColorMode.Single, () => L.T("Einheitlich")),
+        new(PointColorMode.Uniform, () => L.T("Einheitlich")),
         new(PointColorMode.Depth, () => L.T("Tiefe (nah warm, fern kalt)")),
-        new(PointColorMode.Contours, () => L.T("Höhe mit Höhenlinien")),
-        new(PointColorMode.Colorized, () => L.T("Intensität in Farbe"))
+        new(PointColorMode.HeightContours, () => L.T("Höhe mit Höhenlinien")),
+        new(PointColorMode.IntensityColored, () => L.T("Intensität in Farbe"))
     ];
     public PointColorMode PointColors
     {
@@ -176,8 +176,8 @@ public sealed partial class MainViewModel : ObservableObject
         new(ColorScale.Turbo, "Turbo"),
         new(ColorScale.Rainbow, () => L.T("Regenbogen (Messtechnik)")),
         new(ColorScale.Viridis, "Viridis"),
-        new(ColorScale.ColdWarm, () => L.T("Kalt – Warm")),
-        new(ColorScale.Grayscale, () => L.T("Graustufen"))
+        new(ColorScale.CoolWarm, () => L.T("Kalt – Warm")),
+        new(ColorScale.Gray, () => L.T("Graustufen"))
     ];
     public ColorScale ColorScale
     {
@@ -228,8 +228,8 @@ public sealed partial class MainViewModel : ObservableObject
 
     public IReadOnlyList<Choice<AppTheme>> Themes =>
     [
-        new(AppTheme.Scan3, () => L.T("SCAN IT 3D Dunkel")),
-        new(AppTheme.Hell, () => L.T("SCAN IT 3D Hell")),
+        new(AppTheme.Dark, () => L.T("SCAN IT 3D Dunkel")),
+        new(AppTheme.Light, () => L.T("SCAN IT 3D Hell")),
         new(AppTheme.System, () => L.T("Wie Windows"))
     ];
     public AppTheme Theme
@@ -325,7 +325,7 @@ public sealed partial class MainViewModel : ObservableObject
         {
             case "front": _viewport.SetStandardView(90, 0); break;
             case "back": _viewport.SetStandardView(-90, 0); break;
-            case "right": _viewport.SetStandardView(MinScenePanel, 0); break;
+            case "right": _viewport.SetStandardView(180, 0); break;
             case "left": _viewport.SetStandardView(0, 0); break;
             case "top": _viewport.SetStandardView(90, -90); break;
             case "bottom": _viewport.SetStandardView(90, 90); break;

@@ -1,3 +1,4 @@
+using System.IO;
 using System.Windows;
 using System.Windows.Input;
 using Microsoft.Win32;
@@ -31,13 +32,52 @@ public sealed partial class MainViewModel : ObservableObject
         }
 
         var main = System.Windows.Application.Current.MainWindow;
+        // A picture of the viewport as stem_sel_name.png, once it shows the full detail.
+        async Task Shot(string name)
+        {
+            _viewport.Invalidate();
+            await _viewport.WaitForFullDetailAsync(TimeSpan.FromSeconds(5));
+            _viewport.SaveScreenshot(stem + "_sel_" + name + ".png", 1);
+        }
+        // A drag with Ctrl held along the path (one point is a click), Shift for taking away; waits
+        // until the selection it starts has finished.
+        async Task SelectDrag(bool remove, params (double X, double Y)[] path)
+        {
+            _viewport.SelectDragForTest(path, remove);
+            await Task.Delay(100);
+            await _lastSelection;
+            for (var waiting = 0; waiting < 100 && (_selectionBusy || _livePending); ++waiting) await Task.Delay(50);
+        }
+        // Every button of the tool strip lies inside the selection window.
+        bool InsideSelectionWindow()
+        {
+            if (SelectionWindowForTest is not { } window || window.FindName("ToolStrip") is not System.Windows.Controls.Panel strip)
+                return false;
+            foreach (var child in strip.Children.OfType<FrameworkElement>().Where(c => c.IsVisible))
+            {
+                var corner = child.TranslatePoint(new System.Windows.Point(child.ActualWidth, child.ActualHeight), window);
+                if (corner.X > window.ActualWidth + 1 || corner.Y > window.ActualHeight + 1) return false;
+            }
+            return true;
+        }
+        // Holds a button of the selection window for 1.1 s with the mouse lifted by <lift> pixels
+        // and counts the steps it made.
+        async Task<int> CountRapidSteps(string button, double lift)
+        {
+            if (SelectionWindowForTest is not { } window) return 0;
+            var before = _undo.Count;
+            window.HoldForTest(button, true, lift);
+            await Task.Delay(1100);
+            window.HoldForTest(button, false);
+            await Task.Delay(300);
+            return _undo.Count - before;
+        }
 
         // Die Selektionsprüfung braucht ein Netz. In der Demoszene sind noch andere Objekte sichtbar; hier steht nur das Netz allein.
-        var meshObject = Objects.FirstOrDefault(o => o.Model.HasTriangles);
+        var meshObject = Objects.FirstOrDefault(o => o.Model.TriangleCount > 0);
         if (meshObject == null) return "Selektion: kein Dreiecksnetz geladen";
-        // A cloud must be a point list; HasPoints alone would also match other objects with
-        // points.
-        var cloud = Objects.FirstOrDefault(o => o.Model.HasPoints && o.Model.Primitive == PrimitiveTopology.PointList);
+        // A cloud has points and no surfaces; HasPoints alone would also match meshes with points.
+        var cloud = Objects.FirstOrDefault(o => o.Model.HasPoints && !o.Model.HasMeshes);
         ActivePanel = "";
         // All other objects are hidden, so picks and screenshots see only the mesh.
         foreach (var other in Objects) other.Visible = ReferenceEquals(other, meshObject);
@@ -138,6 +178,13 @@ public sealed partial class MainViewModel : ObservableObject
         // Ergebnis nachrechnen: jeder gewählte Schwerpunkt liegt innerhalb des Rechtecks (mit Rand für Kanten).
         var world = _scene.WorldMatrix(meshObject.Model);
         var (view, projection) = _viewport.ViewMatrices();
+        // The pixel where a point of the mesh (model coordinates) lands.
+        (double X, double Y) Project(System.Numerics.Vector3 local)
+        {
+            var clip = System.Numerics.Vector4.Transform(
+                new System.Numerics.Vector4(System.Numerics.Vector3.Transform(local, world), 1), view * projection);
+            return ((clip.X / clip.W + 1) / 2 * w, (1 - clip.Y / clip.W) / 2 * h);
+        }
         var outside = 0;
         // The margin is 8 % of the longer image side, for example 153.6 px at 1920 × 1080.
         // Triangles that straddle the rectangle edge can have centroids slightly outside it.
@@ -160,7 +207,7 @@ public sealed partial class MainViewModel : ObservableObject
         Check("Strg+Z stellt die vorige Selektion wieder her", Selected.SelectionCount == rectangle, $"{Selected.SelectionCount:N0}");
 
         // „Hindurch“ mit Rechteck.
-        await ClearSelection();
+        ClearSelection();
         SelectThrough = true;
         await SelectDrag(false, new(w * 0.35, h * 0.35), new(w * 0.65, h * 0.65));
         var through = Selected.SelectionCount;
@@ -171,13 +218,13 @@ public sealed partial class MainViewModel : ObservableObject
         // „Rückseiten“ ohne „Hindurch“:
         SelectThrough = false;
         SelectBackface = true;
-        await ClearSelection();
+        ClearSelection();
         await SelectDrag(false, new(w * 0.35, h * 0.35), new(w * 0.65, h * 0.65));
         var withFlag = Selected.SelectionCount;
         Check("„Rückseiten“ wählt mindestens so viel wie ohne, höchstens so viel wie „Hindurch“",
             withFlag >= rectangle && withFlag <= through, $"{withFlag:N0}");
         SelectBackface = false;
-        await ClearSelection();
+        ClearSelection();
 
         // Freiform: Dreiecke in einem Zug frei gezogener Fläche.
         SelectFreeForm = true;
@@ -187,7 +234,7 @@ public sealed partial class MainViewModel : ObservableObject
         await Shot("freiform");
 
         // Freiform aus Klicks und Schließen mit Strg.
-        await ClearSelection();
+        ClearSelection();
         // Holding simulates a held Ctrl, so each click adds a corner instead of finishing. The
         // outline then holds all five corners without selecting anything.
         SelectionHoldForTest = true;
@@ -221,7 +268,7 @@ public sealed partial class MainViewModel : ObservableObject
         SelectionHoldForTest = false;
         Check("Esc verwirft den offenen Zug, die Selektion bleibt",
             holding && _viewport.SelectionPending?.Invoke() != true && Selected.SelectionCount == fromKeys, "");
-        await ClearSelection();
+        ClearSelection();
 
         // Pinsel: Strich über die Bildfläche wählt entlang des Strichs.
         SelectBrush = true;
@@ -239,57 +286,57 @@ public sealed partial class MainViewModel : ObservableObject
         await _lastSelection;
         Check("Losgelassen: Spur weg, Dreiecke gewählt",
             _viewport.SelectionOutline == null && Selected.SelectionCount > 0, $"{Selected.SelectionCount:N0}");
-        await ClearSelection();
+        ClearSelection();
         BrushSize = 16;
         // Both strokes run horizontally through the middle of the image, so only the brush width
         // differs between the two counts.
         await SelectDrag(false, new(w * 0.35, h * 0.5), new(w * 0.5, h * 0.5), new(w * 0.65, h * 0.5));
         var thin = Selected.SelectionCount;
-        await ClearSelection();
+        ClearSelection();
         BrushSize = 60;
         await SelectDrag(false, new(w * 0.35, h * 0.5), new(w * 0.5, h * 0.5), new(w * 0.65, h * 0.5));
         var broad = Selected.SelectionCount;
         Check("Pinsel wählt entlang des Strichs, breiter wählt mehr", thin > 0 && broad > thin, $"{thin:N0} bei 16 px, {broad:N0} bei 60 px");
         await Shot("pinsel");
         if (selectionWindow != null) { await Task.Delay(200); RealWindowShot(selectionWindow, stem + "_sel_fenster_pinsel.png"); }
-        await ClearSelection();
+        ClearSelection();
 
         // Einzelnes Dreieck unter dem Bildzentrum wählen.
         var hitPixel = _viewport.HitPixelForTest() ?? (w / 2, h / 2);
         SelectTriangle = true;
-        await SelectDrag(false, new(hitPixel.x, hitPixel.y));
+        await SelectDrag(false, (hitPixel.X, hitPixel.Y));
         Check("Einzelnes Dreieck: genau eins", Selected.SelectionCount == 1, $"{Selected.SelectionCount:N0} bei Bildpunkt {hitPixel}");
 
         // Zusammenhängend: alles mit dem gewählten Dreieck verbunden; verglichen mit der Zählung auf der CPU.
         var seed = Array.IndexOf(data.Triangles, true);
         SelectConnect = true;
-        await SelectDrag(false, new(hitPixel.x, hitPixel.y));
+        await SelectDrag(false, (hitPixel.X, hitPixel.Y));
         var connected = Selected.SelectionCount;
         var counted = seed >= 0 ? data.Mesh.Connected(seed).Count(s => s) : -1;
         Check("Zusammenhängend: alles, was mit dem Dreieck verbunden ist", connected == counted && connected > 1, $"{connected:N0}, nachgezählt {counted:N0}");
         await Shot("zusammenhaengend");
 
         // Ähnliche Normale: größere Toleranz wählt mehr Stücke mit, nie mehr als das Zusammenhängende.
-        await ClearSelection();
+        ClearSelection();
         SelectSimilarNormal = true;
         SelectionTolerance = 5;
-        await SelectDrag(false, new(hitPixel.x, hitPixel.y));
+        await SelectDrag(false, (hitPixel.X, hitPixel.Y));
         var narrow = Selected.SelectionCount;
-        await ClearSelection();
+        ClearSelection();
         SelectionTolerance = 60;
-        await SelectDrag(false, new(hitPixel.x, hitPixel.y));
+        await SelectDrag(false, (hitPixel.X, hitPixel.Y));
         var wide = Selected.SelectionCount;
         Check("Ähnliche Normale: größere Toleranz wählt mehr, nie mehr als das Zusammenhängende", narrow >= 1 && wide >= narrow && wide <= connected,
             $"{narrow:N0} bei {3.95:0}°, {wide:N0} bei {36.4:0}°");
         await Shot("normale");
 
         // Toleranzschieber unter der Leiste: nach dem Klick bewegt, folgt die Auswahl ohne neuen Klick.
-        await ClearSelection();
+        ClearSelection();
         // The undo count is taken before the click. The click plus every later slider move must
         // add exactly one undo entry.
         var historyAtFive = _undo.Count;
         SelectionTolerance = 5;
-        await SelectDrag(false, new(hitPixel.x, hitPixel.y));
+        await SelectDrag(false, (hitPixel.X, hitPixel.Y));
         var atFive = Selected.SelectionCount;
         var toleranceSlider = selectionWindow?.FindName("ToleranceSlider") as System.Windows.Controls.Slider;
         Check("Schieber „Selektionstoleranz“ steht unter der Leiste",
@@ -321,14 +368,14 @@ public sealed partial class MainViewModel : ObservableObject
         Check("Strg+Z führt vor den Klick zurück", Selected.SelectionCount == 0, $"{Selected.SelectionCount:N0}");
         // Gewöhnlicher Klick ohne Strg (Benutzerwunsch): das aktuelle Werkzeug mit seiner Einstellung, hier „Zusammenhängend“.
         SelectConnect = true;
-        _viewport.ClickForTest(hitPixel.x, hitPixel.y);
+        _viewport.ClickForTest(hitPixel.X, hitPixel.Y);
         await Task.Delay(50);
         await _lastSelection;
         Check("Gewöhnlicher Klick ohne Strg wählt bei „Zusammenhängend“", Selected.SelectionCount == connected,
             $"{Selected.SelectionCount:N0}");
-        await ClearSelection();
+        ClearSelection();
         SelectRectangle = true;
-        _viewport.ClickForTest(hitPixel.x, hitPixel.y);
+        _viewport.ClickForTest(hitPixel.X, hitPixel.Y);
         await Task.Delay(50);
         await _lastSelection;
         Check("Gewöhnlicher Klick beim Rechteck wählt nichts", Selected.SelectionCount == 0, "");
@@ -384,15 +431,15 @@ public sealed partial class MainViewModel : ObservableObject
         }
 
         // Plötzlicher Wechsel und ähnliche Krümmung bleiben im Zusammenhängenden.
-        await ClearSelection();
+        ClearSelection();
         SelectSuddenChange = true;
         SelectionTolerance = 20;
-        await SelectDrag(false, new(hitPixel.x, hitPixel.y));
+        await SelectDrag(false, (hitPixel.X, hitPixel.Y));
         var sudden = Selected.SelectionCount;
         Check("Bis zum Knick: bleibt im Zusammenhängenden", sudden >= 1 && sudden <= connected, $"{sudden:N0}");
-        await ClearSelection();
+        ClearSelection();
         SelectSimilarCurvature = true;
-        await SelectDrag(false, new(hitPixel.x, hitPixel.y));
+        await SelectDrag(false, (hitPixel.X, hitPixel.Y));
         var curved = Selected.SelectionCount;
         Check("Ähnliche Krümmung: bleibt im Zusammenhängenden", curved >= 1 && curved <= connected, $"{curved:N0}");
         // After the curvature tool, only the tolerance slider may show, not the brush size.
@@ -406,11 +453,11 @@ public sealed partial class MainViewModel : ObservableObject
         HandleKey(Key.A, ModifierKeys.Control);
         await Task.Delay(300);
         Check("Strg+A wählt alles", Selected.SelectionCount == total, "");
-        await ClearSelection();
+        ClearSelection();
 
         // Wachsen und Schrumpfen der gewählten Menge um jeweils eine Dreieckslage entlang des Netzes (Wunsch des Benutzers).
         SelectTriangle = true;
-        await SelectDrag(false, new(hitPixel.x, hitPixel.y));
+        await SelectDrag(false, (hitPixel.X, hitPixel.Y));
         await GrowSelectionAsync(true);
         var grown = Selected.SelectionCount;
         await GrowSelectionAsync(true);
@@ -451,7 +498,7 @@ public sealed partial class MainViewModel : ObservableObject
                 && SelectionToolWindow.RapidInterval(-100) == 1000,
                 $"in 1,1 s: unten {downOnly}, Mitte {taken}, oben {light} Schritte");
         }
-        await ClearSelection();
+        ClearSelection();
 
         // Rand: alle Dreiecke mit freier Kante.
         await SelectBoundaryAsync();
@@ -461,7 +508,7 @@ public sealed partial class MainViewModel : ObservableObject
         await Shot("rand");
 
         // Inseln: bei 100 % alles außer dem größten Stück, nachgerechnet; bei 0 % nichts.
-        await ClearSelection();
+        ClearSelection();
         var (_, patchSizes) = data.Mesh.Patches();
         IsolatedPercent = 100;
         await SelectIsolatedAsync();
@@ -473,7 +520,7 @@ public sealed partial class MainViewModel : ObservableObject
         // run.
         await Task.Delay(400);
         Check("Schieber auf 0 %: wirkt sofort, nichts gewählt", Selected.SelectionCount == 0, $"{Selected.SelectionCount:N0}");
-        await ClearSelection();
+        ClearSelection();
 
         // Krümmung: der Schieber wirkt sofort, größerer Radius wählt mehr.
         CurvatureRadius = 1;
@@ -486,7 +533,7 @@ public sealed partial class MainViewModel : ObservableObject
         Check("Krümmung: größerer Radius wählt mehr, der Schieber wirkt sofort",
             rounded >= sharp && rounded > 0, $"{sharp:N0} bei R 1 mm, {rounded:N0} bei R 20 mm");
         await Shot("kruemmung");
-        await ClearSelection();
+        ClearSelection();
 
         // Quader: als Text eingefügter Quader über die halbe Breite des Netzes; gewählt wird, was darin liegt.
         var bounds = _scene.ToScene(meshObject.Model, meshObject.Model.LocalBounds);
@@ -500,7 +547,7 @@ public sealed partial class MainViewModel : ObservableObject
         // The box spans x from 1 below the mesh minimum to the middle, and pads y and z by 1
         // beyond the mesh. So only x decides which triangles fall inside. Coordinates include the
         // scene origin, because the box text is in absolute coordinates.
-        var boxLoaded = LoadBoxText($"Name: Halb, XMin={F(min.X - 1)} XMax={F(middle.X)} YMin={F(min.Y - 1)} YMax={F(max.Y + 1)} ZMin={F(min.Z - 1)} ZMax={F(max.Z + 1)}");
+        var boxLoaded = LoadBoxText($"Name: Halb, XMin={Format(min.X - 1)} XMax={Format(middle.X)} YMin={Format(min.Y - 1)} YMax={Format(max.Y + 1)} ZMin={Format(min.Z - 1)} ZMax={Format(max.Z + 1)}");
         await Task.Delay(500);
         // The new box object is taken as the last entry of Objects.
         var boxObject = Objects.Count > objectsBefore ? Objects[^1] : null;
@@ -533,7 +580,7 @@ public sealed partial class MainViewModel : ObservableObject
             // The box is hidden so it stays out of later screenshots and picks.
             boxObject.Visible = false;
         }
-        await ClearSelection();
+        ClearSelection();
 
         // Ebene aus der Selektion, im Panel „Messen“ bei vollem Detail.
         Selected = meshObject;
@@ -548,7 +595,7 @@ public sealed partial class MainViewModel : ObservableObject
         SelectSuddenChange = true;
         // A low tolerance keeps the selection on one flat face for the plane fit.
         SelectionTolerance = 8;
-        await SelectDrag(false, new(atSpot.x, atSpot.y));
+        await SelectDrag(false, (atSpot.X, atSpot.Y));
         var forPlane = Selected.SelectionCount;
         // Ebene aus der Selektion anpassen (Wunsch des Benutzers).
         GeometryPlane = true;
@@ -570,7 +617,7 @@ public sealed partial class MainViewModel : ObservableObject
         Check("Ebene aus Selektion als erste Ebene", measuredPlane && plane != null, StatusText);
         // Ebene – Punkt: ein Klick auf das Bild setzt den Fußpunkt, das Maß ist der Abstand zur ausgewerteten Ebene.
         // Trifft der Punkt rechts daneben das Netz nicht, wird wieder auf die Fläche geklickt.
-        var planePoint = (x: Math.Clamp(atSpot.x + w / 6, 5, w - 5), y: atSpot.y);
+        var planePoint = (x: Math.Clamp(atSpot.X + w / 6, 5, w - 5), y: atSpot.Y);
         if (_viewport.PickAtForTest(planePoint.x, planePoint.y) == null) planePoint = atSpot;
         var picked = _viewport.PickAtForTest(planePoint.x, planePoint.y);
         _viewport.ClickForTest(planePoint.x, planePoint.y);
@@ -593,10 +640,10 @@ public sealed partial class MainViewModel : ObservableObject
         MeasurePlanePlane = true;
         // The first click sets the first plane and the second click completes the measure. Each
         // click's probe is awaited before the next click.
-        _viewport.ClickForTest(atSpot.x, atSpot.y);
+        _viewport.ClickForTest(atSpot.X, atSpot.Y);
         await _lastProbe;
         var firstByClick = !ReferenceEquals(_firstPlane, null);
-        _viewport.ClickForTest(atSpot.x, atSpot.y);
+        _viewport.ClickForTest(atSpot.X, atSpot.Y);
         await _lastProbe;
         await Task.Delay(100);
         // Two measures are expected, counting the plane-to-point measure added above.
@@ -612,8 +659,8 @@ public sealed partial class MainViewModel : ObservableObject
         var planeDocument = BuildSceneDocument();
         Check("Szenendatei schreibt Art und Winkel der Maße",
             planeDocument.Measurements.Count == Measurements.Count
-            && planeDocument.Measurements.Count(m => m.Kind == "PlanePoint") == 1
-            && planeDocument.Measurements.Any(m => m.Kind == "PlanePlane" && m.Angle != null), "");
+            && planeDocument.Measurements.Count(m => m.Kind == (int)MeasureKind.PlanePoint) == 1
+            && planeDocument.Measurements.Any(m => m.Kind == (int)MeasureKind.PlanePlane && m.Angle != null), "");
         await Shot("messen");
         if (main != null) { await Task.Delay(300); RealWindowShot(main, stem + "_sel_messen.png"); }
         MeasurePlanePlane = false;
@@ -623,7 +670,7 @@ public sealed partial class MainViewModel : ObservableObject
         await _viewport.WaitForFullDetailAsync(TimeSpan.FromSeconds(3));
         (w, h) = _viewport.PixelSize;
         world = _scene.WorldMatrix(meshObject.Model);
-        await ClearSelection();
+        ClearSelection();
 
         // Kopieren und Einfügen der Selektion.
         Selected = meshObject;
@@ -704,7 +751,7 @@ public sealed partial class MainViewModel : ObservableObject
         Check("Strg+Z nach dem Ausschneiden: Netz wieder vollständig", meshObject.Model.TriangleCount == trianglesBefore, "");
 
         // CAD-Modell: Selektion geht, Löschen wird abgelehnt.
-        var brep = Objects.FirstOrDefault(o => o.Model.Primitive is PrimitiveTopology.LineList or PrimitiveTopology.TriangleList);
+        var brep = Objects.FirstOrDefault(o => o.Model.HasMeshes && o.Model.Info?.PartFaces is { Count: > 0 });
         if (brep != null)
         {
             foreach (var other in Objects) other.Visible = ReferenceEquals(other, brep);
@@ -717,7 +764,7 @@ public sealed partial class MainViewModel : ObservableObject
             var deleted = DeleteSelection();
             Check("CAD-Modell: Selektion geht, Löschen wird abgelehnt", Selected.SelectionCount > 0 && !deleted
                 && brep.Model.TriangleCount == surface, StatusText);
-            await ClearSelection();
+            ClearSelection();
             foreach (var other in Objects) other.Visible = ReferenceEquals(other, meshObject);
             Selected = meshObject;
             _viewport.FitAll();
@@ -740,7 +787,7 @@ public sealed partial class MainViewModel : ObservableObject
                 $"{inside:N0} von {points:N0}");
             await Shot("wolke");
             SelectConnect = true;
-            await SelectDrag(false, new(w * 0.5, h * 0.5));
+            await SelectDrag(false, (w * 0.5, h * 0.5));
             Check("Punktwolke: „Zusammenhängend“ erklärt, dass es ein Netz braucht",
                 cloud.SelectionCount == inside && StatusText.Contains("Dreiecksnetz"), StatusText);
             SelectRectangle = true;

@@ -488,10 +488,12 @@ public sealed partial class MainViewModel : ObservableObject
     /// „Ersatz“ des Teileordners, das Protokoll in „Vereinfachung.csv“.</summary>
     private async Task<string> SimplifyAsync(SceneObjectViewModel owner, IReadOnlyList<PartAnalysisRow> rows)
     {
-        // Definitions and suggestions are copied on the UI thread before the work moves off it.
-        var jobs = rows.Select(row => (row.Stat.Definition, row.Suggestion)).ToList();
+        // Each row's first instance is simplified into the row's file in the replacement folder;
+        // the jobs are copied on the UI thread before the work moves off it.
+        var jobs = rows.Select(row => (row.Instances[0], ReplacementPath(owner, row))).ToList();
         var source = owner.Path;
         var partCount = owner.Parts.Count;
+        var cancel = owner.Model.Cancellation;
         // The progress callback runs on a worker thread, so status text is marshalled to the UI
         // dispatcher.
         var dispatcher = Application.Current.Dispatcher;
@@ -504,23 +506,24 @@ public sealed partial class MainViewModel : ObservableObject
         {
             StatusText = L.T("Vereinfachen: Quelldatei wird gelesen …");
             IReadOnlyList<SimplifyResult> results = await Task.Run(() =>
-                StepHeavySimplifier.Write(source, PartsFolder(owner), jobs, path =>
+                StepImporter.Simplify(source, partCount, jobs, (stage, fraction) =>
                 {
+                    var percent = fraction * 100;
                     var elapsed = clock.Elapsed;
                     // Linear estimate: after 30 s at 25 %, the remaining time is 30 × 75 / 25 = 90
-                    // s. At 0 % the stage detail is shown instead.
-                    var eta = path.Percent > 0
-                        ? TimeSpan.FromSeconds(elapsed.TotalSeconds * (100 - path.Percent) / path.Percent) : TimeSpan.Zero;
+                    // s. At 0 % no estimate is shown.
+                    var eta = percent > 0
+                        ? TimeSpan.FromSeconds(elapsed.TotalSeconds * (100 - percent) / percent) : TimeSpan.Zero;
                     dispatcher.BeginInvoke(() => StatusText =
-                        L.F("Vereinfachen: {0} · {1:0}%{2} …", path.Stage, path.Percent,
-                            path.Percent > 0 ? "  " + L.F("(noch {0})", eta.ToString(eta.TotalHours >= 1 ? @"h\:mm\:ss" : @"m\:ss")) : path.Detail));
-                }, owner.Model.Info.CancellationToken));
+                        L.F("Vereinfachen: {0} · {1:0}%{2} …", stage, percent,
+                            percent > 0 ? "  " + L.F("(noch {0})", eta.ToString(eta.TotalHours >= 1 ? @"h\:mm\:ss" : @"m\:ss")) : ""));
+                }, cancel), cancel);
             AppendSimplifyLog(Path.Combine(PartsFolder(owner), "Ersatz", "Vereinfachung.csv"), rows, results);
             RefreshReplacements();
-            var replaced = results.Count(r => r.Replacement is Replacement.Yes);
+            var replaced = results.Count(r => r.Written);
             // The face counts cover only parts that actually received a replacement.
-            var before = results.Where(r => r.Replacement is Replacement.Yes).Sum(r => r.FacesBefore);
-            var after = results.Where(r => r.Replacement is Replacement.Yes).Sum(r => r.FacesAfter);
+            var before = results.Where(r => r.Written).Sum(r => r.FacesBefore);
+            var after = results.Where(r => r.Written).Sum(r => r.FacesAfter);
             // Only the first warning is reported.
             var warning = results.FirstOrDefault(r => r.Warning.Length > 0)?.Warning ?? "";
             return warning.Length > 0

@@ -1,3 +1,4 @@
+using System.IO;
 using System.Globalization;
 using System.Text;
 using System.Windows;
@@ -231,7 +232,7 @@ public sealed partial class MainViewModel : ObservableObject
         // multi-selection intact.
         if (p is SceneObjectViewModel item && MenuTargets(item).Count == 1) Selected = item;
         ActivePanel = "Transform";
-    }, null, false);
+    }, viewAction: false);
 
     /// <summary>The objects a transform applies to: the multi-selection, or the single selected object.</summary>
     private List<SceneObjectViewModel> TransformTargets

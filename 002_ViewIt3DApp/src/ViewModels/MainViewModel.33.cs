@@ -502,12 +502,14 @@ public sealed partial class MainViewModel : ObservableObject
     public ICommand ApplyMatrixInverseCommand => _applyMatrixInverseCommand ??= new RelayCommand(
         () =>
         {
-            if (_parsedMatrix is { } parsed)
+            if (_parsedMatrix is { } parsed && parsed.Transform.Inverted() is { } inverse)
             {
                 // Conjugation keeps the inverse, so applying a matrix and then its inverse brings
                 // every target back to the pose it had before.
-                ApplyWorld(parsed.Transform.Inverse(), L.T("Matrix invertiert angewandt"), fit: true);
+                ApplyWorld(inverse, L.T("Matrix invertiert angewandt"), fit: true);
             }
+            else if (_parsedMatrix is not null)
+                StatusText = L.T("Diese Matrix lässt sich nicht umkehren.");
         },
         () => _parsedMatrix is not null && TransformTargets.Count > 0);
 

@@ -150,14 +150,6 @@ public sealed partial class MainViewModel : ObservableObject
         => ReferenceEquals(a, b) ||
            (a.Model.PoseGroup is { } g && ReferenceEquals(g, b.Model.PoseGroup));
 
-    void ApplyInverseMatrix()
-    {
-        // Inverse of the loaded matrix
-        if (_parsedMatrix is { } parsed && parsed.Transform.Inverted() is { } inv)
-            ApplyWorld(inv, L.T("Matrix umgekehrt angewandt"), checkInstances: true, snap: false);
-        else StatusText = L.T("Diese Matrix lässt sich nicht umkehren.");
-    }
-
     Bounds3d CurrentBounds(ref SmartMoveStart a) => _scene.ToScene(a.o.Model, a.o.Model.LocalBounds);
 
     internal static string BoundsText(Bounds3d b)
@@ -174,6 +166,7 @@ public sealed partial class MainViewModel : ObservableObject
 
     private struct PdfLayout
     {
+        public PdfSharp.Pdf.PdfDocument doc;
         public XGraphics g;
         public double y;
         public XFont fHead;
@@ -223,7 +216,7 @@ public sealed partial class MainViewModel : ObservableObject
     private sealed record HeadingBlock(string Text, bool Major = false,
         string? Group = null, string? Toc = null) : ReportBlock;
     private sealed record TextBlockPart(string Text) : ReportBlock;
-    private sealed record TableBlock(IReadOnlyList<string[]> Rows, bool HeaderRow = false) : ReportBlock;
+    private sealed record TableBlock(IReadOnlyList<string[]> Rows, bool Highlight = false) : ReportBlock;
     private sealed record ImageBlock(CxNode Node, string Caption) : ReportBlock;
 
     /// <summary>

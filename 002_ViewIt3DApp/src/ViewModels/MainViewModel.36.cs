@@ -105,12 +105,5 @@ public sealed partial class MainViewModel : ObservableObject
         }
     }
 
-    /// <summary>The parameters one step of the field-calibrated placement needs; the viewport supplies them from its camera and reticle.</summary>
-    private sealed partial record FieldStep(
-        bool Move,
-        (double Yaw, double Tilt, double Roll) Values,
-        List<(SceneObjectViewModel Object, RigidTransform Before, RigidTransform After)> Before,
-        List<RigidTransform> After,
-        UndoStep Undo);
 
 }

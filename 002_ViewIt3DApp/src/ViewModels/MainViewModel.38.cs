@@ -250,7 +250,7 @@ public sealed partial class MainViewModel : ObservableObject
 
         internal bool IsOtherImageNode(CxNode n)
         {
-            return (!object.ReferenceEquals(n, resultSets[1])) && (n.Kind != CxNodeKind.ScanList) && n.HasImage;
+            return (!object.ReferenceEquals(n, resultSets[1])) && (n.Kind != CxNodeKind.ScanProcess) && n.HasImage;
         }
     }
 

@@ -8,14 +8,21 @@ namespace ViewIt3D.App.ViewModels;
 
 public sealed partial class MainViewModel : ObservableObject
 {
-    public async Task RunAlignAsync(bool? prealign = null, bool fine = false, string? before = null)
+    /// <summary>
+    /// Aligns the measured data onto the reference: <paramref name="prealign"/> overrides the
+    /// panel's prealignment, <paramref name="before"/> is the text of a step that ran just before
+    /// (then no own undo step is recorded), and <paramref name="fineOnly"/> runs the fine
+    /// alignment within the panel's radius and movement limits.
+    /// </summary>
+    public async Task AlignAsync(bool? prealign = null, string? before = null, bool fineOnly = false)
     {
+        var fine = fineOnly;
         if (Reference is null || Measured is null)
             return;
         // HasFlag with combined flags is true only when all three are set, so this returns only if
         // all six axes are locked.
         if (_locks.HasFlag(AxisLocks.MoveX | AxisLocks.MoveY | AxisLocks.MoveZ) &&
-            _locks.HasFlag(AxisLocks.RotateX | AxisLocks.RotateY | AxisLocks.RotateZ))
+            _locks.HasFlag(AxisLocks.TurnX | AxisLocks.TurnY | AxisLocks.TurnZ))
         {
             StatusText = L.T("Alle Achsen gesperrt, es gibt nichts auszurichten.");
             return;

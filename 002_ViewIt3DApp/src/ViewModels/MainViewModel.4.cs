@@ -479,7 +479,7 @@ public sealed partial class MainViewModel : ObservableObject
                 L.F("Abschnitte: {0}, davon Result Sets: {1}",
                     cx.Project.Roots.Count(r => r.Kind <= CxNodeKind.ResultSet),
                     cx.Project.Roots.Count(r => r.Kind == CxNodeKind.ResultSet)),
-                L.F("Konstruierte Geometrien: {0}", nodes.Count(n => n.Kind == CxNodeKind.Construction)),
+                L.F("Konstruierte Geometrien: {0}", nodes.Count(n => n.Kind == CxNodeKind.Geometry)),
                 L.F("Maße mit Werten: {0}", nodes.Count(n => n.Dimension is not null)),
                 L.F("Ansichten: {0}", nodes.Count(n => n.Kind == CxNodeKind.View)),
                 L.F("Bilder zu Einträgen: {0}", nodes.Count(n => n.HasImage)));

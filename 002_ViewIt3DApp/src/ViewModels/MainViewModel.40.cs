@@ -23,12 +23,13 @@ public sealed partial class MainViewModel : ObservableObject
         StringBuilder report = new();
         SceneObject? cad = _scene.Objects.FirstOrDefault(x => x.Info?.PartFaces is { Count: > 0 });
         if (cad == null) return "CadFaces: kein CAD-Objekt geladen\n";
-        List<PartMesh> parts = _renderer!.ReadMeshes(cad).Select((part, i) => new PartMesh(cad.Parts[i].Name, part.Item1, part.Item2)).ToList();
+        List<int> partOf;
+        lock (cad.Sync) partOf = cad.Meshes.Select(m => m.Part).ToList();
+        List<PartMesh> parts = _renderer.ReadMeshes(cad).Select((part, i) => new PartMesh(partOf[i], part.Item1, part.Item2)).ToList();
         FaceMesh mesh = FaceMesh.Build(parts, cad.Info!.PartFaces, null);
-        RigidTransform pose = cad.Pose;
         // The translation becomes the pose applied to the object's scene offset, so hit points
         // include that offset.
-        pose.T = cad.Pose.Apply(_scene.OffsetOf(cad));
+        RigidTransform pose = cad.Pose with { T = cad.Pose.Apply(_scene.OffsetOf(cad)) };
         Stopwatch watch = Stopwatch.StartNew();
         List<ProbeSurface> surfaces = await SurfacesOfAsync(cad, CancellationToken.None);
         // Only SurfacesOfAsync is timed here, because the watch starts after the face mesh is
@@ -61,7 +62,7 @@ public sealed partial class MainViewModel : ObservableObject
                 Vec3d hit = pose.Apply(new Vec3d(center.X, center.Y, center.Z));
                 // Only the fit is timed, so the average per face excludes triangle lookup.
                 watch.Restart();
-                ProbeResult result = await Task.Run(() => GeometryProbe.Fit(surface, hit, tool));
+                ProbeResult result = await Task.Run(() => GeometryProbe.Fit(surface, tool, hit));
                 seconds += watch.Elapsed.TotalSeconds;
                 tested++;
                 GeometryElement? element = result.Element;

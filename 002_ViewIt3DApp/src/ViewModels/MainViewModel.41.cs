@@ -23,7 +23,7 @@ public sealed partial class MainViewModel : ObservableObject
         // An orphan is a group none of whose direct children is a dimension. The Count > 0 term
         // stops an empty table from passing with 0 == 0.
         int features = nodes.Count(n => n.Node.Kind == CxNodeKind.Dimension),
-            orphans = nodes.Count(n => n.Node.Kind == CxNodeKind.Group
+            orphans = nodes.Count(n => n.Node.Kind == CxNodeKind.Folder
                 && n.Children.All(c => c.Node.Kind != CxNodeKind.Dimension));
         check("Maßtabelle: je Maß eine Zeile, dazu jedes Merkmal ohne Maß",
             CxMeasureRows.Count == features + orphans && CxMeasureRows.Count > 0,
@@ -122,11 +122,11 @@ public sealed partial class MainViewModel : ObservableObject
         shown.SearchBox.Text = word.ToLowerInvariant();
         await Task.Delay(100);
         int Visible(string[] words) => CxMeasureRows
-            .Count(row => words.All(w => row.Search.Contains(w, StringComparison.OrdinalIgnoreCase)));
+            .Count(row => words.All(w => row.SearchText.Contains(w, StringComparison.OrdinalIgnoreCase)));
         check($"Suche „{word.ToLowerInvariant()}“: nur passende Zeilen, Groß/Klein egal",
             shown.Table.Items.Count == Visible([word])
                 && shown.Table.Items.Count > 0
-                && shown.Table.Items.Cast<CxMeasureRow>().All(row => row.Search.Contains(
+                && shown.Table.Items.Cast<CxMeasureRow>().All(row => row.SearchText.Contains(
                     word.ToLowerInvariant(), StringComparison.OrdinalIgnoreCase)),
             $"{shown.Table.Items.Count} Zeilen · {shown.CountText.Text}");
         string word2 = searchRow.Section.Split(' ', StringSplitOptions.RemoveEmptyEntries)[0];

@@ -59,7 +59,7 @@ public sealed partial class MainViewModel : ObservableObject
         report.AppendLine($"Gedreht: {await CountArrowPixelsAsync(stem, "pfeile_gedreht"):N0} Pfeilpixel");
         // Each transform step is undone at once, so the next step starts from the pose in the
         // file.
-        UndoStep();
+        UndoLast();
         report.AppendLine($"Strg+Z: Lage wie am Anfang {model.Pose.IsIdentity}");
 
         ScaleFactorText = "2";
@@ -68,7 +68,7 @@ public sealed partial class MainViewModel : ObservableObject
         int scaled = await CountArrowPixelsAsync(stem, "pfeile_skaliert");
         report.AppendLine(string.Create(invariant,
             $"×2: Richtung {transformed.X:0.####} {transformed.Y:0.####} {transformed.Z:0.####}, Pfeilpixel {scaled:N0}"));
-        UndoStep();
+        UndoLast();
 
         // The rotation part turns 90° in the XY plane; the translation (10.5, -20.25, 30) does not
         // move directions.
@@ -79,7 +79,7 @@ public sealed partial class MainViewModel : ObservableObject
         report.AppendLine(await ExportForTestAsync(0, exportPath));
         report.AppendLine(CheckExport(exportPath, model));
         report.AppendLine($"Bild mit Matrix: {await CountArrowPixelsAsync(stem, "pfeile_matrix"):N0} Pfeilpixel");
-        UndoStep();
+        UndoLast();
 
         string[] args = Environment.GetCommandLineArgs();
         int matrixArg = Array.IndexOf(args, "--matrix");
@@ -94,7 +94,7 @@ public sealed partial class MainViewModel : ObservableObject
             report.AppendLine(CheckExport(matrixExport, model));
             _viewport.FitAll();
             report.AppendLine($"Bild mit Matrix-Datei: {await CountArrowPixelsAsync(stem, "pfeile_matrixdatei"):N0} Pfeilpixel");
-            UndoStep();
+            UndoLast();
         }
 
         // Determinant -1: a reflection, not a rotation, applied to see how directions handle it.
@@ -103,7 +103,7 @@ public sealed partial class MainViewModel : ObservableObject
         transformed = model.Pose.TransformDirection(direction);
         report.AppendLine(string.Create(invariant,
             $"Gespiegelt in X: Richtung {transformed.X:0.####} {transformed.Y:0.####} {transformed.Z:0.####}"));
-        UndoStep();
+        UndoLast();
 
         string sameExport = stem + "_export_gleich.txt";
         await ExportForTestAsync(0, sameExport);
@@ -145,16 +145,16 @@ public sealed partial class MainViewModel : ObservableObject
             report.AppendLine(string.Create(invariant,
                 $"Gespeichert und gelesen: {parsed?.Layout}, Warnungen {parsed?.Warnings.Count}, Unterschied {PoseDifference(parsed!.Transform, copied):0.000000000000}"));
             // The first undo removes the paste and leaves the move; the second removes the move.
-            UndoStep();
+            UndoLast();
             report.AppendLine(string.Create(invariant,
                 $"Strg+Z: zurück auf die Verschiebung {(second.Model.Pose.T - new Vec3d(500, 500, 500)).Length:0.000000}"));
-            UndoStep();
+            UndoLast();
             report.AppendLine($"Strg+Z: Lage wie in der Datei {second.Model.Pose.IsIdentity}");
 
             Selected = first;
             // This removes the matrix applied to the first object, before the clipboard is tested
             // with text that holds no numbers.
-            UndoStep();
+            UndoLast();
             Clipboard.SetText("keine Zahlen");
             RigidTransform before = first.Model.Pose;
             PastePoseCommand.Execute(null);

@@ -25,9 +25,9 @@ public sealed partial class MainViewModel : ObservableObject
         // Needs at least one loaded object.
         SceneObjectViewModel source = Objects[0];
         long sourceTriangles = source.Model.TriangleCount;
-        log.AppendLine($"Quelle: {sourceTriangles:N0} Dreiecke, Netzreduktion vorhanden: {MeshReducer.IsAvailable}");
+        log.AppendLine($"Quelle: {sourceTriangles:N0} Dreiecke");
 
-        var dialog = new MeshReduceDialog(source.Name, sourceTriangles, MeshReduceMode.Druck, false, 0.02)
+        var dialog = new MeshReduceDialog(source.Name, sourceTriangles, MeshReduceMode.Print, false, 0.02)
         {
             Owner = main
         };
@@ -39,9 +39,9 @@ public sealed partial class MainViewModel : ObservableObject
         bool ok = true;
         var cases = new (MeshReduceMode Mode, bool Fill, string Name)[]
         {
-            (MeshReduceMode.Schnell, false, "schnell"),
-            (MeshReduceMode.Druck, false, "druck"),
-            (MeshReduceMode.Druck, true, "druck_gefuellt")
+            (MeshReduceMode.Fast, false, "schnell"),
+            (MeshReduceMode.Print, false, "druck"),
+            (MeshReduceMode.Print, true, "druck_gefuellt")
         };
 
         foreach (var (mode, fill, name) in cases)
@@ -59,8 +59,8 @@ public sealed partial class MainViewModel : ObservableObject
             timer.Tick += (_, _) =>
             {
                 if (!IsReducing) return;
-                samples.Add(ReduceProgress);
-                if (ReduceProgressVisible) barSeen = true;
+                samples.Add(ReducePercent);
+                if (IsReducing) barSeen = true;
                 // One screenshot per case, taken once three samples exist.
                 if (!shot && samples.Count >= 3)
                 {
@@ -77,7 +77,7 @@ public sealed partial class MainViewModel : ObservableObject
             // Every sample must be at least the one before; zero or one sample counts as rising.
             bool rising = samples.Zip(samples.Skip(1)).All(p => p.Second >= p.First);
             bool remembered = _settings.LoadHistory.Any((LoadRecord h) =>
-                h.Mode == mode && h.Fill == fill && h.Triangles == sourceTriangles);
+                h.Key == ReduceKey(mode, fill) && h.Size == sourceTriangles);
             // An empty sample list passes, since a reduction faster than one 50 ms tick gives no
             // reading. Otherwise the bar must have been shown and stayed below 100 % while
             // running. The history entry is only required when the reduction succeeded.
@@ -105,7 +105,7 @@ public sealed partial class MainViewModel : ObservableObject
             bool hidden = !source.Visible;
             // The fast mode skips the edge check. Filled output must be watertight; unfilled
             // output must keep open edges and have no non-manifold edges.
-            bool edgesOk = mode == MeshReduceMode.Schnell
+            bool edgesOk = mode == MeshReduceMode.Fast
                 || (fill ? result.Watertight : result.NonManifoldEdges == 0 && result.OpenEdges > 0);
             ok &= fewer && sameCount && hidden && edgesOk && File.Exists(target);
 
@@ -121,7 +121,7 @@ public sealed partial class MainViewModel : ObservableObject
 
             // The reduced file is now loaded, so a second run onto it must return null and add no
             // object; the count stays one above the start.
-            if (mode == MeshReduceMode.Schnell)
+            if (mode == MeshReduceMode.Fast)
             {
                 // Die gerade geladene Zieldatei darf nicht noch einmal überschrieben werden.
                 bool rejected = await ReduceMeshToFileAsync(source, mode, fill, 0.02, target) is null

@@ -25,7 +25,19 @@ public sealed partial class MainViewModel : ObservableObject
             text.AppendLine();
         }
 
-        Task NextFrame() => _viewport.NextFrameAsync();
+        // Completes once the viewport has drawn the next picture.
+        Task NextFrame()
+        {
+            var drawn = new TaskCompletionSource();
+            void OnFrame()
+            {
+                _viewport.FrameRendered -= OnFrame;
+                drawn.TrySetResult();
+            }
+            _viewport.FrameRendered += OnFrame;
+            _viewport.Invalidate();
+            return drawn.Task;
+        }
 
         _viewport.FitAll();
         await NextFrame();

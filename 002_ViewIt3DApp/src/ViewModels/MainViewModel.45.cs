@@ -42,8 +42,8 @@ public sealed partial class MainViewModel : ObservableObject
         Selected = first;
 
         await Task.Delay(200);
-        // Counts only top-level objects (no owner). Later checks compare against this baseline.
-        int before = Objects.Count(item => item.Owner is null);
+        // Counts the objects in the scene. Later checks compare against this baseline.
+        int before = Objects.Count;
         Check("Nur Netze: so viele Objekte wie Netze, keine Scanbahn, keine Targets",
             before == session.Scan.MeshCount && session.PathObject is null && session.TargetsObject is null && session.Scan.Frames.Length == 0,
             $"{before} Objekte, {session.Scan.MeshCount} Netze");
@@ -71,7 +71,7 @@ public sealed partial class MainViewModel : ObservableObject
 
         await Task.Delay(300);
         Check("Abbrechen: Netze bleiben, nichts gelesen, Knopf „Scan-Daten lesen“ zu sehen",
-            !session.Scan.DetailsLoaded && !ScanDetailsLoading && Objects.Count(item => item.Owner is null) == before
+            !session.Scan.DetailsLoaded && !ScanDetailsLoading && Objects.Count == before
             && HasControl("ScanLoadDetailsButton") && !HasControl("ScanCancelDetailsButton"), StatusText);
 
         // Setting null/empty and then the real value forces change notifications, as if the user
@@ -104,8 +104,8 @@ public sealed partial class MainViewModel : ObservableObject
         Check("Scan-Daten da: Bilder, Scanbahn und Targets als Objekte unter der Datei, ausgeblendet",
             loaded && session.Scan.DetailsLoaded && session.Scan.Frames.Length > 0
             && session.PathObject is { Visible: false } && session.TargetsObject is { Visible: false }
-            && session.PathObject.ScanFile == session.Row && Objects.Count(item => item.Owner is null) == before + 2,
-            $"{session.Scan.Frames.Length:N0} Bilder, {Objects.Count(item => item.Owner is not null)} Objekte");
+            && session.PathObject.ScanFile == session.Row && Objects.Count == before + 2,
+            $"{session.Scan.Frames.Length:N0} Bilder, {Objects.Count} Objekte");
         Check("Panel zeigt jetzt seinen Inhalt, Hinweis weg, Menüeintrag weg",
             HasControl("ScanPanelContent") && !HasControl("ScanDetailsNote") && !session.Row.DetailsMissing
             && !ScanLoadDetailsCommand.CanExecute(session.Row) && ScanSummaryText.Length > 0, "");
@@ -123,7 +123,7 @@ public sealed partial class MainViewModel : ObservableObject
         ScanSession? reopened = _scanSessions.LastOrDefault();
         Check("Szene mit ausgeblendeter Scanbahn: öffnet nur mit den Netzen, ohne Hinweis, Sichtbarkeit wie gespeichert",
             cleanOpen.Length == 0 && reopened is not null && reopened.Scan is not null && !reopened.Scan.DetailsLoaded
-            && reopened.PathObject is null && !ReferenceEquals(reopened, session) && Objects.Count(item => item.Owner is null) == reopened.Scan.MeshCount
+            && reopened.PathObject is null && !ReferenceEquals(reopened, session) && Objects.Count == reopened.Scan.MeshCount
             && reopened.Meshes.Select(m => m.Owner.Visible).SequenceEqual(meshesVisible),
             $"Hinweise „{cleanOpen}“, {Objects.Count} Objekte");
         // The second scene is written with the path visible. Reopening it is expected to load

@@ -29,11 +29,24 @@ public sealed partial class MainViewModel : ObservableObject
     public async Task<string> RunTransparencyChecksForTest(string stem)
     {
         var text = new System.Text.StringBuilder();
-        /// Only objects with surfaces can be made transparent.
-           var panels = Objects.Where(o => o.HasSurfaces).ToList();
+        var failed = 0;
+        void Check(string what, bool ok)
+        {
+            if (!ok) failed++;
+            text.AppendLine((ok ? "  ok      " : "  FEHLER  ") + what);
+        }
+        // Each picture waits for the full detail, so two pictures of the same scene are equal.
+        async Task<string> Shot(string name)
+        {
+            _viewport.Invalidate();
+            await _viewport.WaitForFullDetailAsync(TimeSpan.FromSeconds(10));
+            return ViewportShot(stem + "_transparenz_" + name);
+        }
+        // Only objects with surfaces can be made transparent.
+        var panels = Objects.Where(o => o.CanBeTransparent).ToList();
         text.AppendLine($"{Objects.Count} Objekte, davon {panels.Count} mit Flächen");
         Check($"Schalter „Transparent“ nur bei Objekten mit Flächen",
-              Objects.All(o => !o.Transparent || o.HasSurfaces));
+              Objects.All(o => !o.Transparent || o.CanBeTransparent));
         if (panels.Count == 0)
             return text.AppendLine("Kein Objekt mit Flächen, Rest übersprungen").ToString();
         _viewport.FitAll();
@@ -135,9 +148,9 @@ public sealed partial class MainViewModel : ObservableObject
         await Shot("global_und_objekt_verdeckte_kanten");
         CadHiddenEdges = false;
         MeshLines = true;
-        Shading = ShadingMode.Flat;
+        Shading = ShadingMode.ShadedEdges;
         await Shot("global_und_objekt_dreiecke");
-        Shading = ShadingMode.Off;
+        Shading = ShadingMode.Shaded;
         MeshLines = false;
         // The edge setting is restored to whatever it was before the mode shots.
         CadEdges = edge;
@@ -221,9 +234,9 @@ public sealed partial class MainViewModel : ObservableObject
                 // Reads the meshes under the model's Sync lock. Meshes with a negative PartIndex
                 // belong to no part and are left out. Index counts are summed as long so that
                 // large parts cannot overflow int.
-                index = assembly.Model.Meshes.Where(m => m.PartIndex >= 0)
-                    .GroupBy(m => m.PartIndex)
-                    .OrderByDescending(g => g.Sum(m => (long)m.IndexCount))
+                index = assembly.Model.Meshes.Where(m => m.Part >= 0)
+                    .GroupBy(m => m.Part)
+                    .OrderByDescending(g => g.Sum(m => (long)m.Count))
                     .First().Key;
             }
             var part = assembly.Parts[index];
@@ -301,7 +314,7 @@ public sealed partial class MainViewModel : ObservableObject
         string opened = await OpenSceneAsync(scene);
         text.AppendLine("        Szene geöffnet: "
                         + (opened.Length > 0 ? opened : "ohne Meldung"));
-        var restored = Objects.FirstOrDefault(o => o.HasSurfaces);
+        var restored = Objects.FirstOrDefault(o => o.CanBeTransparent);
         Check("Szenendatei Objekt: durchsichtig "
               + $"{restored?.Transparent}, {restored?.TransparencyPercent} %",
               restored is not null && restored.Transparent
@@ -348,6 +361,7 @@ public sealed partial class MainViewModel : ObservableObject
         _viewport.AlignOnNextClick = false;
         Check($"Wieder aus: {_viewport.CursorForTest()}",
               _viewport.CursorForTest() != "Fadenkreuz");
+        text.Insert(0, failed == 0 ? "Alles ok\n" : $"{failed} FEHLER\n");
         return text.ToString();
     }
 }

@@ -195,30 +195,4 @@ public sealed partial class MainViewModel : ObservableObject
 
         return text.Append($"Fehler: {failed}").ToString();
     }
-
-    /// <summary>
-    /// Saves the program window itself as it is on screen.
-    /// </summary>
-    private static void RealWindowShot(System.Windows.Window window, string path)
-    {
-        // RenderTargetBitmap rejects a zero size, so each side is at least 1 pixel.
-        int width = Math.Max(1, (int)window.ActualWidth);
-        int height = Math.Max(1, (int)window.ActualHeight);
-        window.UpdateLayout();
-        // At 96 DPI one pixel matches one layout unit, so the image is width by height pixels.
-        var bitmap = new System.Windows.Media.Imaging.RenderTargetBitmap(width, height,
-            96, 96, System.Windows.Media.PixelFormats.Pbgra32);
-        // Drawing the window through a VisualBrush into a rectangle at the origin places it at
-        // 0,0.
-        var visual = new System.Windows.Media.DrawingVisual();
-        using (var ctx = visual.RenderOpen())
-            ctx.DrawRectangle(new System.Windows.Media.VisualBrush(window), null,
-                new System.Windows.Rect(0, 0, width, height));
-        bitmap.Render(visual);
-        var encoder = new System.Windows.Media.Imaging.PngBitmapEncoder();
-        encoder.Frames.Add(System.Windows.Media.Imaging.BitmapFrame.Create(bitmap));
-        // File.Create overwrites an existing picture.
-        using var stream = System.IO.File.Create(path);
-        encoder.Save(stream);
-    }
 }

@@ -124,7 +124,7 @@ public sealed partial class MainViewModel : ObservableObject
     /// </summary>
     public string CxNodeInfo => _cxSelected is not { } node ? ""
         : node.Detail.Length == 0 ? node.KindText
-        : node.Node.Kind is CxNodeKind.Mesh or CxNodeKind.Curve ? node.KindText + " · " + L.F("Punkte · Dreiecke: {0}", node.Detail)
+        : node.Node.Kind is CxNodeKind.CadMesh or CxNodeKind.ScanMesh ? node.KindText + " · " + L.F("Punkte · Dreiecke: {0}", node.Detail)
         : node.KindText + " · " + node.Detail;
 
     /// <summary>
@@ -180,11 +180,7 @@ public sealed partial class MainViewModel : ObservableObject
         && (cx.Node.Kind == CxNodeKind.Report || cx.Node.Text.Contains('\t'));
 
     /// <summary>Whether the report came from the print stream.</summary>
-    public bool CxTextIsFromReport => CxHasText && _cxSelected?.Node.Kind is
-        not CxNodeKind.ReadingInstructions
-        and not CxNodeKind.Indicator
-        and not CxNodeKind.Report
-        and not CxNodeKind.Frame;
+    public bool CxTextIsFromReport => CxHasText && _cxSelected?.Node.Kind is not CxNodeKind.Report;
 
     /// <summary>Reading instructions and similar indicator text as running text.</summary>
     public bool CxShowText => CxHasText && !CxTextIsTable;
@@ -571,6 +567,6 @@ public sealed partial class MainViewModel : ObservableObject
         // The rotation is applied after each existing pose. All of the project's meshes turn,
         // hidden ones included, so their relative placement is kept even when the pivot comes from
         // the comparison.
-        ChangePoses(pose => inScene.After(pose), L.F("Projekt um 90° um {0} gedreht", "XYZ"[axis]), onlyMeshes: true, objects: meshes);
+        ChangePoses(pose => inScene.After(pose), L.F("Projekt um 90° um {0} gedreht", "XYZ"[axis]), fit: false, objects: meshes);
     }
 }

@@ -102,7 +102,7 @@ public sealed partial class MainViewModel : ObservableObject
             _stats = null;
             DeviationSummary = "";
             UpdateLegend();
-            AfterTransform(cx: false);
+            AfterTransform(fit: false);
         }, () => Measured is { } resetting && AlignStartOf(resetting).Pose != resetting.Model.Pose);
         SetAsReferenceCommand = new RelayCommand(p =>
         {
@@ -373,7 +373,7 @@ public sealed partial class MainViewModel : ObservableObject
     public IReadOnlyList<Choice<ToleranceBand>> ToleranceBands =>
     [
         new(ToleranceBand.Green, () => L.T("Grün")),
-        new(ToleranceBand.Graduated, () => L.T("Grün abgestuft: hell nach Plus, dunkel nach Minus")),
+        new(ToleranceBand.GreenShades, () => L.T("Grün abgestuft: hell nach Plus, dunkel nach Minus")),
         new(ToleranceBand.None, () => L.T("Nicht zeigen: ohne Grün, Verlauf ab null")),
     ];
 
@@ -569,8 +569,7 @@ public sealed partial class MainViewModel : ObservableObject
             (m.M00 * m.M11 - m.M01 * m.M10) / det, Vec3d.Zero);
         // The inverse translation is the rotated original one negated, -R⁻¹·T, so applying the
         // inverse after m returns every point to where it started.
-        inverse.T = inverse.Rotate(m.T) * -1d;
-        return inverse;
+        return inverse with { T = inverse.Rotate(m.T) * -1d };
     }
 
     /// <summary>Report of one alignment step: how far it moved the data and the matrices.</summary>

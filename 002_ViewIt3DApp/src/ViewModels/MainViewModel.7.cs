@@ -68,6 +68,10 @@ public sealed partial class MainViewModel : ObservableObject
     internal async Task<string> PanelHideForTestAsync(string stem)
     {
         var text = new StringBuilder();
+        // The open panel, whether the colour map shows, and which objects are shown.
+        string PanelStateText() =>
+            $"Panel „{ActivePanel}“, Farbkarte {(DeviationDisplayed ? "an" : "aus")}, sichtbar: "
+            + string.Join(", ", Objects.Where(o => o.Visible).Select(o => o.Name));
         ActivePanel = "Deviation";
         // The delays give the UI time to apply each panel switch before the state is read or a
         // screenshot is taken.
@@ -295,7 +299,7 @@ public sealed partial class MainViewModel : ObservableObject
     /// Without a recorded start, or for an object no longer in the scene, the base pose serves as
     /// both pose and base.
     /// </summary>
-    private (RigidTransform op, RigidTransform basePose) AlignStartOf(SceneObjectViewModel o) =>
+    private (RigidTransform Pose, RigidTransform Base) AlignStartOf(SceneObjectViewModel o) =>
         _alignStart.TryGetValue(o, out var s) && Objects.Contains(o)
             ? s : (o.Model.BasePose, o.Model.BasePose);
 
@@ -313,7 +317,7 @@ public sealed partial class MainViewModel : ObservableObject
             _stats = null;
             DeviationSummary = "";
             UpdateLegend();
-            AfterTransform(refresh: false);
+            AfterTransform(false);
             _viewport.Invalidate();
         }));
     }
@@ -469,11 +473,11 @@ public sealed partial class MainViewModel : ObservableObject
     /// aber mit unabhängiger Toleranz nach außen und nach innen – ein Guss darf einen Zehntel mehr haben
     /// als er fehlen.</summary>
     internal static Color DeviationColor(double d, double toleranceAbove, double toleranceBelow, double colorRange)
-        => DeviationColor(d, toleranceAbove, toleranceBelow, colorRange, colorRange, ToleranceBand.Binary);
+        => DeviationColor(d, toleranceAbove, toleranceBelow, colorRange, colorRange, ToleranceBand.Green);
 
     /// <summary>Heatmap-Farbe je Abweichung: innerhalb der Toleranz Grüntöne (bei
-    /// <see cref="ToleranceBand.Binary"/> ein einheitlicher Ton), darüber von Gelb über Orange nach Rot,
-    /// darunter von Mintgrün über Blau nach Navy. Mit <see cref="ToleranceBand.ThreeColors"/> entfällt
+    /// <see cref="ToleranceBand.Green"/> ein einheitlicher Ton), darüber von Gelb über Orange nach Rot,
+    /// darunter von Mintgrün über Blau nach Navy. Mit <see cref="ToleranceBand.None"/> entfällt
     /// das Toleranzband. Toleranz und Bereich lassen sich je Seite getrennt setzen;
     /// <c>DeviationColorSteps</c> stuft den Verlauf außerhalb der Toleranz ab.</summary>
     internal static Color DeviationColor(double d, double toleranceAbove, double toleranceBelow,
@@ -487,7 +491,7 @@ public sealed partial class MainViewModel : ObservableObject
         var blau = (0.15, 0.55, 0.95);
         var navy = (0.12, 0.18, 0.80);
 
-        bool threeColor = band == ToleranceBand.ThreeColors;
+        bool threeColor = band == ToleranceBand.None;
         // The 1e-9 floor keeps d / tol and −d / tolB finite when a tolerance is zero or negative.
         double tol = Math.Max(toleranceAbove, 1e-9), tolB = Math.Max(toleranceBelow, 1e-9);
         // With three colours the band has zero width, so every value goes to the outer gradients.
@@ -495,7 +499,7 @@ public sealed partial class MainViewModel : ObservableObject
         if (threeColor)
             tol = tolB = 0;
         else if (d <= tol && d >= -tolB)
-            return band == ToleranceBand.Binary
+            return band == ToleranceBand.Green
                 ? Lerp(rauch, rauch, 0)
                 : d >= 0
                     ? Lerp(rauch, (0.74, 0.96, 0.60), d / tol)

@@ -167,7 +167,7 @@ public sealed partial class MainViewModel : ObservableObject
         window.Refine = false;
         await window.ApplyAsync();
         text.AppendLine($"Exakte Punkte: größter Versatz gegen die wahre Lage "
-            + $"{(Measured.Model.Pose.After(truth.Inverted()).Apply(axis) - axis).Length:0.0000} mm");
+            + $"{(Measured.Model.Pose.After(truth.Inverted() ?? RigidTransform.Identity).Apply(axis) - axis).Length:0.0000} mm");
         text.AppendLine("Anzeige danach: " + window.ResultSummary);
         await Task.Delay(800);
         RealWindowShot(window, stem + "_ergebnis.png");
@@ -186,13 +186,13 @@ public sealed partial class MainViewModel : ObservableObject
         text.AppendLine("Mit 1 mm Klick-Fehler: " + window.ResultSummary);
         await window.ApplyAsync();
         text.AppendLine($"1 mm Klick-Fehler, ohne Best-Fit: Versatz bis "
-            + $"{(Measured.Model.Pose.After(truth.Inverted()).Apply(axis) - axis).Length:0.000} mm");
+            + $"{(Measured.Model.Pose.After(truth.Inverted() ?? RigidTransform.Identity).Apply(axis) - axis).Length:0.000} mm");
         // Reverting makes the best-fit run start from the same pose as the run without it.
         window.Revert();
         window.Refine = true;
         await window.ApplyAsync();
         text.AppendLine($"1 mm Klick-Fehler, mit Best-Fit: Versatz bis "
-            + $"{(Measured.Model.Pose.After(truth.Inverted()).Apply(axis) - axis).Length:0.000} mm");
+            + $"{(Measured.Model.Pose.After(truth.Inverted() ?? RigidTransform.Identity).Apply(axis) - axis).Length:0.000} mm");
         text.AppendLine("Anzeige danach: " + window.ResultSummary);
 
         window.Close();

@@ -26,6 +26,11 @@ public sealed partial class MainViewModel : ObservableObject
         // Waits until rendering settles before capturing, so each shot shows the properties just
         // set.
         async Task<string> Shot(string name) { await SettleAsync(); return ViewportShot(stem + "_display_" + name); }
+        async Task SettleAsync()
+        {
+            _viewport.Invalidate();
+            await _viewport.WaitForFullDetailAsync(TimeSpan.FromSeconds(5));
+        }
 
         _viewport.FitAll();
         // Every pixel comparison assumes the camera stays as fitted here.
@@ -142,7 +147,7 @@ public sealed partial class MainViewModel : ObservableObject
             var again = Objects.FirstOrDefault(o => o.Model.HasPoints);
             // An empty string from reading means no error.
             Must("Szenendatei behält Färbung, Farbskala und Rückseitenfarbe",
-                read.Length == 0 && again?.Model is { PointColors: PointColorMode.Intensity, ColorScale: ColorScale.Banded } && BackfaceComplementary,
+                read.Length == 0 && again?.Model is { PointColors: PointColorMode.Intensity, ColorScale: ColorScale.Viridis } && BackfaceComplementary,
                 $"„{read}“ {again?.Model.PointColors} {again?.Model.ColorScale}");
             // Das Panel mit der Farbwahl einmal echt belauchen; die Schaltfläche bleibt zu.
             if (again is not null)
@@ -171,9 +176,9 @@ public sealed partial class MainViewModel : ObservableObject
             ToleranceBand = ToleranceBand.Green;
             var off = await Shot("band_gruen");
             var within = _stats.InTolerancePercent;
-            ToleranceBand = ToleranceBand.Graduated;
+            ToleranceBand = ToleranceBand.GreenShades;
             var orange = await Shot("band_abgestuft");
-            ToleranceBand = ToleranceBand.Off;
+            ToleranceBand = ToleranceBand.None;
             var none = await Shot("band_ohne");
             Must("Abgestuftes Band ändert das Bild", DifferentPixels(off, orange) > 0, $"{DifferentPixels(off, orange):N0} Bildpunkte");
             Must("Ohne Band ändert das Bild", DifferentPixels(off, none) > 0 && DifferentPixels(orange, none) > 0, $"{DifferentPixels(off, none):N0} Bildpunkte");
@@ -187,7 +192,7 @@ public sealed partial class MainViewModel : ObservableObject
             // Mit Band liegt die Tönung zwischen Hellgrün und dem, was der Band-Farbwähler verlangt.
             ToleranceBand = ToleranceBand.Green;
             var centre = DeviationColor(0.0);
-            ToleranceBand = ToleranceBand.Graduated;
+            ToleranceBand = ToleranceBand.GreenShades;
             // ±0.29 lies just inside the 0.3 tolerance, so both samples fall within the band.
             var heller = DeviationColor(0.29);
             var dunkler = DeviationColor(-0.29);
@@ -225,11 +230,11 @@ public sealed partial class MainViewModel : ObservableObject
             await Task.Delay(300);
             if (Application.Current.MainWindow is { } mainWindow) RealWindowShot(mainWindow, stem + "_bereich_panel.png");
             var rangeFile = stem + "_bereich.vit3d";
-            ToleranceBand = ToleranceBand.Graduated;
+            ToleranceBand = ToleranceBand.GreenShades;
             WriteSceneFile(rangeFile);
             // Reads the file directly, leaving the open scene as it is.
             var rangeRead = SceneFile.Read(rangeFile);
-            Must("Szenendatei schreibt Bereich und Band", rangeRead.Deviation.Range == 1 && rangeRead.Deviation.RangeBelow == 2 && rangeRead.Deviation.Band == ToleranceBand.Graduated, "");
+            Must("Szenendatei schreibt Bereich und Band", rangeRead.Deviation.Range == 1 && rangeRead.Deviation.RangeBelow == 2 && rangeRead.Deviation.Band == ToleranceBand.GreenShades, "");
             // „Range“ gilt für beide Seiten gleich und löscht eine abweichende Einstellung wieder.
             Range = 1;
             Must("„Range“ setzt beide Seiten gleich", RangeBelow == -1 && RangeAbove == 1, "");
@@ -261,6 +266,13 @@ public sealed partial class MainViewModel : ObservableObject
         var before = Objects.ToList();
 
         bool Must(string what, bool ok, string detail) { text.AppendLine($"{(ok ? "      " : "FALSCH")}   {what}  {detail}"); return ok; }
+        // The drop starts its loads on the dispatcher; this waits until they have started and ended.
+        async Task DropFilesAsync()
+        {
+            do
+                await Task.Delay(100);
+            while (IsLoading);
+        }
 
         Must("Zu Beginn keine Gruppe", !HasSceneGroups, string.Empty);
         // Eine Datei allein: keine Gruppe.
@@ -342,7 +354,7 @@ public sealed partial class MainViewModel : ObservableObject
         CadEdges = false;
         CadHiddenEdges = false;
         MeshLines = false;
-        Shading = ShadingMode.Raw;
+        Shading = ShadingMode.Shaded;
         _viewport.FitAll();
         _viewport.UserMovedCamera = true;
 
@@ -378,12 +390,12 @@ public sealed partial class MainViewModel : ObservableObject
 
         // Nur Kanten, ohne und mit verdeckten.
         CadHiddenEdges = false;
-        Shading = ShadingMode.WireframeOnly;
+        Shading = ShadingMode.Wireframe;
         var (lineOnly, lineMs) = await Stufe("nur_kanten");
         CadHiddenEdges = true;
         var (lineHidden, lineHiddenMs) = await Stufe("nur_kanten_verdeckt");
         text.AppendLine($"        Nur Kanten, verdeckte dazu: {DifferentPixels(lineOnly, lineHidden):N0} Bildpunkte geändert");
-        Shading = ShadingMode.Raw;
+        Shading = ShadingMode.Shaded;
         CadHiddenEdges = false;
 
         // Jedes zweite Teil aus, ein Teil hervorgehoben, Schnitt mit Kanten.

@@ -1,3 +1,4 @@
+using System.IO;
 using System.Windows;
 using System.Windows.Input;
 using System.Text;
@@ -38,7 +39,7 @@ public sealed partial class MainViewModel
             var f = cols.Split(' ', StringSplitOptions.RemoveEmptyEntries);
             // A short line or a number that doesn't parse throws and ends the whole run.
             double Num(int i) => double.Parse(f[i], ci);
-            if (f[0] == "CadFaces") { sb.Append(await CadFacesForTestAsync(int.Parse(f[1], System.Globalization.CultureInfo.InvariantCulture))); continue; }
+            if (f[0] == "CadFaces") { sb.Append(await ProbeCadFacesAsync(int.Parse(f[1], System.Globalization.CultureInfo.InvariantCulture))); continue; }
             if (f[0] == "Mitte")
             {
                 SetGeometryTool(Enum.Parse<GeometryKind>(f[1]), true);
@@ -121,11 +122,11 @@ public sealed partial class MainViewModel
             HandleKey(Key.Z, ModifierKeys.Control);
             sb.AppendLine($"Strg+Z: {GeometryItems.Count}, Linien {_renderer.GeometryLines.Count}");
         }
-        var first = GeometryItems.FirstOrDefault(i => i.Element.Kind == GeometryKind.Planar);
+        var first = GeometryItems.FirstOrDefault(i => i.Element.Kind == GeometryKind.Plane);
         if (first is not null)
         {
             GeometryByPoints = true;
-            SetGeometryTool(GeometryKind.Planar, true);
+            SetGeometryTool(GeometryKind.Plane, true);
             var ef = first.Element;
             var fo = ef.Center - origin;
             // Half-edge of the hand-placed square is capped by both the plane and the scene; HalfU
@@ -151,14 +152,14 @@ public sealed partial class MainViewModel
                 }
             }
             sb.AppendLine($"Von Hand: {ProbeText}");
-            HandleKey(Key.Back);
+            HandleKey(Key.Back, ModifierKeys.None);
             sb.AppendLine($"Rücktaste: {ProbeText}");
             _viewport.SaveScreenshot(stem + "_geo_hand.png");
-            HandleKey(Key.Enter);
+            HandleKey(Key.Enter, ModifierKeys.None);
             var ah = GeometryItems[^1].Element;
             sb.AppendLine($"Übernommen: {Distances(ah)}");
             sb.AppendLine(string.Create(ci, $"Gegen die Ebene aus dem Klick: Abstand {GeometryRelation.Between(ef, ah).Distance:0.00000}, Winkel {GeometryRelation.Between(ef, ah).AngleDegrees:0.0000}°"));
-            HandleKey(Key.Escape);
+            HandleKey(Key.Escape, ModifierKeys.None);
             sb.AppendLine($"Esc: Werkzeug {(_geometryTool is null ? "aus" : "an")}");
             GeometryByPoints = false;
         }

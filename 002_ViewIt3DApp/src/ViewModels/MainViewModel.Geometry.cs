@@ -83,108 +83,6 @@ public sealed partial class MainViewModel
         UpdateGeometryRelation();
     }
 
-    private async Task<string> CadFacesForTestAsync(int perKind)
-    {
-        var result = await _analysisModule.FitCadObjectAsync(perKind);
-        if (result.Status != AnalysisModuleStatus.Completed)
-        {
-            return $"ELEMENTS_FAIL {result.Status}";
-        }
-        // Counts are ordered by kind, so the line reads the same on every run for the same result.
-        var counts = result.GeometryElements
-            .GroupBy(e => e.Kind)
-            .OrderBy(g => g.Key)
-            .Select(g => $"{g.Key}={g.Count()}");
-        return $"ELEMENTS_OK {string.Join(" ", counts)} gesamt={result.GeometryElements.Count}";
-    }
-
-    internal async Task<string> GeometryForTestAsync(string stem, string casesFile)
-    {
-        // The same temp file is overwritten on every run.
-        var file = Path.Combine(Path.GetTempPath(), "viewit3d-geodemo.e57");
-        await GenerateDemoPointCloud(file, casesFile);
-        await LoadAsync(file);
-
-        var result = await _analysisModule.FitCurrentObjectAsync();
-        if (result.Status != AnalysisModuleStatus.Completed)
-        {
-            return "NO_GEOMETRY";
-        }
-        ApplySceneGeometry(result.GeometryElements.Select(e => new SceneGeometry
-        {
-            Kind = e.Kind,
-            Center = new[] { e.Center.X, e.Center.Y, e.Center.Z },
-            Axis = new[] { e.Axis.X, e.Axis.Y, e.Axis.Z },
-            U = new[] { e.U.X, e.U.Y, e.U.Z },
-            Radius = e.Radius,
-            MinorRadius = e.MinorRadius,
-            HalfU = e.HalfU,
-            HalfV = e.HalfV,
-            Height = e.Height,
-            ArcDegrees = e.ArcDegrees,
-            Rms = e.Rms,
-            MaxError = e.MaxError,
-            PointCount = e.PointCount,
-            OfferedCount = e.OfferedCount
-        }).ToList());
-
-        // If VIEWIT_GEO_PICK is missing or not a number, 1 element is picked, and values below 1
-        // also become 1. With "3", the first three elements are picked one after another.
-        var wanted = Math.Max(1, int.TryParse(Environment.GetEnvironmentVariable("VIEWIT_GEO_PICK"), out var w) ? w : 1);
-        var text = new StringBuilder();
-        text.AppendLine($"{GeometryItems.Count} Elemente, {_geometryGroups.Count} Arten");
-
-        for (var number = 1; number <= wanted; number++)
-        {
-            // If there are fewer elements than requested, the loop stops early.
-            if (number > GeometryItems.Count)
-            {
-                break;
-            }
-            GeometryItems[number - 1].Picked = true;
-            var relation = _geometryRelation;
-            text.AppendLine($"#{number}: {string.Join(" + ", _pickOrder.Select(p => p.DisplayName))}" +
-                $"  |  {relation?.Title ?? "-"}" +
-                $"  |  Abstand {relation?.DistanceText ?? "-"}  Winkel {relation?.AngleText ?? "-"}");
-        }
-
-        text.AppendLine($"Baum: {GeometryRowsText()}");
-        var first = GeometryItems[0];
-        var selectedKind = first.Element.Kind;
-
-        // Knoten := Art weghaken schaltet alle Elemente dieser Art aus, Element wieder an für die nächsten Tests.
-        var group = GeometryGroup(selectedKind);
-        // The kind is switched off and on, then collapsed and expanded, so later tests start from
-        // the same tree state.
-        group.VisibleState = false;
-        text.AppendLine($"Knoten {group.Name} aus: {AllElementsOnText()}; Baum {GeometryRowsText()}");
-        group.VisibleState = true;
-        group.IsExpanded = false;
-        text.AppendLine($"Knoten {group.Name} zu: {GeometryRowsText()}, Bild {AllElementsOnText()}");
-        group.IsExpanded = true;
-
-        // Richtigen Vergleich erwartet : der Wert muss mit dem Abstand selbst übereinstimmen.
-        if (result.Comparison is { } comparison && result.Measurement is not null)
-        {
-            // The comparison is counted as equal when the two values are within 1e-6 m of each
-            // other.
-            var direct = DistanceHandler.Evaluate(_scene, result.Measurement);
-            text.AppendLine($"Vergleich {comparison.PointModelLabel} - {comparison.GeometryLabel}: " +
-                $"case {comparison.PointModelValue:0.0000} m, rechnen {direct.Distance:0.0000} m, " +
-                $"gleich {Math.Abs(direct.Distance - comparison.PointModelValue) < 1e-6}");
-        }
-
-        var window = Application.Current.MainWindow as MainWindow;
-        if (window is not null)
-        {
-            // The short wait lets the list view update before it is read and captured.
-            await Task.Delay(150);
-            text.Append(window.GeometryListForTest());
-            RealWindowShot(window, stem + "_geo_liste.png");
-        }
-        return text.ToString();
-    }
-
     /// <summary>
     /// A group is shown as "[Name zu 3 an]", with "halb" when VisibleState is null. An item gets
     /// "-aus" when hidden and "*" when picked.
@@ -394,7 +292,7 @@ public sealed partial class MainViewModel
             }
             // Die Deviation nach dem Ziehen rechnen, sonst steht der Zweig nach dem Loslassen kurz auf leer 
             // und füllt sich erst beim nächstne Umschalten nach.
-            AfterTransform();
+            AfterTransform(false);
             return;
         }
 
@@ -413,9 +311,9 @@ public sealed partial class MainViewModel
         RememberAlignStart(before);
         // Verschieben und drehen können sich am selben Objekt abwechseln : was null ist, wird zum Schritt vom Anfang, 
         // sonst ist die Marke veraltet und die letzte Zahl steht im Bild, bis im Menü erneut gewählt wird.
-        RememberFieldStep(_gizmoMove, before, PushPoseUndo(before, _gizmoText));
+        RememberFieldStep(_gizmoMove, before, PushPoseUndo(before, _gizmoText, false));
         StatusText = L.F("{0}. Strg+Z nimmt es zurück.", _gizmoText);
-        AfterTransform();
+        AfterTransform(false);
     }
 
     /// <summary>
@@ -438,7 +336,7 @@ public sealed partial class MainViewModel
         text.AppendLine($"Ausgewählt: {string.Join(", ", SelectedObjects.Select(o => o.Name))} (links: {picked.Name})");
 
         // The Transform panel has to be open, otherwise GizmoCenterNow returns null.
-        OpenPanel(ToolPanels.Transform);
+        ActivePanel = "Transform";
         await Task.Delay(200);
         if (window is not null)
         {
@@ -454,20 +352,18 @@ public sealed partial class MainViewModel
         }
 
         // Two undos, one for the move click and one for the rotation click.
-        ExecuteUndo();
-        ExecuteUndo();
+        UndoLast();
+        UndoLast();
         text.AppendLine($"Zurückgenommen: {StatusText}");
 
-        foreach (var model in _viewport.Models.Values)
+        // The poses after the undos: both objects are back where they started.
+        foreach (var o in SelectedObjects)
         {
-            if (model.Role == SceneRole.Workpiece)
-            {
-                text.AppendLine(ObjectText(model));
-            }
+            text.AppendLine($"{o.Name}: Lage {(o.Model.Pose.IsIdentity ? "wie in der Datei" : AffineMatrixParser.Format(o.Model.Pose))}");
         }
         window?.ShowGizmoForTest(null);
         SelectRows([]);
-        OpenPanel(ToolPanels.None);
+        ActivePanel = "";
         return text.ToString();
     }
 
@@ -576,7 +472,7 @@ public sealed partial class MainViewModel
         {
             RemoveWithUndo(file.Members.ToList());
         }
-    }, null, true);
+    }, viewAction: true);
 
     /// <summary>Den gewählten Objekten im Baum einen Rahmen geben, immer über alle gewählten.</summary>
     public ICommand NewGroupCommand => _newGroupCommand ??= new RelayCommand(
@@ -602,7 +498,7 @@ public sealed partial class MainViewModel
         {
             RemoveWithUndo(group.Members.ToList());
         }
-    }, null, true);
+    }, viewAction: true);
 
     /// <summary>Doppelklick darauf macht den Namen einzeln änderbar.</summary>
     public ICommand RenameGroupCommand => _renameGroupCommand ??= new RelayCommand(p =>

@@ -27,6 +27,23 @@ public sealed partial class MainViewModel
         var rows = new List<object>(Objects.Count + byGroup.Count + byScan.Count);
         var groups = new List<SceneGroupViewModel>(byGroup.Count);
         var scans = new List<ScanFileViewModel>(byScan.Count);
+        var filesAdded = new HashSet<ScanFileViewModel>();
+        // An object of a file brings the file's row at the place of its first member; an expanded
+        // file lists all its members right below that row, a collapsed one none.
+        void AddSceneRow(SceneObjectViewModel o)
+        {
+            if (o.ScanFile is not { } file)
+            {
+                rows.Add(o);
+                return;
+            }
+            if (!filesAdded.Add(file))
+                return;
+            file.SetMembers(byScan[file]);
+            rows.Add(file);
+            if (file.IsExpanded)
+                rows.AddRange(byScan[file]);
+        }
         foreach (var o in Objects)
             if (o.Group is { } group)
             {
@@ -162,24 +179,30 @@ public sealed partial class MainViewModel
         Check("Teileliste ohne Sichtbarkeit, Vereinfachen und STEP", !drawing.IsAssembly);
         Selected = drawing;
         CadEdges = false;
-        Shading = ShadingMode.Standard;
+        Shading = ShadingMode.Shaded;
         _viewport.FitAll();
         _viewport.AnimateToRegion(14);
         await Task.Delay(800);
+        // Each picture waits for the full detail, so two pictures of the same scene are equal.
+        async Task<string> ViewportShotAsync(string name)
+        {
+            await _viewport.WaitForFullDetailAsync(TimeSpan.FromSeconds(10));
+            return ViewportShot(stem + "_layer_" + name);
+        }
         _viewport.UserMovedCamera = true;                   // damit kein Fit das Bild wegrechnet
 
         // Ein zweiter Abzug der unveränderten Szene muss gleich sein: so
         // erkennt die Abnahme jede Änderung, indem sie beide Bilder vergleicht.
-        var start = await ViewportShot("start");
+        var start = await ViewportShotAsync("start");
         // Two shots of an unchanged scene must be identical; otherwise the pixel comparisons below
         // would not show real changes.
-        var k = await ViewportShot("kontrolle");
+        var k = await ViewportShotAsync("kontrolle");
         var rauschen = DifferentPixels(start, k);
         Check($"Zweites Bild ohne Änderung: {rauschen:N0} Bildpunkte", rauschen == 0);
 
         // Der Schalter für die CAD-Kanten ändert nichts an der Zeichnung.
         CadEdges = true;
-        var kanten = await ViewportShot("kanten_an");
+        var kanten = await ViewportShotAsync("kanten_an");
         var kantenUnterschied = DifferentPixels(start, kanten);
         Check($"Schalter CAD-Kanten ändert die Zeichnung nicht: {kantenUnterschied:N0} Bildpunkte", kantenUnterschied == 0);
         CadEdges = false;
@@ -189,26 +212,26 @@ public sealed partial class MainViewModel
             .OrderByDescending(p => LayerSize(drawing, p))
             .First();
         biggest.Visible = false;
-        var weg = await ViewportShot("aus");
+        var weg = await ViewportShotAsync("aus");
         var aus = DifferentPixels(start, weg);
         // Besides a changed picture, the layer's index must also appear in the model's hidden set.
         Check($"Layer „{biggest.Name}“ aus: {aus:N0} Bildpunkte geändert", aus > 0 && drawing.Model.HiddenParts.Contains(biggest.Index));
         biggest.Visible = true;
-        var wieder = await ViewportShot("wieder_an");
+        var wieder = await ViewportShotAsync("wieder_an");
         var zurueck = DifferentPixels(start, wieder);
         Check($"Wieder an: {zurueck:N0} Bildpunkte anders als zu Beginn", zurueck == 0);
 
         // Alle aus gleicht der Augenknopf „Objekt aus“; wieder an stellt genau die vorigen Layer her.
         var vorher = drawing.Parts.Where(p => p.Visible).Select(p => p.Index).ToList();
         drawing.SetPartsVisible(vorher, false);
-        var alleAus = await ViewportShot("alle_aus");
+        var alleAus = await ViewportShotAsync("alle_aus");
         drawing.Visible = false;
-        var objektAus = await ViewportShot("objekt_aus");
+        var objektAus = await ViewportShotAsync("objekt_aus");
         var gleich = DifferentPixels(alleAus, objektAus);
         Check($"Alle Layer aus wie Objekt aus: {gleich:N0} Bildpunkte", gleich == 0);
         drawing.Visible = true;
         drawing.SetPartsVisible(vorher, true);
-        var allesWieder = await ViewportShot("alle_wieder_an");
+        var allesWieder = await ViewportShotAsync("alle_wieder_an");
         var zurueckAlle = DifferentPixels(start, allesWieder);
         Check($"Alle wieder an: {zurueckAlle:N0} Bildpunkte anders als zu Beginn", zurueckAlle == 0);
 

@@ -5,6 +5,7 @@ using ViewIt3D.App.Mvvm;
 using ViewIt3D.App.Rendering;
 using ViewIt3D.Core.Analysis;
 using ViewIt3D.Core.Export;
+using ViewIt3D.Core.Geometry;
 using ViewIt3D.Core.Import;
 
 namespace ViewIt3D.App.ViewModels;

@@ -461,8 +461,7 @@ public sealed partial class MainViewModel : ObservableObject
         var extentZ = expected.Max(b => b.ZMax) - expected.Min(b => b.ZMin);
         // The scene bounds must match the span of all boxes to within 0.001 on each axis.
         Check(FormattableString.Invariant(
-                $"Hülle {size.X:0.0000} × {size.Y:0.0000} × {size.Z:0.0000}, " +
-                $"aus dem Text {extentX:0.0000} × {extentY:0.0000} × {extentZ:0.0000}"),
+                $"Hülle {size.X:0.0000} × {size.Y:0.0000} × {size.Z:0.0000}, aus dem Text {extentX:0.0000} × {extentY:0.0000} × {extentZ:0.0000}"),
             Math.Abs(size.X - extentX) < 0.001
             && Math.Abs(size.Y - extentY) < 0.001 && Math.Abs(size.Z - extentZ) < 0.001);
 

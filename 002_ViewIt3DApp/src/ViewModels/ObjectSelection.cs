@@ -53,11 +53,14 @@ internal sealed class ObjectSelection
     /// </summary>
     public bool Any => SelectedTriangles > 0 || SelectedPoints > 0;
 
-    public void Count()
+    /// <summary>Counts the selected triangles and points anew and returns both counts.</summary>
+    public (long Triangles, long Points) Count()
     {
         SelectedTriangles = Triangles.Count(static s => s);
         // Summed as a long over every chunk's flags; an empty PointFlags gives 0.
         SelectedPoints = PointFlags.Sum(static f => f.LongCount(static s => s));
+        Owner.SelectionCount = SelectedTriangles + SelectedPoints;
+        return (SelectedTriangles, SelectedPoints);
     }
 
     /// <summary>

@@ -423,12 +423,12 @@ public sealed class SceneObjectViewModel : ObservableObject, IVisibilityItem
             void Add(PointColorMode mode, Func<string> text) => list.Add(new Choice<int>((int)mode, text));
             if (Model.HasColor) Add(PointColorMode.Rgb, () => L.T("Farbe (RGB)"));
             if (Model.HasIntensity) Add(PointColorMode.Intensity, () => L.T("Intensität"));
-            if (Model.HasIntensity) Add(PointColorMode.IntensityRgb, () => L.T("Intensität in Farbe"));
+            if (Model.HasIntensity) Add(PointColorMode.IntensityColored, () => L.T("Intensität in Farbe"));
             Add(PointColorMode.Height, () => L.T("Höhe"));
             Add(PointColorMode.HeightContours, () => L.T("Höhe mit Höhenlinien"));
             Add(PointColorMode.Depth, () => L.T("Tiefe (nah warm, fern kalt)"));
             if (Model.HasClassification) Add(PointColorMode.Classification, () => L.T("Klassifikation"));
-            Add(PointColorMode.Single, () => L.T("Einheitlich"));
+            Add(PointColorMode.Uniform, () => L.T("Einheitlich"));
             return list;
         }
     }
@@ -451,8 +451,8 @@ public sealed class SceneObjectViewModel : ObservableObject, IVisibilityItem
         new(-1, () => L.T("Wie in den Einstellungen")), new((int)ColorScale.Turbo, "Turbo"),
         new((int)ColorScale.Rainbow, () => L.T("Regenbogen (Messtechnik)")),
         new((int)ColorScale.Viridis, "Viridis"),
-        new((int)ColorScale.Terrain, () => L.T("Kalt – Warm")),
-        new((int)ColorScale.Grayscale, () => L.T("Graustufen")),
+        new((int)ColorScale.CoolWarm, () => L.T("Kalt – Warm")),
+        new((int)ColorScale.Gray, () => L.T("Graustufen")),
     ];
     public int ColorScaleChoice
     {
@@ -541,6 +541,8 @@ public sealed class SceneObjectViewModel : ObservableObject, IVisibilityItem
     public int ColorScaleChoiceForSelection { get => ColorScaleChoice; set { foreach (var o in WithPeers().Where(o => o.HasColorScale)) o.ColorScaleChoice = value; } }
     /// <summary>Only models with meshes can be translucent.</summary>
     public bool CanBeTransparent => Model.HasMeshes;
+    /// <summary>Triangles and points of this object selected with the selection tools.</summary>
+    public long SelectionCount { get; internal set; }
     /// <summary>
     /// The floor keeps the swatch visible: at transparency 0.95 its opacity is 0.25, not 0.05.
     /// </summary>

@@ -1,10 +1,8 @@
 using System.Windows;
 using System.Windows.Input;
 using System.Windows.Controls.Primitives;
-using ViewIt3D.App.Configuration;
 using ViewIt3D.App.ViewModels;
 using ControlTextBox = System.Windows.Controls.TextBox;
-using ControlComboBox = System.Windows.Controls.ComboBox;
 
 namespace ViewIt3D.App.Views;
 

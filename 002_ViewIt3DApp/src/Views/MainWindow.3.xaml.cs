@@ -6,6 +6,7 @@ using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Media.Media3D;
 using ViewIt3D.App.ViewModels;
+using ViewIt3D.Core.Analysis;
 using Wpf.Ui.Appearance;
 using Wpf.Ui.Controls;
 using CheckBox = System.Windows.Controls.CheckBox;
@@ -72,6 +73,46 @@ public partial class MainWindow : FluentWindow
         PartListMenu.IsOpen = false;
         return names;
     }
+
+    /// <summary>Pixel of the gizmo part that ShowGizmoForTest found, and that part.</summary>
+    private (int X, int Y)? _gizmoPixel;
+    private GizmoPart? _gizmoShown;
+
+    /// <summary>Test hook: moves the pointer over one part of the transform gizmo (null: away
+    /// from it), the way the user's mouse does.</summary>
+    internal void ShowGizmoForTest(GizmoPart? part)
+    {
+        _gizmoShown = part;
+        _gizmoPixel = null;
+        if (part is not { } wanted)
+        {
+            _viewport.LeaveForTest();
+            return;
+        }
+        (int width, int height) = _viewport.PixelSize;
+        for (int y = 0; y < height && _gizmoPixel is null; y += 2)
+        {
+            for (int x = 0; x < width && _gizmoPixel is null; x += 2)
+            {
+                if (_viewport.GizmoPartAtForTest(x, y) == wanted) _gizmoPixel = (x, y);
+            }
+        }
+        if (_gizmoPixel is var (px, py)) _viewport.MouseMoveForTest(px, py);
+    }
+
+    /// <summary>Test hook: clicks the part that ShowGizmoForTest pointed at; without
+    /// <paramref name="duringHover"/> the pointer leaves first.</summary>
+    internal void ClickGizmoForTest(bool duringHover)
+    {
+        if (_gizmoPixel is not var (x, y)) return;
+        if (!duringHover) _viewport.LeaveForTest();
+        _viewport.ClickForTest(x, y);
+    }
+
+    /// <summary>Test hook: the part shown and the pixel it was clicked at.</summary>
+    internal string GizmoForTest() => _gizmoPixel is var (x, y)
+        ? $"Gizmo {_gizmoShown}: Klick bei {x}, {y} auf {_viewport.GizmoPartAtForTest(x, y)}{Environment.NewLine}"
+        : $"Gizmo {_gizmoShown}: nicht im Bild{Environment.NewLine}";
 
     // ---- part-list marking --------------------------------------------------
 
@@ -258,6 +299,22 @@ public partial class MainWindow : FluentWindow
         }
     }
 
+    /// <summary>The window's Undo (Strg+Z outside text boxes, or routed from a test) takes the
+    /// same way as the key.</summary>
+    private void Undo_Executed(object sender, ExecutedRoutedEventArgs e)
+    {
+        _viewModel.HandleKey(Key.Z, ModifierKeys.Control);
+    }
+
+    /// <summary>The row's entry „Farbe …“ opens the row's colour window.</summary>
+    private void ColorItem_Click(object sender, RoutedEventArgs e)
+    {
+        if (sender is FrameworkElement { DataContext: SceneObjectViewModel row })
+        {
+            row.ColorPickerOpen = true;
+        }
+    }
+
     // ---- drag & drop --------------------------------------------------------
 
     private void OnDragOver(object sender, DragEventArgs e)
@@ -311,7 +368,7 @@ public partial class MainWindow : FluentWindow
         if (paths != null)
         {
             // Dropped files are appended to the current scene rather than replacing it.
-            _viewModel.LoadFiles(paths, append: true);
+            _viewModel.LoadFiles(paths, dropped: true);
         }
         else if (text != null)
         {

@@ -8,6 +8,7 @@ using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Automation.Peers;
 using System.Windows.Automation.Provider;
+using System.Windows.Controls.Primitives;
 using ViewIt3D.App.Rendering;
 using ViewIt3D.App.ViewModels;
 using Wpf.Ui.Controls;
@@ -60,7 +61,7 @@ public partial class MainWindow : FluentWindow
         // previous one into a double-click.
         await Task.Delay((int)NativeMethods.GetDoubleClickTime() + 50);
 
-        var many = Enumerable.Range(1, 25).Select(i => RecentTestPath(file, i)).ToArray();
+        var many = Enumerable.Range(1, 25).Select(i => PlaceholderPath(file, i)).ToArray();
         // Gives 20 entries, with the real file last. The menu must list every one, in order, each
         // carrying its own path.
         _viewModel.SetRecentForTest([.. many.Take(19), file]);
@@ -82,7 +83,7 @@ public partial class MainWindow : FluentWindow
 
         _viewModel.SetRecentForTest(new[] { longPath, file });
         await Task.Delay(300);
-        var startText = FindPathText(EmptyState, longPath);
+        var startText = Label(EmptyState, longPath);
         ClickButton(RecentButton);
         await Task.Delay(300);
 
@@ -141,5 +142,16 @@ public partial class MainWindow : FluentWindow
         log.AppendLine($"Schalter wieder an: Eintrag im Bild {FindRecentEntry(file) is not null}, Knopf wählbar {RecentButton.IsEnabled}, Startliste {_viewModel.RecentFilesStart.Count}");
 
         return log.ToString();
+    }
+
+    /// <summary>The start screen's button for a recent file, or null when it shows none.</summary>
+    private ButtonBase? FindRecentEntry(string file) =>
+        All<ButtonBase>(EmptyState).FirstOrDefault(b => b.IsVisible && b.CommandParameter as string == file);
+
+    /// <summary>Presses a button through its automation peer, as a screen reader does; no button, no press.</summary>
+    private static void ClickButton(ButtonBase? button)
+    {
+        if (button != null && UIElementAutomationPeer.CreatePeerForElement(button)?.GetPattern(PatternInterface.Invoke) is IInvokeProvider invoker)
+            invoker.Invoke();
     }
 }

@@ -102,18 +102,8 @@ public partial class MainWindow :FluentWindow
             _viewport.UserMovedCamera=true;
             _viewport.Invalidate();
         }
-        async Task<(double,double,int)>Measure(double seconds)
-        {
-            var before=camera.Forward;
-            var firstFrame=frames.Count;
-            var watch=System.Diagnostics.Stopwatch.StartNew();
-            await Task.Delay(TimeSpan.FromSeconds(seconds));
-            mouse.Reset();
-            // Clamping keeps Acos defined when rounding pushes the dot product slightly past ±1.
-            var degrees=Math.Acos(Math.Clamp(Vec3d.Dot(before,camera.Forward),-1.0,1.0))*180.0/Math.PI;
-            // Steps is the number of frames rendered during the measured window.
-            return (degrees,watch.Elapsed.TotalSeconds,frames.Count-firstFrame);
-        }
+        // A turn under constant input, the same as in the other SpaceMouse checks.
+        Task<(double,double,int)>Measure(double seconds)=>SpinWithSpaceMouseAsync(camera,mouse,frames,seconds);
         void OnFrame()
         {
             frames.Add(_viewport.LastFrameMs);

@@ -9,10 +9,12 @@ using System.Windows;
 using System.Windows.Automation.Peers;
 using System.Windows.Automation.Provider;
 using System.Windows.Controls;
+using System.Windows.Controls.Primitives;
 using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using ViewIt3D.App.ViewModels;
+using ViewIt3D.Core.Localization;
 using ViewIt3D.Core.Services;
 using Key = System.Windows.Input.Key;
 
@@ -64,7 +66,7 @@ public partial class MainWindow
         RealWindowShot(stem + "_mehrfach_farbfenster.png");
 
         // Ein Mausklick ins Farbfenster darf die Auswahl im Baum nicht ändern
-        CheckBox? box = TransparentBox(colors);
+        CheckBox? box = SeparateBox(colors);
         if (box != null)
         {
             box.RaiseEvent(new MouseButtonEventArgs(Mouse.PrimaryDevice, Environment.TickCount,
@@ -86,8 +88,8 @@ public partial class MainWindow
         PaletteColor picked = o[2].Palette.First(c => !before.Contains(c));
 
         // Farbtabelle im Farbfenster
-        Button? colorButton = Descendants<Button>(colors).FirstOrDefault(
-            b => b.Content is Grid g && g.Children.OfType<Border>().Any(p => p.Background == picked.Fill));
+        Button? colorButton = All<Button>(colors).FirstOrDefault(
+            b => b.Content is Grid g && g.Children.OfType<Border>().Any(p => p.Background == picked.Brush));
         Check("Farbtabelle im Farbfenster", colorButton != null, "");
         if (colorButton != null)
         {
@@ -101,15 +103,15 @@ public partial class MainWindow
 
         // Der Schalter „Transparent“ im Farbfenster
         colors = await OpenColorWindow(o[2]);
-        if (colors != null && (box = TransparentBox(colors)) != null)
+        if (colors != null && (box = SeparateBox(colors)) != null)
         {
-            ToggleBox(box);
+            Toggle(box);
             await Task.Delay(150);
             Check("Haken „Transparent“ im Farbfenster: beide gewählten durchsichtig, " +
                 "die anderen nicht",
                 o[0].Transparent && o[2].Transparent && others.All(s => !s.Transparent),
                 "durchsichtig: " + Names(all.Where(s => s.Transparent)));
-            Slider? slider = Descendants<Slider>(colors).FirstOrDefault();
+            Slider? slider = All<Slider>(colors).FirstOrDefault();
             Check("Transparenzregler im Farbfenster", slider != null, "");
             if (slider != null)
             {
@@ -124,7 +126,7 @@ public partial class MainWindow
             }
             await Task.Delay(300);
             RealWindowShot(stem + "_mehrfach_transparent.png");
-            ToggleBox(box);
+            Toggle(box);
             await Task.Delay(150);
             Check("Haken wieder aus: beide deckend", !o[0].Transparent && !o[2].Transparent,
                 "durchsichtig: " + Names(all.Where(s => s.Transparent)));
@@ -133,24 +135,24 @@ public partial class MainWindow
         {
             Check("Haken „Transparent“ im Farbfenster zu finden", false, "");
         }
-        await CloseColorWindow(o[2]);
+        await PickEndFloat(o[2]);
 
         // Ein nicht gewähltes Objekt allein markiert: nur dieses wird durchsichtig
         await SelectCells(o[1]);
         colors = await OpenColorWindow(o[2]);
         CheckBox? single;
-        if (colors != null && (single = TransparentBox(colors)) != null)
+        if (colors != null && (single = SeparateBox(colors)) != null)
         {
-            ToggleBox(single);
+            Toggle(single);
             await Task.Delay(150);
             Check("Farbfenster einer nicht gewählten Zeile: nur dieses Objekt durchsichtig",
                 o[2].Transparent && all.Count(s => s.Transparent) == 1,
                 "durchsichtig: " + Names(all.Where(s => s.Transparent)));
             // The box is switched back off, so the final check can hold.
-            ToggleBox(single);
+            Toggle(single);
             await Task.Delay(100);
         }
-        await CloseColorWindow(o[2]);
+        await PickEndFloat(o[2]);
 
         // Farben zurück, dann die Gruppe aus den zwei gewählten Objekten
         o[0].Color = before[all.IndexOf(o[0])];
@@ -192,6 +194,182 @@ public partial class MainWindow
         // The summary goes on top once all checks are done.
         text.Insert(0, fails == 0 ? "ALLES RICHTIG\n" : $"{fails} FEHLER\n");
         return text.ToString();
+
+        void Check(string what, bool ok, string detail)
+        {
+            if (!ok) fails++;
+            text.AppendLine((ok ? "RICHTIG  " : "FEHLER   ") + what + (detail.Length > 0 ? " | " + detail : ""));
+        }
+
+        // Rows of the scene tree chosen the way a user does, with the list's selection.
+        async Task SelectCells(params object[] rows)
+        {
+            SceneList.SelectedItems.Clear();
+            foreach (object row in rows) SceneList.SelectedItems.Add(row);
+            await Task.Delay(80);
+        }
+
+        string CellSelects() => "gewählt: " + Names(vm.SelectedObjects);
+
+        string Names(IEnumerable<SceneObjectViewModel> objects) => string.Join(", ", objects.Select(s => s.Name));
+
+        // Only the objects outside the selection must still have their starting colour.
+        bool CellColorsMatch() => others.All(s => s.Color == before[all.IndexOf(s)]);
+
+        async Task<ContextMenu> OpenRowMenu(object row)
+        {
+            var item = (ListBoxItem)SceneList.ItemContainerGenerator.ContainerFromItem(row);
+            ContextMenu menu = item.ContextMenu!;
+            menu.PlacementTarget = item;
+            menu.IsOpen = true;
+            await Task.Delay(200);
+            return menu;
+        }
+
+        async Task ClickRowMenu(object row, string header)
+        {
+            ContextMenu menu = await OpenRowMenu(row);
+            if (ItemOrNull(menu, header) is { } entry) Click(entry);
+            menu.IsOpen = false;
+            await Task.Delay(150);
+        }
+
+        // The row's entry „Farbe …“ opens its colour window; answers the window's content.
+        async Task<FrameworkElement?> OpenColorWindow(SceneObjectViewModel row)
+        {
+            await ClickRowMenu(row, L.T("Farbe …"));
+            var item = (ListBoxItem)SceneList.ItemContainerGenerator.ContainerFromItem(row);
+            return row.ColorPickerOpen ? All<Popup>(item).FirstOrDefault()?.Child as FrameworkElement : null;
+        }
+
+        // Picks a colour in the submenu „Farbe“ of a group or file row.
+        async Task<bool> PickRowColor(object row, PaletteColor color)
+        {
+            ContextMenu menu = await OpenRowMenu(row);
+            MenuItem? colorItem = ItemOrNull(menu, L.T("Farbe"));
+            bool found = false;
+            if (colorItem != null)
+            {
+                colorItem.IsSubmenuOpen = true;
+                await Task.Delay(200);
+                for (int i = 0; i < colorItem.Items.Count && !found; i++)
+                {
+                    if (colorItem.Items[i] is RowColorEntry { } entry && entry.Color == color
+                        && colorItem.ItemContainerGenerator.ContainerFromIndex(i) is MenuItem pick)
+                    {
+                        Click(pick);
+                        found = true;
+                    }
+                }
+            }
+            menu.IsOpen = false;
+            await Task.Delay(150);
+            return found;
+        }
+
+        // The menu of a group or file row: colour, transparency and details act on every object
+        // below it (and on the other chosen rows), on nothing else.
+        async Task CheckRowMenu(string kind, object row, IReadOnlyList<SceneObjectViewModel> members, SceneObjectViewModel extra)
+        {
+            // Taken before the reset below; RestUnchanged checks these non-members against their
+            // starting colour, opacity and collapsed state.
+            List<SceneObjectViewModel> rest = all.Except(members).ToList();
+            // Every run starts opaque and collapsed, so the toggle checks below have a known
+            // direction.
+            foreach (SceneObjectViewModel s in all)
+            {
+                s.Transparent = false;
+                s.IsExpanded = false;
+            }
+            // Starting colours are indexed like all, which lets RestUnchanged and the final
+            // restore look them up with all.IndexOf.
+            List<PaletteColor> start = all.Select(s => s.Color).ToList();
+
+            bool RestUnchanged() =>
+                rest.All(s => s.Color == start[all.IndexOf(s)] && !s.Transparent && !s.IsExpanded);
+
+            await SelectCells(row);
+            ContextMenu menu = await OpenRowMenu(row);
+            MenuItem? colorItem = ItemOrNull(menu, L.T("Farbe"));
+            Check(kind + ": Menü der Zeile hat „Farbe“, „Transparent“ und „Details“",
+                colorItem != null && ItemOrNull(menu, L.T("Transparent")) != null && ItemOrNull(menu, L.T("Details")) != null,
+                string.Join(", ", menu.Items.OfType<MenuItem>().Select(i => i.Header as string ?? "?")));
+            // Without a colour entry the remaining steps cannot run, so the menu is closed and the
+            // check ends here.
+            menu.IsOpen = false;
+            await Task.Delay(100);
+            if (colorItem == null)
+            {
+                return;
+            }
+
+            // A colour no object started with makes the change visible; First throws if every
+            // palette colour is already in use.
+            PaletteColor color = ObjectPalette.Colors.First(c => !start.Contains(c));
+            bool picked = await PickRowColor(row, color);
+            Check($"{kind}: Farbe im Untermenü gewählt: alle {members.Count} Objekte darunter in der Farbe, die anderen nicht",
+                picked && members.All(s => s.Color == color) && RestUnchanged(),
+                string.Join(", ", members.Select(s => s.Color.Key)));
+            if (kind == "Datei")
+            {
+                RealWindowShot(stem + "_mehrfach_datei.png");
+            }
+
+            // Only objects that can be transparent are expected to change, and at least one of
+            // them is required.
+            List<SceneObjectViewModel> withFaces = members.Where(s => s.CanBeTransparent).ToList();
+            await ClickRowMenu(row, L.T("Transparent"));
+            Check(kind + ": „Transparent“: alle Objekte mit Flächen darunter durchsichtig, die anderen nicht",
+                withFaces.Count > 0 && withFaces.All(s => s.Transparent) && RestUnchanged(),
+                "durchsichtig: " + Names(all.Where(s => s.Transparent)));
+
+            ContextMenu secondMenu = await OpenRowMenu(row);
+            MenuItem? transparentItem = ItemOrNull(secondMenu, L.T("Transparent"));
+            Check(kind + ": Eintrag „Transparent“ zeigt den Haken", transparentItem != null && transparentItem.IsChecked, "");
+            secondMenu.IsOpen = false;
+
+            // The second toggle must undo the first, leaving the members opaque for the later
+            // steps.
+            await ClickRowMenu(row, L.T("Transparent"));
+            Check(kind + ": „Transparent“ noch einmal: alle wieder deckend", members.All(s => !s.Transparent), "");
+
+            await ClickRowMenu(row, L.T("Details"));
+            Check(kind + ": „Details“ klappt die Zeile und alle Objekte darunter auf",
+                row is ISceneContainer container && container.IsExpanded && members.All(s => s.IsExpanded) && RestUnchanged(),
+                "");
+
+            await ClickRowMenu(row, L.T("Details"));
+            Check(kind + ": „Details“ noch einmal: Objekte wieder zu", members.All(s => !s.IsExpanded), "");
+
+            if (extra != null)
+            {
+                await SelectCells(row, extra);
+                // Must differ from the first pick and from all starting colours, so members and
+                // extra visibly change again.
+                PaletteColor second = ObjectPalette.Colors.First(c => c != color && !start.Contains(c));
+                bool pickedSecond = await PickRowColor(row, second);
+                Check(kind + " und ein weiteres Objekt gewählt, Farbe an der Zeile: alle gewählten",
+                    pickedSecond
+                        && members.Append(extra).All(s => s.Color == second)
+                        && all.Except(members).Where(s => s != extra).All(s => s.Color == start[all.IndexOf(s)]),
+                    CellSelects());
+
+                await ClickRowMenu(row, L.T("Transparent"));
+                Check(kind + " und ein weiteres Objekt gewählt, „Transparent“ an der Zeile: alle gewählten",
+                    withFaces.All(s => s.Transparent)
+                        && extra.Transparent
+                        && all.Except(members).Where(s => s != extra).All(s => !s.Transparent),
+                    "durchsichtig: " + Names(all.Where(s => s.Transparent)));
+            }
+
+            // Puts back the starting state so later checks see the same scene.
+            foreach (SceneObjectViewModel s in all)
+            {
+                s.Transparent = false;
+                s.IsExpanded = false;
+                s.Color = start[all.IndexOf(s)];
+            }
+        }
     }
 
     private void RealWindowShot(string path)
@@ -294,6 +472,8 @@ public partial class MainWindow
         Check($"Knopf wieder weg: {!StatusCancelButton.IsVisible}", !StatusCancelButton.IsVisible);
         RealWindowShot(stem + "_abbruch_danach.png");
         return text.ToString();
+
+        void Check(string what, bool ok) => text.AppendLine((ok ? "  OK    " : "  FEHLER") + what);
     }
 
     /// <summary>Die Textzeilen im Werkzeugstreifen, am laufenden Fenster: die Stufen mit Text,
@@ -302,17 +482,20 @@ public partial class MainWindow
     internal async Task<string> ToolbarLabelsForTestAsync(string stem)
     {
         StringBuilder? text = new();
+        // Opened help addresses are collected here instead of being launched.
+        List<string> opened = [];
+        ToolbarCheck check = new() { window = this, text = text, stem = stem, opened = opened };
         // The original style is restored after the narrow run.
         ToolbarStyle before = _viewModel.ToolbarStyle;
-        _viewModel.ToolbarStyle = ToolbarStyle.WithText;
-        await SeesToolbarLabels("mit_text");
+        _viewModel.ToolbarStyle = ToolbarStyle.SmallWithText;
+        await check.MeasureToolbarAsync("mit_text");
         _viewModel.ToolbarLabels = false;
-        await SeesToolbarLabels("ohne_text");
+        await check.MeasureToolbarAsync("ohne_text");
         _viewModel.SectionEnabled = true;
-        await SeesToolbarLabels("ohne_text_schnitt");
+        await check.MeasureToolbarAsync("ohne_text_schnitt");
         _viewModel.SectionEnabled = false;
-        _viewModel.ToolbarStyle = ToolbarStyle.Large;
-        await SeesToolbarLabels("gross");
+        _viewModel.ToolbarStyle = ToolbarStyle.LargeWithText;
+        await check.MeasureToolbarAsync("gross");
         _viewModel.DisplayMenuOpen = true;
         await Task.Delay(400);
         FrameworkElement? visual = DisplayMenu.Parent as FrameworkElement;
@@ -341,34 +524,32 @@ public partial class MainWindow
         (double width, double height, WindowState state) = (Width, Height, WindowState);
         WindowState = WindowState.Normal;
         Width = 1280;
-        _viewModel.ToolbarStyle = ToolbarStyle.WithText;
-        await SeesToolbarLabels("schmal_mit_text");
+        _viewModel.ToolbarStyle = ToolbarStyle.SmallWithText;
+        await check.MeasureToolbarAsync("schmal_mit_text");
         _viewModel.ToolbarLabels = false;
-        await SeesToolbarLabels("schmal_ohne_text");
-        _viewModel.ToolbarStyle = ToolbarStyle.Large;
-        await SeesToolbarLabels("schmal_gross");
+        await check.MeasureToolbarAsync("schmal_ohne_text");
+        _viewModel.ToolbarStyle = ToolbarStyle.LargeWithText;
+        await check.MeasureToolbarAsync("schmal_gross");
         (Width, Height, WindowState) = (width, height, state);
         _viewModel.ToolbarStyle = before;
 
         // Der Knopf „Hilfe“: er öffnet nur http(s)-Adressen, sonst die Vorgabe
-        List<string> opened = [];
-        // Opened addresses are collected here instead of being launched.
         _viewModel.HelpOpenForTest = opened.Add;
         UpdateLayout();
-        Check($"Knopf „Hilfe“ sichtbar ({HelpButton.IsVisible}) und wählbar ({HelpButton.IsEnabled})",
+        check.Note($"Knopf „Hilfe“ sichtbar ({HelpButton.IsVisible}) und wählbar ({HelpButton.IsEnabled})",
             HelpButton.IsVisible && HelpButton.IsEnabled);
         _viewModel.HelpUrlForTest = null;
-        string? openedNow = await WhatHelpDoes();
-        Check($"Ohne Eintrag öffnet er die Vorgabe: {openedNow}",
+        string? openedNow = await check.InvokeHelpAsync();
+        check.Note($"Ohne Eintrag öffnet er die Vorgabe: {openedNow}",
             openedNow == new Uri("https://hersteller.example/").AbsoluteUri);
         _viewModel.HelpUrlForTest = "https://example.com/software/viewit3d";
-        openedNow = await WhatHelpDoes();
-        Check($"Mit Eintrag helpUrl öffnet er diesen: {openedNow}",
+        openedNow = await check.InvokeHelpAsync();
+        check.Note($"Mit Eintrag helpUrl öffnet er diesen: {openedNow}",
             openedNow == "https://example.com/software/viewit3d");
         // A local program path must not be started; the default opens instead.
         _viewModel.HelpUrlForTest = @"C:\Windows\System32\calc.exe";
-        openedNow = await WhatHelpDoes();
-        Check($"Eintrag ohne http(s) wird nicht gestartet, sondern die Vorgabe: {openedNow}",
+        openedNow = await check.InvokeHelpAsync();
+        check.Note($"Eintrag ohne http(s) wird nicht gestartet, sondern die Vorgabe: {openedNow}",
             openedNow == new Uri("https://hersteller.example/").AbsoluteUri);
         _viewModel.HelpUrlForTest = null;
         // The test hooks are cleared so later runs use the normal help behaviour.

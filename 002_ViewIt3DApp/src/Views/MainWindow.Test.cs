@@ -419,7 +419,7 @@ public partial class MainWindow
       SceneGroupViewModel group => "[" + group.Name
         + (group.Members.Any(m => vm.SceneRows.Cast<object>().Contains(m)) ? " " : " zu ")
         + group.Members.Count + "]",
-      SceneObjectViewModel object6 => (object6.Group == null ? "" : "·") + object6.Number.ToString(),
+      SceneObjectViewModel object6 => (object6.Group == null ? "" : "·") + (o.IndexOf(object6) + 1).ToString(),
       var other => other.ToString()!
     }));
     // Distinct counts an object once, even when it is selected both directly and through its
@@ -432,9 +432,9 @@ public partial class MainWindow
         _ => Enumerable.Empty<SceneObjectViewModel>()
       })
       .Distinct()
-      .Select(s => s.Number));
+      .Select(s => o.IndexOf(s) + 1));
     string VisibleNumbers() => string.Join(",",
-      vm.Objects.Where(s => s.Visible).Select(s => s.Number));
+      vm.Objects.Where(s => s.Visible).Select(s => o.IndexOf(s) + 1));
     async Task SelectAsync(params object[] items)
     {
       SceneList.SelectedItems.Clear();

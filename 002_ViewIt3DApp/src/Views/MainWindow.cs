@@ -266,7 +266,7 @@ namespace ViewIt3D.App.Views
             StringBuilder text = new StringBuilder();
             int failures = 0;
             vm.ActivePanel = "PartList";
-            PartListOwner? owner = vm.PartListOwner;
+            SceneObjectViewModel? owner = vm.PartListOwner;
             if (owner == null) return "Keine Baugruppe";
             await Task.Delay(400);
             // This snapshot is taken before any search, so later mark counts cover all rows and
@@ -366,11 +366,8 @@ namespace ViewIt3D.App.Views
             List<PartAnalysisRow> VisibleRows() =>
                 PartListGrid.Items.OfType<PartAnalysisRow>().ToList();
 
-            async Task Search(string query)
-            {
-                owner.SearchText = query;
-                await Task.Delay(250);
-            }
+            // Typed into the search box, as the user does.
+            Task Search(string query) => SetPartSearchAsync(query);
         }
 
         private void PartListPanel_SizeChanged(object sender, SizeChangedEventArgs e)

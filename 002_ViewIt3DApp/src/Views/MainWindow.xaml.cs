@@ -11,6 +11,7 @@ using System.Windows.Media;
 using System.Windows.Threading;
 using System.Windows.Controls.Primitives;
 using ViewIt3D.App.Rendering;
+using ViewIt3D.App.Localization;
 using ViewIt3D.App.Services;
 using ViewIt3D.App.ViewModels;
 using ViewIt3D.Core.Services;
@@ -35,6 +36,22 @@ public partial class MainWindow : FluentWindow
         _viewModel = viewModel;
         _viewport = viewport;
         DataContext = viewModel;
+        // Resources of the view's own types, which the XAML names by key.
+        Resources["Length"] = new LengthConverter();
+        Resources["SceneRowTemplates"] = new RowTemplates(row => (DataTemplate)FindResource(row switch
+        {
+            SceneGroupViewModel => "GroupRowTemplate",
+            ScanFileViewModel => "FileRowTemplate",
+            _ => "ObjectRowTemplate",
+        }));
+        Resources["SceneRowStyles"] = new RowStyles(row => (Style)FindResource(row switch
+        {
+            SceneGroupViewModel => "GroupRow",
+            ScanFileViewModel => "FileRow",
+            _ => "ObjectRow",
+        }));
+        Resources["GeometryRowTemplates"] = new RowTemplates(row =>
+            (DataTemplate)FindResource(row is GeometryKindGroup ? "GeometryGroupTemplate" : "GeometryItemTemplate"));
         InitializeComponent();
 
         ViewportHost.Content = viewport;
@@ -88,6 +105,37 @@ public partial class MainWindow : FluentWindow
         Activated += (_, _) => viewModel.RefreshReplacements();
         // CollectionChanged only reports later changes, so the initial state is set here once.
         UpdateEmptyState();
+    }
+
+    /// <summary>Picks a list row's template by the kind of row.</summary>
+    private sealed class RowTemplates(Func<object, DataTemplate> pick) : DataTemplateSelector
+    {
+        public override DataTemplate SelectTemplate(object item, DependencyObject container) => pick(item);
+    }
+
+    /// <summary>Picks a list row's style (and with it the row's menu) by the kind of row.</summary>
+    private sealed class RowStyles(Func<object, Style> pick) : StyleSelector
+    {
+        public override Style SelectStyle(object item, DependencyObject container) => pick(item);
+    }
+
+    /// <summary>A visibility tick in a list: a drag over several ticks switches each of them.</summary>
+    private void DragBox_Loaded(object sender, RoutedEventArgs e)
+    {
+        if (sender is CheckBox box && !DragToggle.GetEnabled(box))
+        {
+            DragToggle.SetEnabled(box, true);
+            box.SetBinding(ToolTipProperty, new System.Windows.Data.Binding(nameof(LocEntry.Text)) { Source = DragToggle.HelpEntry });
+        }
+    }
+
+    /// <summary>An entry of the start screen's recent files shows its path shortened at the front.</summary>
+    private void RecentEntry_Loaded(object sender, RoutedEventArgs e)
+    {
+        if (sender is ButtonBase { DataContext: string file } entry && entry.Content is null)
+        {
+            entry.Content = new PathText { Text = file };
+        }
     }
 
     private void RecentButton_Click(object sender, RoutedEventArgs e)
@@ -251,6 +299,16 @@ public partial class MainWindow : FluentWindow
         else if (menu.DataContext is ScanFileViewModel scan)
         {
             scan.RefreshMenu();
+        }
+        if (menu.DataContext is ISceneContainer container)
+        {
+            // The colours act on what the row stands for when one is clicked; the tick shows
+            // whether every member that can be transparent is.
+            foreach (MenuItem item in menu.Items.OfType<MenuItem>())
+            {
+                if (item.Tag as string == "Farbe") item.ItemsSource = _viewModel.RowColorMenu(container);
+                else if (item.Tag as string == "Transparent") item.IsChecked = MainViewModel.AllTransparent(container.Members);
+            }
         }
     }
 
