@@ -10,11 +10,10 @@ namespace ViewIt3D.App.ViewModels;
 /// Design X file. Its members are the objects whose <see cref="SceneObjectViewModel.ScanFile"/>
 /// is this row; the scene list sets them. Collapsed by default.
 /// </summary>
-public sealed class ScanFileViewModel : ObservableObject, ISceneContainer, IVisibilityItem, IVisibilityGroup
+public sealed class ScanFileViewModel : SceneContainerViewModel
 {
     private readonly MainViewModel _owner;
     private bool _isExpanded;
-    private IReadOnlyList<SceneObjectViewModel> _members = [];
 
     private ScanFileViewModel(MainViewModel owner, string path)
     {
@@ -58,7 +57,7 @@ public sealed class ScanFileViewModel : ObservableObject, ISceneContainer, IVisi
     /// <summary>The roles (reference, measured data) its members hold, for the row.</summary>
     public string RolesText => string.Join(", ", _members.Where(m => m.HasRole).Select(m => $"{m.TreeName}: {m.Role}"));
 
-    public bool IsExpanded
+    public override bool IsExpanded
     {
         get => _isExpanded;
         set
@@ -70,10 +69,6 @@ public sealed class ScanFileViewModel : ObservableObject, ISceneContainer, IVisi
 
     /// <summary>Sets the expansion without rebuilding the tree, for a scene being opened.</summary>
     internal void SetExpandedQuietly(bool value) => SetProperty(ref _isExpanded, value, nameof(IsExpanded));
-
-    public IReadOnlyList<SceneObjectViewModel> Members => _members;
-
-    public string MemberCountText => _members.Count == 1 ? L.T("1 Objekt") : L.F("{0} Objekte", _members.Count);
 
     internal void SetMembers(IReadOnlyList<SceneObjectViewModel> members)
     {
@@ -88,41 +83,9 @@ public sealed class ScanFileViewModel : ObservableObject, ISceneContainer, IVisi
         _owner.ContainerMembersChanged(this);
     }
 
-    /// <summary>The file's box: ticked when every member is shown; ticking shows or hides all.</summary>
-    public bool Visible
-    {
-        get => _members.Count > 0 && _members.All(m => m.Visible);
-        set
-        {
-            foreach (var member in _members) member.Visible = value;
-            RefreshVisible();
-        }
-    }
-
-    /// <summary>True when all members are shown, false when none, null when some.</summary>
-    public bool? VisibleState
-    {
-        get
-        {
-            var shown = _members.Count(m => m.Visible);
-            return shown == _members.Count ? true : shown == 0 ? false : null;
-        }
-        set { if (value is { } v) Visible = v; }
-    }
-
-    IEnumerable<IVisibilityItem> IVisibilityGroup.VisibilityMembers => _members;
-
-    internal void RefreshVisible()
-    {
-        OnPropertyChanged(nameof(Visible));
-        OnPropertyChanged(nameof(VisibleState));
-    }
 
     internal void RefreshRoles() => OnPropertyChanged(nameof(RolesText));
 
     /// <summary>The detail pass of the scan finished or was declined.</summary>
     internal void RefreshDetails() => OnPropertyChanged(nameof(DetailsMissing));
-
-    /// <summary>Before the context menu opens: every entry reads its state anew.</summary>
-    internal void RefreshMenu() => OnPropertyChanged(string.Empty);
 }
