@@ -65,6 +65,31 @@ public class ImportTests
     }
 
     [Fact]
+    public void Obj_with_textured_and_plain_materials_binds_each_face_to_its_texture()
+    {
+        using var dir = new TempDir();
+        dir.File("t.png", [0]);
+        dir.File("m.mtl", "newmtl wood\nmap_Kd t.png\nnewmtl green\nKd 0 1 0\n");
+        var path = dir.File("m.obj", "mtllib m.mtl\nv 0 0 0\nv 1 0 0\nv 1 1 0\nv 0 1 0\nvt 0 0\nvt 1 0\nvt 1 1\n" +
+                                     "usemtl wood\nf 1/1 2/2 3/3\nusemtl green\nf 1/1 3/3 4/2\n");
+        var before = DepthImageReaders.ColorReader;
+        // The App registers the image reader; here a 2 × 1 image stands in for the decoded file.
+        DepthImageReaders.ColorReader = file => (2, 1, [0xFF0000FFu, 0xFFFF0000u]);
+        try
+        {
+            var (info, sink) = Open.File(path);
+            Assert.Equal("Wavefront OBJ mit Textur", info.Format);
+            Assert.Equal(2, sink.TriangleCount);
+            Assert.Equal((2, 1), (sink.Textures[0].Width, sink.Textures[0].Height));
+            // The plain material gets a one-pixel texture of its colour; each face keeps its uv.
+            Assert.Equal([Open.Rgb(0, 255, 0)], sink.Textures[1].Pixels);
+            Assert.Equal([0, 1], sink.Meshes.Select(m => m.Texture).Order());
+            Assert.All(sink.Meshes, m => Assert.Equal(m.VertexCount * 2, m.TexCoords!.Length));
+        }
+        finally { DepthImageReaders.ColorReader = before; }
+    }
+
+    [Fact]
     public void Ply_ascii_mesh_and_binary_cloud_open()
     {
         using var dir = new TempDir();
