@@ -13,7 +13,7 @@ var model=new SceneObject(_renderer.Device,path,part?.Name);
 // callback only runs later, after the assignment.
 SceneObjectViewModel vm=null!;vm=new SceneObjectViewModel(model,ObjectPalette.ForIndex(_colorCounter++),()=>Remove(vm));
 vm.Peers=MenuTargets;vm.PartSelected+=OnPartSelected;
-model.OriginKnown+=_scene.OnOriginKnown;model.Progress+=(_,p)=>vm.Progress=p;model.StatusChanged+=(_,text)=>StatusText=text;
+model.OriginKnown+=_scene.OnOriginKnown;model.Progress+=(_,p)=>vm.Progress=p*100;model.StatusChanged+=(_,text)=>StatusText=text;
 vm.DepthMap=depthMap;
 // With an empty scene, the first load may refit the camera again.
 if(Objects.Count==0)_viewport.UserMovedCamera=false;
@@ -49,7 +49,7 @@ if(streamed){
 var (cache,created)=await Task.Run(()=>OpenOrBuildCache(path,part?.Index,importer,model,vm),model.Cancellation);
 // Converts gigabytes to bytes using 2^30. For example, 2.5 GB gives 2,684,354,560 bytes.
 var cloud=new StreamedCloud(_renderer.Device,cache,(long)(_settings.GpuCacheGigabytes*1073741824.0));
-model.ChunkAdded+=_=>vm.Refresh();model.AttachStream(cloud);
+model.ChunkAdded+=_=>{vm.Refresh();_viewport.Invalidate();};model.AttachStream(cloud);
 info=new ImportInfo{Format=cache.Header.Format};
 info.Notes.Add(created?L.F("Von der Platte nachgeladen – Cache angelegt ({0:N0} MB).",new FileInfo(cache.Path).Length/1048576.0)
 :L.T("Von der Platte nachgeladen – vorhandener Cache verwendet."));}

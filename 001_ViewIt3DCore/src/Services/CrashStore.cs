@@ -102,7 +102,7 @@ public sealed class CrashStore
         return pending.Select(r => r.Report).ToList();
     }
 
-    /// <summary>Keeps the newest <paramref name="keepSessions"/> session logs and <paramref name="keepReports"/> reports; logs in use stay.</summary>
+    /// <summary>Keeps the newest <paramref name="keepSessions"/> session logs and <paramref name="keepReports"/> reports (a dropped report takes its log along); logs in use stay.</summary>
     public void Prune(int keepSessions, int keepReports)
     {
         if (Directory.Exists(SessionsDir))
@@ -115,7 +115,13 @@ public sealed class CrashStore
             }
         }
 
-        foreach (var report in Reports().Skip(keepReports)) TryDelete(() => Directory.Delete(report.Folder, true));
+        foreach (var report in Reports().Skip(keepReports))
+        {
+            TryDelete(() => Directory.Delete(report.Folder, true));
+            // Its session log goes too, or CollectOrphans would report that session again at the next start.
+            string log = Path.Combine(SessionsDir, Path.GetFileName(report.Folder) + ".log");
+            if (!SessionLog.IsInUse(log)) { TryDelete(() => File.Delete(log)); TryDelete(() => File.Delete(RuntimeTextFor(log))); }
+        }
     }
 
     /// <summary>

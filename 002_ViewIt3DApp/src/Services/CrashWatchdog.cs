@@ -192,17 +192,21 @@ internal sealed class CrashWatchdog
         // This waits at most 30 × 100 ms = 3 s while the session file is reported in use before
         // judging whether the session ended cleanly.
         for (int i = 0; i < 30 && SessionLog.IsInUse(_log); i++) Thread.Sleep(100);
+        // Held again until the report is written: the crash check takes a free log for a finished report.
+        try { hold = new FileStream(_log, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete); }
+        catch (IOException) { hold = null; }
         bool cleanEnd = SessionLog.EndedCleanly(_log);
         // This runs before the verdict so that a promoted exception or a FailFast exit code turns
         // into Crashed.
         if (!_crashed && !cleanEnd) PromoteToCrash();
         // Crashed comes first. A clean end yields Hang, then Severe, or no report at all. An
-        // unclean end without a known crash yields Stopped.
+        // unclean end without a known crash yields Aborted.
         CrashKind? verdict = _crashed ? CrashKind.Crash : cleanEnd
             ? _hangs.Count > 0 ? CrashKind.Hang : _severe.Count > 0 ? CrashKind.Swallowed : (CrashKind?)null
             : CrashKind.Aborted;
         if (verdict is { } kind) WriteReport(kind, true);
         _store.Prune(30, 15);
+        hold?.Dispose();
     }
 
     private void OnCrash(uint thread, nint record)

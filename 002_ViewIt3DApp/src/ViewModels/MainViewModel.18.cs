@@ -44,8 +44,19 @@ public sealed partial class MainViewModel : ObservableObject
         if (ownImage)
         {
             images = new(1);
-            images.Add(await CaptureReportViewAsync(
-                Path.Combine(Path.GetTempPath(), $"viewit3d_report_{Environment.ProcessId}.png")));
+            // The colour map, flags and measures are shown for the picture whatever panel is open.
+            _reportOverlay = true;
+            UpdateDeviationDisplay();
+            try
+            {
+                images.Add(await CaptureReportViewAsync(
+                    Path.Combine(Path.GetTempPath(), $"viewit3d_report_{Environment.ProcessId}.png")));
+            }
+            finally
+            {
+                _reportOverlay = false;
+                UpdateDeviationDisplay();
+            }
         }
         else { images = ReportViews.Select(v => v.File).ToList(); }
         var imagePath = images[0];
