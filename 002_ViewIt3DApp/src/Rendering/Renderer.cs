@@ -390,7 +390,8 @@ public sealed class Renderer : IDisposable
         _coarseDrawn = false;
         var dark = settings.DarkBackground;
         var (depthNear, depthFar) = DepthColorRange(camera, bounds, view);
-        var drawingStyle = settings.Shading == ShadingMode.Drawing;
+        // Wireframe is the drawing style: faces leave no colour, only their lines are drawn.
+        var drawingStyle = settings.Shading == ShadingMode.Wireframe;
         // Flags bits: 1 flat shading, 2 highlight backfaces, 4 orthographic, 8 complementary
         // backface colour. DevSteps is clamped to 0 before the uint cast so that it cannot wrap.
         var frame = new FrameConstants
@@ -1312,8 +1313,10 @@ public sealed class Renderer : IDisposable
 
     private static bool DrawsWire(ViewSettings settings, bool cad, bool edges) => settings.Shading switch
     {
-        ShadingMode.Wireframe => true,
-        ShadingMode.Drawing => !edges,
+        // Shaded with edges lays every triangle wire over the faces; Wireframe draws the wires
+        // where the object has no CAD edges to draw instead.
+        ShadingMode.ShadedEdges => true,
+        ShadingMode.Wireframe => !edges,
         _ => cad ? settings.CadTriangles : settings.MeshLines,
     };
 

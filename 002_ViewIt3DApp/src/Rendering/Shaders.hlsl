@@ -148,24 +148,37 @@ uint ActiveMap() { return ObjColorMap > 0u ? ObjColorMap - 1u : ColorMap; }
 
 float HeightT(float z) { return (z - HeightMin) / max(HeightMax - HeightMin, 1e-6); }
 
-// Deviation colour: inside the tolerance the band colour, outside the colour map from the
-// largest negative range (0) to the largest positive range (1); 1e30 marks a missing value.
+// Deviation colour, the same as the panel's legend (MainViewModel.DeviationColor): inside the
+// tolerance green (band 1: lighter towards plus, darker towards minus), outside from the
+// tolerance edge to the range edge yellow, orange, red above and mint, blue, navy below, in
+// DevSteps steps per side; band 2 has no green band. 1e30 marks a missing value.
 float3 DeviationColor(float d)
 {
     if (d > 1e20)
         return float3(0.55, 0.55, 0.58);
-    if (DevBand != 2u && d <= DevTolerance && d >= -DevToleranceBelow)
+    float3 green = float3(0.20, 0.78, 0.32);
+    float tolA = max(DevTolerance, 1e-9), tolB = max(DevToleranceBelow, 1e-9);
+    if (DevBand == 2u)
+    {
+        tolA = 0.0;
+        tolB = 0.0;
+    }
+    else if (d <= tolA && d >= -tolB)
     {
         if (DevBand == 0u)
-            return float3(0.20, 0.75, 0.30);
-        float s = d >= 0.0 ? d / max(DevTolerance, 1e-9) : -d / max(DevToleranceBelow, 1e-9);
-        return lerp(float3(0.30, 0.85, 0.40), float3(0.10, 0.50, 0.20), saturate(s));
+            return green;
+        return d >= 0.0 ? lerp(green, float3(0.74, 0.96, 0.60), saturate(d / tolA))
+                        : lerp(green, float3(0.04, 0.36, 0.14), saturate(-d / tolB));
     }
-    float t = d >= 0.0 ? 0.5 + 0.5 * saturate(d / max(DevRange, 1e-9))
-                       : 0.5 - 0.5 * saturate(-d / max(DevRangeBelow, 1e-9));
-    if (DevSteps > 0u)
-        t = (min(floor(t * DevSteps), DevSteps - 1.0) + 0.5) / DevSteps;
-    return MapColor(t, ActiveMap());
+    float tol = d > 0.0 ? tolA : tolB;
+    float range = max(d > 0.0 ? DevRange : DevRangeBelow, tol * 1.001 + 1e-9);
+    float t = saturate((abs(d) - tol) / (range - tol));
+    if (DevSteps > 1u)
+        t = min(floor(t * DevSteps), DevSteps - 1.0) / (DevSteps - 1.0);
+    float3 lo = d > 0.0 ? float3(0.98, 0.93, 0.20) : float3(0.25, 0.90, 0.95);
+    float3 mid = d > 0.0 ? float3(1.00, 0.55, 0.10) : float3(0.15, 0.55, 0.95);
+    float3 hi = d > 0.0 ? float3(0.88, 0.10, 0.10) : float3(0.12, 0.18, 0.80);
+    return t < 0.5 ? lerp(lo, mid, t * 2.0) : lerp(mid, hi, (t - 0.5) * 2.0);
 }
 
 float3 ClassColor(uint c)   // LAS classes

@@ -72,6 +72,8 @@ public sealed class GeometryItem(int number, GeometryElement element, Vec3d[] po
         OnPropertyChanged(nameof(ValuesText));
         OnPropertyChanged(nameof(QualityText));
         OnPropertyChanged(nameof(DetailsText));
+        // The row in the list shows Label, which holds the values too.
+        OnPropertyChanged(nameof(Label));
     }
 
     private bool _picked;

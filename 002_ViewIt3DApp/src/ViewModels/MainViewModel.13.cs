@@ -290,9 +290,9 @@ public sealed partial class MainViewModel
         var origin = _scene.Origin ?? Vec3d.Zero;
         var pose = model.Pose;
         // The result counts as shifted when any origin coordinate is more than 100000 from zero.
-        // This flag only adds the shift note to the final status text.
+        // Then the file keeps the scene's coordinates and the status text names the shift.
         var shifted = Math.Max(Math.Abs(origin.X), Math.Max(Math.Abs(origin.Y), Math.Abs(origin.Z))) > 100000;
-        Func<Vec3d, Vec3d> toWorld = shifted ? p => new Vec3d(p.X + origin.X, p.Y + origin.Y, p.Z + origin.Z) : p => p;
+        Func<Vec3d, Vec3d> toWorld = shifted ? p => p : p => new Vec3d(p.X + origin.X, p.Y + origin.Y, p.Z + origin.Z);
         var key = ReduceKey(mode, fillHoles);
         // The sum is taken in long so that very large meshes cannot overflow the triangle count.
         var triangles = parts.Sum(p => (long)p.Indices.Length / 3);
@@ -324,7 +324,7 @@ public sealed partial class MainViewModel
                         : L.T("Netz reduzieren: doppelte Punkte zusammenführen …"); }).Task.Wait(),
                     mode == MeshReduceMode.Print, modelTolerance, fillHoles);
                 // Written as the object lies in the scene: pose and offset applied, and the origin
-                // added back when the data is far from zero.
+                // added back unless it is far from zero (as the STL export does).
                 Exporter.WriteStl(path, reduced.Parts, p => toWorld(pose.Apply(p + offset)));
                 return reduced;
             });

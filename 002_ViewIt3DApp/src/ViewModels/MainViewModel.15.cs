@@ -344,7 +344,8 @@ public sealed partial class MainViewModel : ObservableObject
         ClearMarks();
         owner.RemoveParts(parts);
 
-        long faces = rows.Sum(r => r.Faces);
+        // Faces of all instances, as the removed and suggestion summaries count them.
+        long faces = rows.Sum(r => r.FacesTotal);
         bool one = rows.Count == 1;
         // This is the name for one row and the count for several. The format strings use {0} or
         // {0:N0} to match. Example: rows with 4, 1 and 2 instances report 3 parts with 7
@@ -433,9 +434,9 @@ public sealed partial class MainViewModel : ObservableObject
         long total = owner.AnalysisRows.Sum(r => r.Faces);          // faces before reduction
         long visible = owner.AnalysisRows.Sum(r => r.Faces);        // faces the definitions account for before reduction
         var done = await WriteStepAsync(owner, target, faceFilters, null);
-        // This is re-read after the write only when a face filter was used. Without one, both
-        // figures stay equal.
-        if (faceFilters is not null) visible = owner.AnalysisRows.Sum(r => r.Faces);
+        // With a face filter only the faces it keeps count. Without one, both figures stay equal.
+        if (faceFilters is not null)
+            visible = owner.AnalysisRows.Sum(r => faceFilters.TryGetValue(r.Stat.Definition, out var seen) ? seen.Count(f => f) : r.Faces);
         // MB is bytes / 1048576, so 5,242,880 bytes show as 5.0 MB.
         return L.F("{0} geschrieben: {1:N0} von {2:N0} Instanzen, {3:N0} Ersatzteile, {4:N0} von {5:N0} Flächen (ohne Ersatz gerechnet), {6:0.0} MB, {7:0} s", Path.GetFileName(target), done.Written, done.Keep.Length, done.Replacements, visible, total, new FileInfo(target).Length / 1048576.0, done.Seconds);
     }

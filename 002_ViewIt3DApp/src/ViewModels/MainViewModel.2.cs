@@ -330,6 +330,8 @@ public sealed partial class MainViewModel : ObservableObject
             RefreshScanPanel();
             RefreshCxPanel();
             RefreshTransformPanel();
+            // The selection tools act on the selected object, so their "Wirkt auf" line follows it.
+            OnPropertyChanged(nameof(SelectionScopeText));
             FollowSelectionWithAnalysis(previousMesh, previousCx);
             RefreshPanelRules();
         }

@@ -369,18 +369,18 @@ public sealed partial class MainViewModel : ObservableObject
         NewPage();
         foreach (var map in maps)
         {
-            Section(CsfMaps.Title(map.Kind), 515);
+            Section(CsfMaps.Title(map.Kind), 340);
             double top = y;
             double imageBottom;
             using (var img = PdfSharpImage.FromFile(map.Image))
             {
-                double w = 515;
-                // The image is as wide as the text column (515 pt) unless its height would exceed
-                // 340 pt. In that case the width is recomputed from the pixel aspect ratio
-                // and the image is centred in the column.
-                double h = System.Math.Min(340, w * img.PixelHeight / img.PixelWidth);
+                double w = 306;
+                // The image fills the 306 pt column left of the text column at x = 356 unless its
+                // height would exceed 300 pt. In that case the width is recomputed from the pixel
+                // aspect ratio and the image is centred in the column.
+                double h = System.Math.Min(300, w * img.PixelHeight / img.PixelWidth);
                 w = h * img.PixelWidth / img.PixelHeight;
-                double x = 40 + (515 - w) / 2;
+                double x = 40 + (306 - w) / 2;
                 g!.DrawImage(img, x, top - 6, w, h);
                 g!.DrawRectangle(new PdfSharp.Drawing.XPen(line, .6), x, top - 6, w, h);
                 imageBottom = top - 6 + h;
@@ -393,21 +393,21 @@ public sealed partial class MainViewModel : ObservableObject
                 // overlap and no gap shows between them.
                 g!.DrawRectangle(
                     new PdfSharp.Drawing.XSolidBrush(map.Legend[i]),
-                    40 + 515 * i / map.Legend.Length,
+                    40 + 306.0 * i / map.Legend.Length,
                     stripTop,
-                    515 / map.Legend.Length + .4,
+                    306.0 / map.Legend.Length + .4,
                     9);
             }
-            g!.DrawRectangle(new PdfSharp.Drawing.XPen(line, .5), 40, stripTop, 515, 9);
+            g!.DrawRectangle(new PdfSharp.Drawing.XPen(line, .5), 40, stripTop, 306, 9);
             g!.DrawString(CsfMaps.Text(map.Kind, CsfMaps.ValueAt(map.Kind, 0, map.Min, map.Max)),
                 fSmall, PdfSharp.Drawing.XBrushes.Black, 40, stripTop + 9 + 9);
             g!.DrawString(CsfMaps.Text(map.Kind, CsfMaps.ValueAt(map.Kind, .5, map.Min, map.Max)),
                 fSmall, PdfSharp.Drawing.XBrushes.Black,
-                new PdfSharp.Drawing.XRect(40, stripTop + 10, 515, 10),
+                new PdfSharp.Drawing.XRect(40, stripTop + 10, 306, 10),
                 PdfSharp.Drawing.XStringFormats.TopCenter);
             g!.DrawString(CsfMaps.Text(map.Kind, CsfMaps.ValueAt(map.Kind, 1, map.Min, map.Max)),
                 fSmall, PdfSharp.Drawing.XBrushes.Black,
-                new PdfSharp.Drawing.XRect(40, stripTop + 10, 515, 10),
+                new PdfSharp.Drawing.XRect(40, stripTop + 10, 306, 10),
                 PdfSharp.Drawing.XStringFormats.TopRight);
 
             // The text and histogram column starts at x = 356. 356 + 199 ends at the 555 pt right

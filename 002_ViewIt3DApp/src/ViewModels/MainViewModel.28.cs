@@ -317,9 +317,9 @@ namespace ViewIt3D.App.ViewModels
                     for (int j = 0; j < f.Length; j++) if (f[j]) add(new Vector3(p[j].X, p[j].Y, p[j].Z));
                 }
 
-                // The transform runs in float, and the scene origin is then subtracted in double.
-                // Without an origin, zero is used.
-                void add(Vector3 v) { all.Add(Vec((Vector3.Transform(v, world))) - origin); }
+                // The transform runs in float into scene coordinates; the scene origin is then added
+                // in double (world = scene + origin). Without an origin, zero is used.
+                void add(Vector3 v) { all.Add(Vec((Vector3.Transform(v, world))) + origin); }
             }
             // Thinning takes evenly spaced points and keeps their order. For example, 500000
             // points with max 200000 give a step of 2.5, so indices 0, 2, 5, 7, 10 and so on are

@@ -48,7 +48,8 @@ public sealed partial class MainViewModel : ObservableObject
                 Axes = ReferenceAxes(),
                 SearchRadius = fine ? _fineRadius : 0,
                 MaxShift = fine ? _fineMaxShift : 0,
-                MaxAngle = fine ? _fineMaxAngle : 0,
+                // The panel's angle is in degrees, the Core's limit in radians.
+                MaxAngle = fine ? _fineMaxAngle * Math.PI / 180 : 0,
                 Method = fine ? L.T("Feinausrichtung") : null,
             };
             var reference = Reference;

@@ -260,6 +260,9 @@ public sealed partial class MainViewModel
         OnPropertyChanged(nameof(HasMinMaxFlags));
         OnPropertyChanged(nameof(MinMaxButtonText));
         OnPropertyChanged(nameof(HasMeasurements));
+        // Clicks in the viewport are no WPF input, so the commands that follow measurements,
+        // shapes and probe points (clear, copy, take over) are asked again here.
+        CommandManager.InvalidateRequerySuggested();
         _viewport.Invalidate();
     }
 
