@@ -175,6 +175,7 @@ public sealed partial class MainViewModel
     private ICommand? _copySelection;
     private ICommand? _cutSelection;
     private ICommand? _cxOpenImageCommand;
+    private ICommand? _cxProjectReportCommand;
     private ICommand? _cxReportCommand;
     private ICommand? _cxRotateCommand;
     private ICommand? _deleteSelection;
