@@ -12,6 +12,13 @@ public sealed partial class MainViewModel : ObservableObject
 {
     private sealed partial class la
     {
+        public MainViewModel ebf;
+        public string stem;
+        public Func<Dictionary<SceneObjectViewModel, double>> ebm;
+        public Dictionary<SceneObjectViewModel, double> distances;
+        public Dictionary<SceneObjectViewModel, Vec3d> saved, anchors;
+        public Dictionary<string, Vec3d> names, anchorsByName;
+
         internal async Task TakeShotAsync(string name)
         {
             // Fitting before the capture puts the whole scene in frame. The 400 ms pause gives the
@@ -344,6 +351,16 @@ public sealed partial class MainViewModel : ObservableObject
             var args = new System.Windows.Input.KeyEventArgs(System.Windows.Input.Keyboard.PrimaryDevice, presentation, Environment.TickCount, System.Windows.Input.Key.Escape) { RoutedEvent = System.Windows.Input.Keyboard.PreviewKeyDownEvent };
             window.RaiseEvent(args);
         }
+    }
+
+    /// <summary>The measure table's sort check: only rows with a deviation take part, compared by it.</summary>
+    private sealed class eo
+    {
+        public static readonly eo bub = new();
+
+        internal bool cvu(CxMeasureRow r) => r.Deviation.HasValue;
+
+        internal double cvv(CxMeasureRow r) => r.Deviation!.Value;
     }
 
     private sealed class SortScope
