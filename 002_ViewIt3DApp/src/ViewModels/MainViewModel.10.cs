@@ -30,6 +30,7 @@ public sealed partial class MainViewModel : ObservableObject
 
     private async Task ExportAsync(SceneObjectViewModel? vm)
     {
+        if (FunctionsLocked) return;
         if (vm is null)
         {
             MessageBox.Show(L.T("Bitte zuerst in der Szene das Objekt auswählen, das exportiert werden soll."), "VIEW IT 3D", MessageBoxButton.OK, MessageBoxImage.Information);

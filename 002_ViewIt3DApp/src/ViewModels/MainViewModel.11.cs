@@ -25,6 +25,7 @@ public sealed partial class MainViewModel : ObservableObject
     /// </summary>
     private async Task ExportManyAsync(IReadOnlyList<SceneObjectViewModel> views)
     {
+        if (FunctionsLocked) return;
         // A folder chosen earlier in this session takes priority. Otherwise the last stored folder
         // is used if it still exists, and failing that the value is empty.
         var folder = _exportManyFolder ?? (_settings.LastFolder is { } last && Directory.Exists(last) ? last : "");

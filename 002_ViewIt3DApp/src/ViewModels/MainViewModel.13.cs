@@ -207,7 +207,7 @@ public sealed partial class MainViewModel
     /// </summary>
     public ICommand ReduceMeshCommand => _reduceMeshCommand ??= new RelayCommand(
         async p => await ReduceMeshAsync(p as SceneObjectViewModel ?? Selected ?? (Objects.Count == 1 ? Objects[0] : null)),
-        _ => HasObjects && !IsLoading && !IsReducing);
+        _ => HasObjects && !IsLoading && !IsReducing, false);
 
     public bool IsReducing
     {

@@ -300,7 +300,7 @@ public sealed partial class MainViewModel : ObservableObject
 
     /// <summary>Removes every part the current analysis suggests for removal.</summary>
     public ICommand ApplySuggestionsCommand => _applySuggestionsCommand ??= new RelayCommand(
-        RemoveSuggestedParts, () => PartListOwner is { HasParts: true });
+        RemoveSuggestedParts, () => PartListOwner is { HasParts: true }, false);
 
     /// <summary>Right click on an unmarked row marks only that row; a click inside the marks keeps them.</summary>
     public void PreparePartContextMenu(PartAnalysisRow? row)
@@ -313,7 +313,7 @@ public sealed partial class MainViewModel : ObservableObject
     /// <summary>Removes the marked parts. Their instances leave the scene and the face count.</summary>
     public void RemoveMarkedParts() => RemovePartRows([.. _marks.Items], false);
     public ICommand RemoveMarkedPartsCommand => _removeMarkedPartsCommand ??= new RelayCommand(
-        RemoveMarkedParts, () => _marks.Any);
+        RemoveMarkedParts, () => _marks.Any, false);
     public ICommand RestoreRemovedPartsCommand => _restoreRemovedPartsCommand ??= new RelayCommand(
         RestoreRemovedParts, () => PartListOwner?.HasRemovedParts == true);
 

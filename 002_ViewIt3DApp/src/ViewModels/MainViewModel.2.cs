@@ -170,8 +170,8 @@ public sealed partial class MainViewModel : ObservableObject
                 var target = p as SceneObjectViewModel ?? Selected;
                 if (target != null) RemoveWithUndo([target], false);
             },
-            p => p is not SceneObjectViewModel { IsLoading: true });
-        ClearCommand = new RelayCommand(() => RemoveWithUndo(Objects.ToList(), false), () => HasObjects);
+            p => p is not SceneObjectViewModel { IsLoading: true }, false);
+        ClearCommand = new RelayCommand(() => RemoveWithUndo(Objects.ToList(), false), () => HasObjects, false);
         CancelCommand = new RelayCommand(
             () =>
             {

@@ -205,7 +205,7 @@ public sealed partial class MainViewModel : ObservableObject
     {
         var objects = MenuTargets(p);
         if (objects.Count > 0) RemoveWithUndo([.. objects], false);
-    });
+    }, viewAction: false);
 
     internal bool SelectionHoldForTest { get; set; }
 

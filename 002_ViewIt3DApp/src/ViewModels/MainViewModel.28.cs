@@ -332,16 +332,16 @@ namespace ViewIt3D.App.ViewModels
         }
 
         public ICommand DeleteSelectionCommand =>
-            _deleteSelection ??= new RelayCommand(() => DeleteSelection(false), () => HasSelection && !_selectionBusy);
+            _deleteSelection ??= new RelayCommand(() => DeleteSelection(false), () => HasSelection && !_selectionBusy, false);
 
         public ICommand CopySelectionCommand =>
             _copySelection ??= new RelayCommand(async () => await CopySelectionAsync(), () => HasSelection && !_selectionBusy);
 
         public ICommand CutSelectionCommand =>
-            _cutSelection ??= new RelayCommand(async () => { if (await CopySelectionAsync()) DeleteSelection(true); }, () => HasSelection && !_selectionBusy);
+            _cutSelection ??= new RelayCommand(async () => { if (await CopySelectionAsync()) DeleteSelection(true); }, () => HasSelection && !_selectionBusy, false);
 
         public ICommand PasteSelectionCommand =>
-            _pasteSelection ??= new RelayCommand(() => PasteSelection(), () => _selectionClip.Count > 0);
+            _pasteSelection ??= new RelayCommand(() => PasteSelection(), () => _selectionClip.Count > 0, false);
 
         // ------------------------------------------------------ Zwischenablage
 

@@ -477,10 +477,10 @@ public sealed partial class MainViewModel
     /// <summary>Den gewählten Objekten im Baum einen Rahmen geben, immer über alle gewählten.</summary>
     public ICommand NewGroupCommand => _newGroupCommand ??= new RelayCommand(
         NewGroupFromSelection,
-        () => GroupTargets().Count > 0);
+        () => GroupTargets().Count > 0, false);
 
     /// <summary>Gewählte Objekte wieder aus ihrer Gruppe nehmen.</summary>
-    public ICommand LeaveGroupCommand => _leaveGroupCommand ??= new RelayCommand(LeaveGroup);
+    public ICommand LeaveGroupCommand => _leaveGroupCommand ??= new RelayCommand(LeaveGroup, viewAction: false);
 
     /// <summary>Gruppe auflösen (Rahmen ist fort, die Objekte bleiben).</summary>
     public ICommand DissolveGroupCommand => _dissolveGroupCommand ??= new RelayCommand(p =>
@@ -489,7 +489,7 @@ public sealed partial class MainViewModel
         {
             DissolveGroup(group);
         }
-    });
+    }, viewAction: false);
 
     /// <summary>Gruppe samt ihrer Objekte aus der Szene.</summary>
     public ICommand CloseGroupCommand => _closeGroupCommand ??= new RelayCommand(p =>
@@ -507,7 +507,7 @@ public sealed partial class MainViewModel
         {
             group.IsRenaming = true;
         }
-    });
+    }, viewAction: false);
 
     /// <summary>
     /// Was gruppiert wird: die gewählten Objekte, oder das links gewählte, wenn es nicht

@@ -19,7 +19,7 @@ public sealed class SceneGroupViewModel : SceneContainerViewModel
     {
         _owner = owner;
         _name = name;
-        AddSelectionCommand = new RelayCommand(() => _owner.AddSelectionToGroup(this));
+        AddSelectionCommand = new RelayCommand(() => _owner.AddSelectionToGroup(this), viewAction: false);
     }
 
     public string Name { get => _name; set => SetProperty(ref _name, value); }

@@ -320,7 +320,7 @@ public partial class MainWindow : FluentWindow
 
     private void GroupName_MouseLeftButtonDown(object sender, MouseButtonEventArgs e)
     {
-        if (e.ClickCount == 2 && sender is FrameworkElement { DataContext: SceneGroupViewModel group })
+        if (e.ClickCount == 2 && _viewModel.FunctionsEnabled && sender is FrameworkElement { DataContext: SceneGroupViewModel group })
         {
             group.IsRenaming = true;
             // Marked handled so that the second click goes no further.
