@@ -55,7 +55,9 @@ public static class Alignment
             { s[2, 0] - s[0, 2], s[0, 1] + s[1, 0], -s[0, 0] + s[1, 1] - s[2, 2], s[1, 2] + s[2, 1] },
             { s[0, 1] - s[1, 0], s[2, 0] + s[0, 2], s[1, 2] + s[2, 1], -s[0, 0] - s[1, 1] + s[2, 2] },
         };
-        var (w, x, y, z) = LargestEigenvector(n);
+        // SymmetricEigen orders eigenvalues descending: the first vector is the largest's, a unit quaternion.
+        var q = GeometryFit.SymmetricEigen(n).Vectors[0];
+        double w = q[0], x = q[1], y = q[2], z = q[3];
         var rotation = new RigidTransform(
             w * w + x * x - y * y - z * z, 2 * (x * y - w * z), 2 * (x * z + w * y),
             2 * (x * y + w * z), w * w - x * x + y * y - z * z, 2 * (y * z - w * x),
@@ -88,51 +90,6 @@ public static class Alignment
         => points.Aggregate(Vec3d.Zero, (sum, p) => sum + p) / points.Count;
 
     private static double[] Components(Vec3d v) => [v.X, v.Y, v.Z];
-
-    /// <summary>The unit eigenvector of the largest eigenvalue of a symmetric 4×4 matrix, by cyclic Jacobi rotations.</summary>
-    private static (double W, double X, double Y, double Z) LargestEigenvector(double[,] a)
-    {
-        var v = new double[4, 4];
-        for (int i = 0; i < 4; i++) v[i, i] = 1.0;
-        for (int sweep = 0; sweep < 50; sweep++)
-        {
-            double off = 0.0;
-            for (int p = 0; p < 3; p++)
-                for (int q = p + 1; q < 4; q++)
-                    off += a[p, q] * a[p, q];
-            if (off < 1e-30) break;
-            for (int p = 0; p < 3; p++)
-                for (int q = p + 1; q < 4; q++)
-                {
-                    if (Math.Abs(a[p, q]) < 1e-300) continue;
-                    double theta = (a[q, q] - a[p, p]) / (2.0 * a[p, q]);
-                    double t = Math.Sign(theta) / (Math.Abs(theta) + Math.Sqrt(theta * theta + 1.0));
-                    if (theta == 0.0) t = 1.0;
-                    double c = 1.0 / Math.Sqrt(t * t + 1.0), sn = t * c;
-                    for (int k = 0; k < 4; k++)
-                    {
-                        double akp = a[k, p], akq = a[k, q];
-                        a[k, p] = c * akp - sn * akq;
-                        a[k, q] = sn * akp + c * akq;
-                    }
-                    for (int k = 0; k < 4; k++)
-                    {
-                        double apk = a[p, k], aqk = a[q, k];
-                        a[p, k] = c * apk - sn * aqk;
-                        a[q, k] = sn * apk + c * aqk;
-                    }
-                    for (int k = 0; k < 4; k++)
-                    {
-                        double vkp = v[k, p], vkq = v[k, q];
-                        v[k, p] = c * vkp - sn * vkq;
-                        v[k, q] = sn * vkp + c * vkq;
-                    }
-                }
-        }
-        int best = Enumerable.Range(0, 4).MaxBy(i => a[i, i]);
-        double length = Math.Sqrt(v[0, best] * v[0, best] + v[1, best] * v[1, best] + v[2, best] * v[2, best] + v[3, best] * v[3, best]);
-        return (v[0, best] / length, v[1, best] / length, v[2, best] / length, v[3, best] / length);
-    }
 
     /// <summary>
     /// <paramref name="count"/> points spread over the triangles by area, at random with a fixed

@@ -14,11 +14,30 @@ public interface ISceneContainer
 /// <summary>What group rows and file rows share: the member list and the box that shows or hides all.</summary>
 public abstract class SceneContainerViewModel : ObservableObject, ISceneContainer, IVisibilityItem, IVisibilityGroup
 {
+    protected readonly MainViewModel _owner;
     protected IReadOnlyList<SceneObjectViewModel> _members = [];
+    private bool _isExpanded;
+
+    protected SceneContainerViewModel(MainViewModel owner, bool expanded)
+    {
+        _owner = owner;
+        _isExpanded = expanded;
+    }
 
     public IReadOnlyList<SceneObjectViewModel> Members => _members;
 
-    public abstract bool IsExpanded { get; set; }
+    public bool IsExpanded
+    {
+        get => _isExpanded;
+        set
+        {
+            if (SetProperty(ref _isExpanded, value))
+                _owner.ContainerExpansionChanged(this);
+        }
+    }
+
+    /// <summary>Sets the expansion without rebuilding the tree, for a scene being opened.</summary>
+    internal void SetExpandedQuietly(bool value) => SetProperty(ref _isExpanded, value, nameof(IsExpanded));
 
     public string MemberCountText => _members.Count == 1 ? L.T("1 Objekt") : L.F("{0} Objekte", _members.Count);
 

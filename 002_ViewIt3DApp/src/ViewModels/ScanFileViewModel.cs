@@ -12,14 +12,7 @@ namespace ViewIt3D.App.ViewModels;
 /// </summary>
 public sealed class ScanFileViewModel : SceneContainerViewModel
 {
-    private readonly MainViewModel _owner;
-    private bool _isExpanded;
-
-    private ScanFileViewModel(MainViewModel owner, string path)
-    {
-        _owner = owner;
-        Path = path;
-    }
+    private ScanFileViewModel(MainViewModel owner, string path) : base(owner, false) => Path = path;
 
     public ScanFileViewModel(MainViewModel owner, ScanSession session) : this(owner, session.Scan.Path) => Session = session;
 
@@ -56,19 +49,6 @@ public sealed class ScanFileViewModel : SceneContainerViewModel
 
     /// <summary>The roles (reference, measured data) its members hold, for the row.</summary>
     public string RolesText => string.Join(", ", _members.Where(m => m.HasRole).Select(m => $"{m.TreeName}: {m.Role}"));
-
-    public override bool IsExpanded
-    {
-        get => _isExpanded;
-        set
-        {
-            if (SetProperty(ref _isExpanded, value))
-                _owner.ContainerExpansionChanged(this);
-        }
-    }
-
-    /// <summary>Sets the expansion without rebuilding the tree, for a scene being opened.</summary>
-    internal void SetExpandedQuietly(bool value) => SetProperty(ref _isExpanded, value, nameof(IsExpanded));
 
     internal void SetMembers(IReadOnlyList<SceneObjectViewModel> members)
     {

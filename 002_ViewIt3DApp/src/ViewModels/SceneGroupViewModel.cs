@@ -10,14 +10,11 @@ namespace ViewIt3D.App.ViewModels;
 /// </summary>
 public sealed class SceneGroupViewModel : SceneContainerViewModel
 {
-    private readonly MainViewModel _owner;
     private string _name;
     private bool _isRenaming;
-    private bool _isExpanded = true;
 
-    public SceneGroupViewModel(MainViewModel owner, string name)
+    public SceneGroupViewModel(MainViewModel owner, string name) : base(owner, true)
     {
-        _owner = owner;
         _name = name;
         AddSelectionCommand = new RelayCommand(() => _owner.AddSelectionToGroup(this), viewAction: false);
     }
@@ -26,19 +23,6 @@ public sealed class SceneGroupViewModel : SceneContainerViewModel
 
     /// <summary>The name field is open for typing.</summary>
     public bool IsRenaming { get => _isRenaming; set => SetProperty(ref _isRenaming, value); }
-
-    public override bool IsExpanded
-    {
-        get => _isExpanded;
-        set
-        {
-            if (SetProperty(ref _isExpanded, value))
-                _owner.GroupExpansionChanged(this);
-        }
-    }
-
-    /// <summary>Sets the expansion without rebuilding the tree, for a scene being opened.</summary>
-    internal void SetExpandedQuietly(bool value) => SetProperty(ref _isExpanded, value, nameof(IsExpanded));
 
     /// <summary>Puts the objects that are selected in the tree into this group.</summary>
     public ICommand AddSelectionCommand { get; }

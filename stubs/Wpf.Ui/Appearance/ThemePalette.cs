@@ -1,6 +1,6 @@
-// Stand-in for WPF-UI's theme dictionaries, written from the App's callers: the brush keys that the App's
-// XAML and code read (ControlStrokeColorDefaultBrush, CardBackgroundFillColorDefaultBrush) and that
-// ThemeService overrides and, in the system theme mode, leaves to these values.
+// Stand-in for WPF-UI's theme dictionaries, written from the App's callers: only the brush keys that the
+// App's and this library's XAML and code read. ThemeService writes all but ControlStrokeColorDefaultBrush
+// itself for a light or dark theme; in the system theme mode it removes them and leaves them to these values.
 using System.Windows;
 using System.Windows.Media;
 
@@ -9,63 +9,28 @@ namespace Wpf.Ui.Appearance;
 /// <summary>The light and dark brushes that <see cref="ApplicationThemeManager"/> merges into the application.</summary>
 internal static class ThemePalette
 {
-    private const int Background = 0, Card = 1, CardSecondary = 2, Stroke = 3, Control = 4, ControlHover = 5,
-        Text = 6, Text2 = 7, Text3 = 8, AccentRole = 9, AccentHover = 10, OnAccent = 11, Success = 12, Caution = 13, Critical = 14;
+    private const int Background = 0, Card = 1, Stroke = 2, Control = 3, ControlHover = 4, Text = 5,
+        AccentRole = 6, AccentHover = 7, OnAccent = 8;
 
     // 0xRRGGBB per role, in the order of the constants above.
     private static readonly uint[] LightColors =
-    [
-        0xF2F3F5, 0xFFFFFF, 0xF7F8FA, 0xD9DCE1, 0xFBFCFD, 0xEEF0F3,
-        0x1B1C1E, 0x55585E, 0x868A91, 0x1464B4, 0x2B76C2, 0xFFFFFF, 0x1E7B34, 0x9A5B00, 0xBF2A22,
-    ];
+        [0xF2F3F5, 0xFFFFFF, 0xD9DCE1, 0xFBFCFD, 0xEEF0F3, 0x1B1C1E, 0x1464B4, 0x2B76C2, 0xFFFFFF];
 
     private static readonly uint[] DarkColors =
-    [
-        0x1E1F22, 0x2A2B2F, 0x313338, 0x44464C, 0x2E3034, 0x383A3F,
-        0xF3F4F6, 0xC3C6CC, 0x979BA2, 0x62B4F0, 0x7CC2F4, 0x101114, 0x6BCB7E, 0xF2C94C, 0xFF8A80,
-    ];
+        [0x1E1F22, 0x2A2B2F, 0x44464C, 0x2E3034, 0x383A3F, 0xF3F4F6, 0x62B4F0, 0x7CC2F4, 0x101114];
 
-    private static readonly (string Key, int Role, double Opacity)[] Brushes =
+    private static readonly (string Key, int Role)[] Brushes =
     [
-        ("ApplicationBackgroundBrush", Background, 1.0),
-        ("CardBackgroundFillColorDefaultBrush", Card, 1.0),
-        ("CardBackgroundFillColorSecondaryBrush", CardSecondary, 1.0),
-        ("CardStrokeColorDefaultBrush", Stroke, 1.0),
-        ("ControlStrokeColorDefaultBrush", Stroke, 1.0),
-        ("ControlFillColorDefaultBrush", Control, 1.0),
-        ("ControlFillColorSecondaryBrush", ControlHover, 1.0),
-        ("ControlFillColorTertiaryBrush", Control, 0.8),
-        ("TextFillColorPrimaryBrush", Text, 1.0),
-        ("TextFillColorSecondaryBrush", Text2, 1.0),
-        ("TextFillColorTertiaryBrush", Text3, 1.0),
-        ("SystemAccentBrush", AccentRole, 1.0),
-        ("SystemFillColorAttentionBrush", AccentRole, 1.0),
-        ("AccentFillColorDefaultBrush", AccentRole, 1.0),
-        ("AccentFillColorSecondaryBrush", AccentRole, 0.9),
-        ("AccentFillColorTertiaryBrush", AccentRole, 0.8),
-        ("AccentFillColorSelectedTextBackgroundBrush", AccentRole, 1.0),
-        ("AccentTextFillColorPrimaryBrush", AccentRole, 1.0),
-        ("AccentTextFillColorSecondaryBrush", AccentHover, 1.0),
-        ("AccentTextFillColorTertiaryBrush", AccentRole, 0.8),
-        ("AccentButtonBackground", AccentRole, 1.0),
-        ("AccentButtonBackgroundPointerOver", AccentHover, 1.0),
-        ("AccentButtonBackgroundPressed", AccentRole, 0.8),
-        ("AccentButtonBorderBrushPressed", AccentRole, 1.0),
-        ("AccentButtonForeground", OnAccent, 1.0),
-        ("AccentButtonForegroundPointerOver", OnAccent, 1.0),
-        ("AccentButtonForegroundPressed", OnAccent, 0.8),
-        ("AccentControlElevationBorderBrush", AccentRole, 1.0),
-        ("TextOnAccentFillColorPrimaryBrush", OnAccent, 1.0),
-        ("TextOnAccentFillColorSecondaryBrush", OnAccent, 0.7),
-        ("ToggleSwitchFillOn", AccentRole, 1.0),
-        ("ToggleSwitchFillOnPointerOver", AccentHover, 1.0),
-        ("ToggleSwitchFillOnPressed", AccentRole, 0.8),
-        ("ToggleSwitchKnobFillOn", OnAccent, 1.0),
-        ("ToggleSwitchKnobFillOnPointerOver", OnAccent, 1.0),
-        ("ToggleSwitchKnobFillOnPressed", OnAccent, 1.0),
-        ("SystemFillColorSuccessBrush", Success, 1.0),
-        ("SystemFillColorCautionBrush", Caution, 1.0),
-        ("SystemFillColorCriticalBrush", Critical, 1.0),
+        ("ApplicationBackgroundBrush", Background),
+        ("CardBackgroundFillColorDefaultBrush", Card),
+        ("ControlStrokeColorDefaultBrush", Stroke),
+        ("ControlFillColorDefaultBrush", Control),
+        ("ControlFillColorSecondaryBrush", ControlHover),
+        ("TextFillColorPrimaryBrush", Text),
+        ("AccentButtonBackground", AccentRole),
+        ("AccentButtonBackgroundPointerOver", AccentHover),
+        ("AccentButtonForeground", OnAccent),
+        ("AccentControlElevationBorderBrush", AccentRole),
     ];
 
     /// <summary>The palette's own accent colour for <paramref name="theme"/>.</summary>
@@ -75,9 +40,9 @@ internal static class ThemePalette
     internal static ResourceDictionary Create(ApplicationTheme theme, Color? accent)
     {
         var dictionary = new ResourceDictionary();
-        foreach (var (key, role, opacity) in Brushes)
+        foreach (var (key, role) in Brushes)
         {
-            var brush = new SolidColorBrush(Pick(theme, role, accent)) { Opacity = opacity };
+            var brush = new SolidColorBrush(Pick(theme, role, accent));
             brush.Freeze();
             dictionary[key] = brush;
         }

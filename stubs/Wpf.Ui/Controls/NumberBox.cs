@@ -9,8 +9,8 @@ namespace Wpf.Ui.Controls;
 
 /// <summary>
 /// A text box for one number. Typed text becomes <see cref="Value"/> on Enter or when the box loses focus
-/// (current culture, then invariant); the value is kept within <see cref="Minimum"/> and <see cref="Maximum"/>,
-/// an empty box gives null, and text that is no number brings the last value back.
+/// (current culture, then invariant); the value is kept at or above <see cref="Minimum"/>, an empty box
+/// gives null, and text that is no number brings the last value back.
 /// </summary>
 public class NumberBox : TextBox
 {
@@ -20,8 +20,8 @@ public class NumberBox : TextBox
             (d, _) => ((NumberBox)d).ShowValue(), (d, v) => ((NumberBox)d).Clamp((double?)v),
             false, UpdateSourceTrigger.PropertyChanged));
 
-    public static readonly DependencyProperty MinimumProperty = Limit(nameof(Minimum), double.MinValue);
-    public static readonly DependencyProperty MaximumProperty = Limit(nameof(Maximum), double.MaxValue);
+    public static readonly DependencyProperty MinimumProperty = DependencyProperty.Register(nameof(Minimum), typeof(double),
+        typeof(NumberBox), new PropertyMetadata(double.MinValue, (d, _) => d.CoerceValue(ValueProperty)));
 
     /// <summary>The text last written from <see cref="Value"/>; unchanged text is not parsed again (no rounding).</summary>
     private string _shown = "";
@@ -31,9 +31,6 @@ public class NumberBox : TextBox
 
     /// <summary>Smallest allowed value.</summary>
     public double Minimum { get => (double)GetValue(MinimumProperty); set => SetValue(MinimumProperty, value); }
-
-    /// <summary>Largest allowed value.</summary>
-    public double Maximum { get => (double)GetValue(MaximumProperty); set => SetValue(MaximumProperty, value); }
 
     protected override void OnKeyDown(KeyEventArgs e)
     {
@@ -48,11 +45,8 @@ public class NumberBox : TextBox
         base.OnLostKeyboardFocus(e);
     }
 
-    private static DependencyProperty Limit(string name, double initial) => DependencyProperty.Register(
-        name, typeof(double), typeof(NumberBox), new PropertyMetadata(initial, (d, _) => d.CoerceValue(ValueProperty)));
-
     private object? Clamp(double? value) =>
-        value is { } v && !double.IsNaN(v) ? Math.Max(Minimum, Math.Min(Maximum, v)) : null;
+        value is { } v && !double.IsNaN(v) ? Math.Max(Minimum, v) : null;
 
     private void ShowValue() =>
         Text = _shown = Value is { } v ? v.ToString("0.######", CultureInfo.CurrentCulture) : "";
