@@ -1,7 +1,9 @@
 /* Stand-in for ViewIt3DOcct, the native OpenCascade bridge of ViewIt3D (a whole CAD kernel that is
- * not rebuilt here). This plain stand-in reads the CARTESIAN_POINT coordinates of a STEP text and
- * hands back one part, named after the first PRODUCT (or the file), whose mesh is the points'
- * bounding box; the write functions write that box as plain ISO-10303-21 text. It exports none of
+ * not rebuilt here). This plain stand-in reads the CARTESIAN_POINT coordinates of a STEP text (or
+ * of an IGES file in fixed form, the point (116) and line (110) entities of its parameter section)
+ * and hands back one part, named after the first PRODUCT (the IGES sender's product id, or the
+ * file), whose mesh is the points' bounding box; the write functions write that box as plain
+ * ISO-10303-21 text. It exports none of
  * the licence functions (svo_license_status, svo_machine_fingerprint, svo_set_license), so the
  * program's own managed licence rules stay in force. Built by ViewIt3DOcct.targets (gcc). */
 #define _GNU_SOURCE
@@ -116,10 +118,106 @@ static void first_string(const char *p, uint16_t *name, int length)
     name[n] = 0;
 }
 
+/* An IGES file in fixed form: its first record has the section letter S (or G) in column 73 and
+ * its sequence number ending in column 80. */
+static int is_iges(const char *text)
+{
+    return strcspn(text, "\r\n") >= 80 && (text[72] == 'S' || text[72] == 'G') && isdigit((unsigned char)text[79]);
+}
+
+/* Columns 1..columns of the records of one IGES section, joined; a record ends at a line break or
+ * after 80 columns. */
+static char *iges_section(const char *text, char letter, int columns)
+{
+    char *out = malloc(strlen(text) + 1);
+    size_t n = 0;
+    if (!out) return NULL;
+    for (const char *p = text; *p; ) {
+        size_t length = strcspn(p, "\r\n");
+        if (length > 80) length = 80;
+        if (length >= 73 && p[72] == letter) memcpy(out + n, p, (size_t)columns), n += (size_t)columns;
+        p += length;
+        if (*p == '\r') p++;
+        if (*p == '\n') p++;
+    }
+    out[n] = 0;
+    return out;
+}
+
+/* Reads one IGES parameter at *p into value (a Hollerith string nH... without its count, other
+ * parameters without blanks); returns the delimiter that ends it, pd or rd, with *p past it, or 0
+ * at the end of the text. */
+static char iges_param(const char **p, char pd, char rd, char *value, int length)
+{
+    const char *s = *p;
+    char *end = NULL;
+    int n = 0;
+    while (*s == ' ') s++;
+    long count = isdigit((unsigned char)*s) ? strtol(s, &end, 10) : 0;
+    if (count > 0 && *end == 'H')
+        for (s = end + 1; count > 0 && *s; count--, s++) if (n < length - 1) value[n++] = *s;
+    for (; *s && *s != pd && *s != rd; s++) if (*s != ' ' && n < length - 1) value[n++] = *s;
+    value[n] = 0;
+    *p = *s ? s + 1 : s;
+    return *s;
+}
+
+/* Reads the delimiters of an IGES global section (redefined by its first two parameters, else ','
+ * and ';') and, if name is given, the sender's product id, its third parameter, widened (Latin-1). */
+static void iges_global(const char *g, char *pd, char *rd, uint16_t *name)
+{
+    char value[256];
+    *pd = ',', *rd = ';';
+    if (g[0] == '1' && g[1] == 'H' && g[2]) *pd = g[2];
+    iges_param(&g, *pd, *rd, value, sizeof value);
+    if (g[0] == '1' && g[1] == 'H' && g[2]) *rd = g[2];
+    if (iges_param(&g, *pd, *rd, value, sizeof value) != *pd || !name) return;
+    iges_param(&g, *pd, *rd, value, sizeof value);
+    int n = 0;
+    for (; value[n]; n++) name[n] = (unsigned char)value[n];
+    name[n] = 0;
+}
+
+/* Scans the point (116) and line (110) entities of an IGES parameter section into the box lo..hi;
+ * returns the point count (two a line), or -1 when the progress callback asked to stop. */
+static long scan_iges(const char *text, double *lo, double *hi, progress_fn progress)
+{
+    char *g = iges_section(text, 'G', 72), *data = iges_section(text, 'P', 64), pd, rd, value[64];
+    long count = 0, length = data ? (long)strlen(data) : 0, next = 1 << 22;
+    if (!g || !data) { free(g); free(data); return 0; }
+    iges_global(g, &pd, &rd, NULL);
+    locale_t old = uselocale(c_locale());
+    for (const char *p = data; *p; ) {
+        if (p - data >= next) {
+            next += 1 << 22;
+            if (report(progress, 1, (double)(p - data) / length, NULL)) { count = -1; break; }
+        }
+        char d = iges_param(&p, pd, rd, value, sizeof value);
+        int type = atoi(value), k = 0, wanted = type == 110 ? 6 : type == 116 ? 3 : 0;
+        double v[6] = {0};
+        for (; d == pd && k < wanted; k++) {
+            d = iges_param(&p, pd, rd, value, sizeof value);
+            for (char *e = value; *e; e++) if (*e == 'D' || *e == 'd') *e = 'E';
+            v[k] = strtod(value, NULL);
+        }
+        while (d == pd) d = iges_param(&p, pd, rd, value, sizeof value);
+        for (int j = 0; k == wanted && j < wanted; j += 3, count++)
+            for (int i = 0; i < 3; i++) {
+                if (count == 0 || v[j + i] < lo[i]) lo[i] = v[j + i];
+                if (count == 0 || v[j + i] > hi[i]) hi[i] = v[j + i];
+            }
+    }
+    uselocale(old);
+    free(g);
+    free(data);
+    return count;
+}
+
 /* Scans the text for CARTESIAN_POINT coordinates into the box lo..hi; returns the point count,
  * or -1 when the progress callback asked to stop. */
 static long scan_points(const char *text, long length, double *lo, double *hi, progress_fn progress)
 {
+    if (is_iges(text)) return scan_iges(text, lo, hi, progress);
     long count = 0, next = 1 << 22;
     locale_t old = uselocale(c_locale());
     for (const char *p = text; (p = strstr(p, "CARTESIAN_POINT")); ) {
@@ -153,11 +251,17 @@ static long scan_points(const char *text, long length, double *lo, double *hi, p
     return count;
 }
 
-/* Part name: the first string of the first PRODUCT record, else the file name without extension. */
+/* Part name: the first string of the first PRODUCT record (of an IGES file: the sender's product
+ * id), else the file name without extension. */
 static void part_name(const char *text, const uint16_t *path, uint16_t *name)
 {
     name[0] = 0;
-    for (const char *p = text; (p = strstr(p, "PRODUCT")); p += 7) {
+    if (is_iges(text)) {
+        char *g = iges_section(text, 'G', 72), pd, rd;
+        if (g) iges_global(g, &pd, &rd, name);
+        free(g);
+    }
+    else for (const char *p = text; (p = strstr(p, "PRODUCT")); p += 7) {
         if (p > text && (isalnum((unsigned char)p[-1]) || p[-1] == '_')) continue;
         const char *q = p + 7;
         while (isspace((unsigned char)*q)) q++;

@@ -321,6 +321,38 @@ public sealed class StepTests : IDisposable
     }
 
     [Fact]
+    public void IgesPointAndLineEntitiesOpenAsOnePartOfTheirBox()
+    {
+        static string Record(string data, char section, int number) => data.PadRight(72) + section + $"{number,7}\n";
+        static string Entry(int type, int data, int lines, int number)
+            => Record($"{type,8}{data,8}{0,8}{0,8}{0,8}{0,8}{0,8}{0,8}00000000", 'D', number)
+             + Record($"{type,8}{0,8}{0,8}{lines,8}{0,8}{"",24}{0,8}", 'D', number + 1);
+        // Redefined delimiters; the line's parameters run over two records, with D exponents.
+        var global = "1H//1H$/6HHalter/11Hbracket.igs/4HTest/3H1.0/32/38/6/308/15/6HHalter/1./2/2HMM/1/0.01/"
+            + "15H20250101.120000/0.001/100./4HTest/4HTest/11/0/15H20250101.120000$";
+        var path = Path.Combine(_folder, "bracket.igs");
+        File.WriteAllText(path, Record("Testteil", 'S', 1) + Record(global[..72], 'G', 1) + Record(global[72..], 'G', 2)
+            + Entry(116, 1, 1, 1) + Entry(110, 2, 2, 3)
+            + Record($"{"116/1.5D0/-2./4./0$",-64}{1,8}", 'P', 1)
+            + Record($"{"110/0./0./0./",-64}{3,8}", 'P', 2) + Record($"{"0.1D2/7./-1.D0$",-64}{3,8}", 'P', 3)
+            + Record("S      1G      2D      4P      3", 'T', 1));
+        var key = StepMeshCache.KeyFor(path, StepImporter.Quality, StepImporter.SplitBodies);
+        try
+        {
+            var (info, sink) = Open.File(path);
+            Assert.IsType<StepImporter>(ImporterRegistry.Find(path));
+            Assert.Equal(L.F("{0}, 1 Teil (mm)", "IGES"), info.Format);
+            var bounds = Assert.Single(sink.Meshes).ComputeBounds();
+            Assert.Equal(new Vec3d(0, -2, -1), bounds.Min + sink.Origin);
+            Assert.Equal(new Vec3d(10, 7, 4), bounds.Max + sink.Origin);
+            var part = Path.Combine(_folder, "part.stp");
+            StepImporter.WritePart(path, 1, 0, part);
+            Assert.Equal("Halter", Assert.Single(StepStructure.Read(part)!.Leaves).Name);
+        }
+        finally { StepMeshCache.Default.Delete(key!); }
+    }
+
+    [Fact]
     public void LicenceStatusFallsBackWithoutTheBridgesLicence()
     {
         Assert.True(OcctNative.IsAvailable);
