@@ -9,9 +9,10 @@ if(importer is DepthMapImporter){depthMap=_sceneDepthMaps.GetValueOrDefault(path
 // While a scene is opening, the part chooser is skipped.
 if(importer is StepImporter&&!_openingScene){var chosen=await ChooseStepPartsAsync(path);if(chosen==null)return;path=chosen;}
 var model=new SceneObject(_renderer.Device,path,part?.Name);
-// The variable is declared first so the remove callback can refer to its own view model; the
-// callback only runs later, after the assignment.
-SceneObjectViewModel vm=null!;vm=new SceneObjectViewModel(model,ObjectPalette.ForIndex(_colorCounter++),()=>Remove(vm));
+// The change callback runs after each change to the object's display state (shown, colour,
+// transparency, parts): it refreshes what the window shows of the scene and redraws the view.
+// Removing is left to the remove commands.
+var vm=new SceneObjectViewModel(model,ObjectPalette.ForIndex(_colorCounter++),AfterSceneChanged);
 vm.Peers=MenuTargets;vm.PartSelected+=OnPartSelected;
 model.OriginKnown+=_scene.OnOriginKnown;model.Progress+=(_,p)=>vm.Progress=p*100;model.StatusChanged+=(_,text)=>StatusText=text;
 vm.DepthMap=depthMap;
