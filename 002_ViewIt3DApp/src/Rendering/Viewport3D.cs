@@ -991,6 +991,10 @@ public sealed class Viewport3D : HwndHost
             case 0x0201: OnLeftDown(x, y, mods, false); break;
             case 0x0203: OnLeftDown(x, y, mods, true); break;
             case 0x0202: OnLeftUp(x, y, mods); break;
+            case 0x0204 when SelectionPending?.Invoke() ?? false:
+                // A right click closes a freeform or brush stroke that was kept open, as releasing Ctrl does.
+                SelectionInput?.Invoke(new SelectionInput(SelectionInputKind.Finish, x, y, false));
+                break;
             case 0x0204: OnPanDown(x, y, true); break;
             case 0x0207: OnPanDown(x, y, false); break;
             case 0x0205: OnPanUp(x, y, true); break;
