@@ -304,6 +304,7 @@ public sealed partial class MainViewModel : ObservableObject
         OnPropertyChanged(nameof(Tolerance));
         OnPropertyChanged(nameof(ToleranceAbove));
         OnPropertyChanged(nameof(ToleranceBelow));
+        OnPropertyChanged(nameof(ToleranceBelowMagnitude));
 
         // Equal ranges stay equal: both follow the larger tolerance, so a symmetric colour scale
         // is not split by a one-sided change.
@@ -367,6 +368,7 @@ public sealed partial class MainViewModel : ObservableObject
         OnPropertyChanged(nameof(Range));
         OnPropertyChanged(nameof(RangeAbove));
         OnPropertyChanged(nameof(RangeBelow));
+        OnPropertyChanged(nameof(RangeBelowMagnitude));
         return changed;
     }
 

@@ -127,7 +127,7 @@ public sealed partial class MainViewModel : ObservableObject
             MeasureFormat.Unit = value;
             OnPropertyChanged(nameof(MeasureUnit));
             // These values are displayed in the unit, so bindings must read them again.
-            foreach (var name in new[] { nameof(ToleranceAbove), nameof(ToleranceBelow), nameof(RangeAbove), nameof(RangeBelow) })
+            foreach (var name in new[] { nameof(ToleranceAbove), nameof(ToleranceBelow), nameof(ToleranceBelowMagnitude), nameof(RangeAbove), nameof(RangeBelow), nameof(RangeBelowMagnitude) })
                 OnPropertyChanged(name);
             OnDecimalsChanged();
         }

@@ -1,5 +1,5 @@
 // Stand-in for WPF-UI's SymbolIcon and SymbolRegular, written from the App's callers
-// (CxNodeViewModel.Symbol names the values below).
+// (CxNodeViewModel.Symbol and the tool strip of MainWindow.xaml name the values below).
 using System.Windows;
 using System.Windows.Media;
 
@@ -20,6 +20,19 @@ public enum SymbolRegular
     GridDots24 = 0xE71D,             // AllApps
     DocumentBulletList24 = 0xE8FD,   // BulletedList
     Table24 = 0xE8A9,                // ViewAll
+    Add24 = 0xE710,                  // Add
+    History24 = 0xE81C,              // History
+    FolderOpen24 = 0xE838,           // FolderOpen
+    Save24 = 0xE74E,                 // Save
+    Share24 = 0xE72D,                // Share
+    FullScreenMaximize24 = 0xE740,   // FullScreen
+    Eye24 = 0xE890,                  // View
+    SelectObject24 = 0xE8B3,         // SelectAll
+    ArrowMove24 = 0xE7C2,            // Move
+    ArrowSync24 = 0xE895,            // Sync
+    Settings24 = 0xE713,             // Setting
+    Camera24 = 0xE722,               // Camera
+    QuestionCircle24 = 0xE897,       // Help
 }
 
 /// <summary>Shows one <see cref="SymbolRegular"/> as a glyph of Segoe Fluent Icons (Segoe MDL2 Assets before Windows 11).</summary>
