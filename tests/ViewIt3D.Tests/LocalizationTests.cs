@@ -18,6 +18,8 @@ public sealed class LocalizationTests
     // more of them joined with +. The same rules as the script that built the tables.
     private const string Literal = @"(?:@""(?:[^""]|"""")*""|""(?:[^""\\\n]|\\.)*"")";
     private static readonly Regex Call = new(@"(?<!\w)L\.[TFN]\(\s*(" + Literal + @"(?:\s*\+\s*" + Literal + @")*)\s*[,)]");
+    // A caption in XAML through the LocEntry markup extension: {loc:Loc 'text'}.
+    private static readonly Regex Caption = new(@"\{loc:Loc '([^']*)'\}");
     private static readonly Regex Placeholder = new(@"\{\{|\}\}|\{\d+(?:,-?\d+)?(?::[^}]*)?\}");
 
     [Fact]
@@ -88,7 +90,8 @@ public sealed class LocalizationTests
     private static IEnumerable<string> Placeholders(string text) =>
         Placeholder.Matches(text).Select(m => m.Value).Order(StringComparer.Ordinal);
 
-    /// <summary>The literal texts passed to L.T/L.F/L.N in the Core's and App's *.cs and *.xaml files.</summary>
+    /// <summary>The literal texts passed to L.T/L.F/L.N in the Core's and App's *.cs and *.xaml files,
+    /// and the XAML captions bound through LocEntry.</summary>
     private static HashSet<string> SourceTexts()
     {
         var root = RepoRoot();
@@ -96,8 +99,13 @@ public sealed class LocalizationTests
         foreach (var part in new[] { "001_ViewIt3DCore/src", "002_ViewIt3DApp/src" })
             foreach (var file in Directory.EnumerateFiles(Path.Combine(root, part), "*.*", SearchOption.AllDirectories)
                          .Where(f => f.EndsWith(".cs") || f.EndsWith(".xaml")))
-                foreach (Match call in Call.Matches(File.ReadAllText(file).Replace("\r\n", "\n")))
+            {
+                var source = File.ReadAllText(file).Replace("\r\n", "\n");
+                foreach (Match call in Call.Matches(source))
                     texts.Add(string.Concat(Regex.Matches(call.Groups[1].Value, Literal).Select(l => Value(l.Value))));
+                foreach (Match caption in Caption.Matches(source))
+                    texts.Add(System.Net.WebUtility.HtmlDecode(caption.Groups[1].Value));
+            }
         return texts;
     }
 
