@@ -47,6 +47,10 @@ public partial class App : Application
         var viewport = new Viewport3D(renderer, scene);
         var viewModel = new MainViewModel(renderer, scene, viewport, store);
         var window = new MainWindow(viewModel, viewport);
+        // Where it was last closed, and maximized when it was.
+        var (bounds, maximized) = viewModel.MainWindowPlacement;
+        MainViewModel.PlaceWindow(window, bounds);
+        if (maximized) window.WindowState = WindowState.Maximized;
         // Until here ShutdownMode is explicit, so closing the agreement did not end the program.
         MainWindow = window;
         ShutdownMode = ShutdownMode.OnMainWindowClose;

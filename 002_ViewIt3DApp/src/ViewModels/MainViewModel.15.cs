@@ -64,14 +64,10 @@ public sealed partial class MainViewModel : ObservableObject
     /// <summary>Fired after the part window was created (the window) or closed (null).</summary>
     public event Action<PartWindow?>? PartWindowChanged;
 
-    PartWindow CreatePartWindow()
+    /// <summary>Puts <paramref name="window"/> at saved bounds (Left, Top, Width, Height) that are still on screen.</summary>
+    public static void PlaceWindow(Window window, double[] bounds)
     {
-        var window = new PartWindow(_renderer, this, _viewport.Camera, PartViewSettings)
-        {
-            Owner = Application.Current.MainWindow,
-        };
-        // Restore the position of the last session.
-        if (_settings.PartWindowBounds is [var x, var y, var w, var h]
+        if (bounds is [var x, var y, var w, var h]
             && x + w > SystemParameters.VirtualScreenLeft + 40
             && x < SystemParameters.VirtualScreenLeft + SystemParameters.VirtualScreenWidth - 40
             && y >= SystemParameters.VirtualScreenTop
@@ -88,6 +84,16 @@ public sealed partial class MainViewModel : ObservableObject
             window.Width = w;
             window.Height = h;
         }
+    }
+
+    PartWindow CreatePartWindow()
+    {
+        var window = new PartWindow(_renderer, this, _viewport.Camera, PartViewSettings)
+        {
+            Owner = Application.Current.MainWindow,
+        };
+        // Restore the position of the last session.
+        PlaceWindow(window, _settings.PartWindowBounds);
         // Saving runs on Closing, not Closed. RememberPartWindow reads _partWindow, which the
         // Closed handler sets to null, so from Closed it would return without saving.
         window.Closing += (_, _) => RememberPartWindow();
