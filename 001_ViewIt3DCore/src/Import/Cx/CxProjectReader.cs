@@ -530,7 +530,11 @@ public static class CxProjectReader
                 var node3d = Leaf(g, CxNodeKind.Gdt);
                 foreach (var d in OwnDimensions(g, byId))
                 {
-                    var analysis2 = Targets(d, 51, byId).FirstOrDefault(static a => a.Type == DimensionType || a.Type == GeometricToleranceType) ?? d;
+                    // A plain dimension takes its limits from its linked scan-data analysis; a
+                    // geometric tolerance keeps its own.
+                    var analysis2 = d.Type == DimensionType
+                        ? Targets(d, 51, byId).FirstOrDefault(static a => a.Type == CxType.ScanData) ?? d
+                        : d;
                     node3d.Children.Add(new CxNode(d.Name, CxNodeKind.Dimension)
                     {
                         Dimension = d.Nominal is { } nominal && d.Actual is { } actual
