@@ -232,8 +232,8 @@ public static class DepthImageReaders
             int row = index / width;
             int column = index % width;
             // Fortran-Ordnung legt die Werte spaltenweise ab, nicht zeilenweise.
-            int sourceIndex = fortran ? column * height + row : index;
-            int source = sourceIndex * channels * componentSize;
+            int sourceIndex = fortran ? column * height + row : index * channels;
+            int source = sourceIndex * componentSize;
             var span = raw.AsSpan(source);
             // Integers above 2^24 lose precision in float.
             values[index] = kind switch
