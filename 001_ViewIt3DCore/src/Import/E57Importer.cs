@@ -157,7 +157,9 @@ public sealed class E57Importer : IImporter
         {
             var lo = new Vec3d(Num(Child(bounds, "xMinimum"), 0), Num(Child(bounds, "yMinimum"), 0), Num(Child(bounds, "zMinimum"), 0));
             var hi = new Vec3d(Num(Child(bounds, "xMaximum"), 0), Num(Child(bounds, "yMaximum"), 0), Num(Child(bounds, "zMaximum"), 0));
-            boundsCenter = (lo + hi) * 0.5;
+            var c = (lo + hi) * 0.5;
+            var rc = Vector3.Transform(new Vector3((float)c.X, (float)c.Y, (float)c.Z), rotation);
+            boundsCenter = new Vec3d(rc.X, rc.Y, rc.Z) + translation;
         }
         var intensity = fields.FirstOrDefault(f => f.Name == "intensity");
         var limits = Child(scan, "intensityLimits");
