@@ -53,7 +53,7 @@ public static partial class TiffReader
         {
             (le, ifd) = Parse(data, out _);
         }
-        catch (ImportException)
+        catch (Exception ex) when (ex is ImportException or ArgumentException or IndexOutOfRangeException)
         {
             return null;
         }
@@ -217,7 +217,7 @@ public static partial class TiffReader
             return bps switch
             {
                 1 => s[0],
-                2 => littleEndian ? BinaryPrimitives.ReadUInt16LittleEndian(s) : BinaryPrimitives.ReadUInt16BigEndian(s),
+                2 => (float)(littleEndian ? BinaryPrimitives.ReadHalfLittleEndian(s) : BinaryPrimitives.ReadHalfBigEndian(s)),
                 4 => littleEndian ? BinaryPrimitives.ReadSingleLittleEndian(s) : BinaryPrimitives.ReadSingleBigEndian(s),
                 8 => (float)(littleEndian ? BinaryPrimitives.ReadDoubleLittleEndian(s) : BinaryPrimitives.ReadDoubleBigEndian(s)),
                 _ => float.NaN
