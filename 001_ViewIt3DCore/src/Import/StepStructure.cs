@@ -516,6 +516,33 @@ public sealed class StepStructure
         }
         cancel.ThrowIfCancellationRequested();
 
+        // A presentation is kept when it points to a live record of a known kind. A layer is
+        // kept whenever it points to any live record.
+        bool Kept(int e)
+        {
+            var refs = Refs(e);
+            bool keep = false;
+            foreach (int r in refs)
+                if (live[r] && _kind[r] != Kind.Other) keep = true;
+            if (_kind[e] == Kind.Layer)
+                keep = Any(refs, live);
+            return keep;
+        }
+
+        // Kept presentation and layer records bring their other-kind targets to life before
+        // anything is written, so no written record points at a record already passed.
+        again = true;
+        while (again)
+        {
+            again = false;
+            for (int e = 0; e < entities; e++)
+            {
+                if (removed[e] || _kind[e] is not (Kind.Presentation or Kind.Layer) || !Kept(e)) continue;
+                foreach (int r in Refs(e))
+                    if (_kind[r] == Kind.Other && !live[r] && !removed[r]) { Mark(r); again = true; }
+            }
+        }
+
         using var target_ = new FileStream(target, FileMode.Create, FileAccess.Write,
             FileShare.None, 1 << 20);
         // The header is copied byte for byte up to and including "DATA;".
@@ -526,20 +553,10 @@ public sealed class StepStructure
         {
             if (removed[e]) continue;
             var kind = _kind[e];
-            // A presentation is kept when it points to a live record of a known kind. A layer is
-            // kept whenever it points to any live record. Dead references are cut from the text of
-            // both.
+            // Kept presentations and layers are written with dead references cut from their text.
             if (kind is Kind.Presentation or Kind.Layer)
             {
-                var refs = Refs(e);
-                bool keep = false;
-                foreach (int r in refs)
-                    if (live[r] && _kind[r] != Kind.Other) keep = true;
-                if (kind == Kind.Layer)
-                    keep = Any(refs, live);
-                if (!keep) continue;
-                foreach (int r in refs)
-                    if (_kind[r] == Kind.Other) Mark(r);
+                if (!Kept(e)) continue;
                 target_.Write(WithoutDead(e, live));
                 target_.Write(sep);
             }
