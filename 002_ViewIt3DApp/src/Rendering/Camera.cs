@@ -26,7 +26,7 @@ public sealed class Camera
     /// sign flipped by the looking direction.
     /// </summary>
     public double Yaw => Math.Abs(_forward.X) + Math.Abs(_forward.Y) < 1e-9
-        ? Math.Atan2(_up.Y, _up.X) * Math.Sign(-_forward.Z)
+        ? Math.Atan2(_up.Y * Math.Sign(-_forward.Z), _up.X * Math.Sign(-_forward.Z))
         : Math.Atan2(_forward.Y, _forward.X);
 
     public double Pitch => Math.Asin(Math.Clamp(_forward.Z, -1.0, 1.0));
