@@ -21,6 +21,9 @@ public sealed class DeviationService
 
     private TriangleBvh? _bvh;
 
+    /// <summary>The reference BVH that the current result was computed against.</summary>
+    private TriangleBvh? _resultBvh;
+
     /// <summary>
     /// The reference as the search sees it, with the object's own mirror
     /// already applied. Kept so that the alignment can sample the reference
@@ -348,6 +351,7 @@ public sealed class DeviationService
         _pointValues.AddRange(pointValues);
         // DeviationAt and Extremes search with this same distance.
         _searchDistance = maxDistance;
+        _resultBvh = bvh;
 
         measured.DeviationTolerance = toleranceAbove;
         measured.DeviationToleranceBelow = toleranceBelow;
@@ -422,9 +426,9 @@ public sealed class DeviationService
     {
         // The BVH holds scene-space triangles, so the probe point is searched directly. A NaN
         // result means nothing was found within the search distance.
-        if ((_bvh, Measured) is not (not null, { DeviationVisible: true })) return null;
+        if ((_resultBvh, Measured) is not (not null, { DeviationVisible: true })) return null;
 
-        float value = _bvh.SignedDistance(
+        float value = _resultBvh.SignedDistance(
             new Vector3((float)scenePoint.X, (float)scenePoint.Y, (float)scenePoint.Z), _searchDistance);
         return float.IsNaN(value) ? null : value;
     }
