@@ -423,7 +423,7 @@ public sealed partial class MainViewModel : ObservableObject
         {
             StatusText = await WriteReducedStepAsync(owner, dialog.FileName);
         }
-        catch (Exception ex) when (ex is IOException or ImportException)
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or ImportException)
         {
             StatusText = "";
             MessageBox.Show(L.F("Das ausgedünnte STEP konnte nicht geschrieben werden:\n{0}", ex.Message), "VIEW IT 3D", MessageBoxButton.OK, MessageBoxImage.Warning);
