@@ -183,8 +183,8 @@ public sealed partial class MainViewModel : ObservableObject
             return new FaceAnalysis(owner, hiddenKey, inside, mesh, seen);
         });
         // The cache is written after the await, so a run that throws leaves the previous analysis
-        // in place.
-        _faceAnalysis = result;
+        // in place. While a planning exists, its own analysis stays in place.
+        if (_planning == null) _faceAnalysis = result;
         return result;
     }
 
@@ -231,6 +231,7 @@ public sealed partial class MainViewModel : ObservableObject
             var progress = new Progress<double>(v => PlanningProgress = 0.7 + v * 0.3);
 
             _planning = await Task.Run(() => ScanPlanning.Plan(analysis.Mesh, analysis.Seen, names, definitions, config, progress));
+            _faceAnalysis = analysis;
 
             foreach (var p in new[] { nameof(HasPlanning), nameof(PlanningSummary), nameof(PlanningTargets),
                 nameof(PlanningMeshes), nameof(PlanningClasses), nameof(PlanningFineParts), nameof(PlanningFineText) })
@@ -277,7 +278,7 @@ public sealed partial class MainViewModel : ObservableObject
                 StatusText = L.F("Targets gespeichert: {0} und {1} (Punktwolke für Control X / VXelements)",
                     Path.GetFileName(csv), Path.GetFileName(xyz));
             }
-            catch (IOException ex)
+            catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
             {
                 MessageBox.Show(L.F("Die Targets konnten nicht gespeichert werden:\n{0}", ex.Message),
                     "VIEW IT 3D", MessageBoxButton.OK, MessageBoxImage.Warning);
@@ -305,7 +306,7 @@ public sealed partial class MainViewModel : ObservableObject
             if (!AskSave(L.T("Sichtbare und verdeckte Flächen speichern"), "STL (*.stl)|*.stl",
                 baseName + L.T("Dateiname::_sichtbar") + ".stl", out var stl)) return;
             try { StatusText = await WriteVisibilityStlAsync(owner, stl); }
-            catch (IOException ex)
+            catch (Exception ex) when (ex is not OperationCanceledException)
             {
                 MessageBox.Show(L.F("Die STL-Dateien konnten nicht gespeichert werden:\n{0}", ex.Message),
                     "VIEW IT 3D", MessageBoxButton.OK, MessageBoxImage.Warning);
@@ -343,7 +344,7 @@ public sealed partial class MainViewModel : ObservableObject
             if (!AskSave(L.T("Prognose speichern"), "CSV (*.csv)|*.csv",
                 L.F("Prognose_{0}.csv", Path.GetFileNameWithoutExtension(owner.Name)), out var csv)) return;
             try { WriteSummary(owner, _planning, csv); StatusText = L.F("Prognose gespeichert: {0}", csv); }
-            catch (IOException ex)
+            catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
             {
                 MessageBox.Show(L.F("Die Prognose konnte nicht gespeichert werden:\n{0}", ex.Message),
                     "VIEW IT 3D", MessageBoxButton.OK, MessageBoxImage.Warning);
