@@ -164,7 +164,7 @@ public sealed partial class MainViewModel : ObservableObject
         ClearTreeSelection();
         SelectRows([cad]);
         Check("Ein Objekt allein gewählt: Rollen bleiben, wie sie sind",
-            Reference == scan && Measured == cad, "");
+            Reference == cad && Measured == scan, "");
         // The order within the selection does not decide the roles. The CAD object becomes the
         // reference either way.
         SelectRows([scan, cad]);
@@ -192,6 +192,8 @@ public sealed partial class MainViewModel : ObservableObject
         // behält, was der Nutzer eingestellt hat (Rollen und Farbkarte). Keine
         // Rückfrage: das Ergebnis bleibt im Bild.
         ClearTreeSelection();
+        Reference = scan;
+        Measured = cad;
         await ComputeDeviationAsync();
         SelectRows([cad, scan]);
         Check("Ergebnis im Bild, beide gewählt: Rollen und Farbkarte bleiben",
