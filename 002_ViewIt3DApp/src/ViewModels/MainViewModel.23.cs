@@ -313,6 +313,7 @@ public sealed partial class MainViewModel : ObservableObject
                     // pt page.
                     if (i == half) y = rawTop;
                     Row(raw[i].Key, raw[i].Value, i < half ? 40 : 297.5, rawW, null, 555, false);
+                    y += 13;
                 }
                 y = rawTop + half * 13 + 2;
             }
