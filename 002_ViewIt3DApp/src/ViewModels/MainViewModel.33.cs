@@ -445,13 +445,23 @@ public sealed partial class MainViewModel : ObservableObject
 
     public ICommand PasteMatrixCommand => _pasteMatrixCommand ??= new RelayCommand(() =>
     {
-        if (!Clipboard.ContainsText())
+        string text;
+        try
         {
-            ShowMatrixResult(null, L.T("In der Zwischenablage steht kein Text."));
+            if (!Clipboard.ContainsText())
+            {
+                ShowMatrixResult(null, L.T("In der Zwischenablage steht kein Text."));
+                return;
+            }
+            text = Clipboard.GetText();
+        }
+        catch (ExternalException)
+        {
+            StatusText = L.T("Die Zwischenablage ist gerade belegt, bitte noch einmal einfügen.");
             return;
         }
 
-        ReadMatrix(Clipboard.GetText(), L.T("Zwischenablage"));
+        ReadMatrix(text, L.T("Zwischenablage"));
     });
 
     // Parses a matrix text and shows the result in the panel.
