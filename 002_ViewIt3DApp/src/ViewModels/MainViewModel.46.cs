@@ -284,8 +284,9 @@ public sealed partial class MainViewModel : ObservableObject
             bool expandedBefore = assembly.IsExpanded;
             assembly.IsExpanded = true;
             // Part 0 gets a visible value so that the window capture shows a transparent part in
-            // the list.
-            assembly.Parts[0].TransparencyPercent = 40;
+            // the list. When it is the checked part, its 60 % already shows.
+            if (index != 0)
+                assembly.Parts[0].TransparencyPercent = 40;
             await Task.Delay(800);
             RealWindowShot(Application.Current.MainWindow, $"{stem}_transparenz_teile_fenster.png");
             // When the checked part is index 0, it is left as it is.
