@@ -203,7 +203,7 @@ public sealed partial class MainViewModel : ObservableObject
             WritePartList(owner, dialog.FileName);
             StatusText = L.F("Teileliste gespeichert: {0}", dialog.FileName);
         }
-        catch (IOException ex)
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
         {
             MessageBox.Show(L.F("Die Teileliste konnte nicht gespeichert werden:\n{0}", ex.Message), "VIEW IT 3D", MessageBoxButton.OK, MessageBoxImage.Warning);
         }
