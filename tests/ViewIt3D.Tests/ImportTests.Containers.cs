@@ -18,9 +18,9 @@ public class ContainerImportTests
     /// A smallest E57 file, 1024-byte pages (1020 bytes payload, then the CRC, left zero as the reader ignores it):
     /// header, one compressed-vector section with one data packet, then the XML across the page end. Three points:
     /// x and y as single floats, z as a 10-bit scaled integer (mm), colours as 8-bit integers. Without a scan,
-    /// data3D stays empty.
+    /// data3D stays empty. <paramref name="pose"/> is further XML of the scan, such as its pose and bounds.
     /// </summary>
-    private static byte[] E57(bool withScan)
+    private static byte[] E57(bool withScan, string pose = "")
     {
         float[] x = [1.5f, 0, 3], y = [-2, 1, 4];
         int[] z = [250, 500, 1000];
@@ -42,7 +42,7 @@ public class ContainerImportTests
         BinaryPrimitives.WriteInt64LittleEndian(section.AsSpan(16), Physical(48 + 32));
 
         var scan = withScan ? $"""
-            <vectorChild type="Structure"><name type="String"><![CDATA[Scan A]]></name>
+            <vectorChild type="Structure"><name type="String"><![CDATA[Scan A]]></name>{pose}
               <points type="CompressedVector" fileOffset="{Physical(48)}" recordCount="3"><prototype type="Structure">
                 <cartesianX type="Float" precision="single"/><cartesianY type="Float" precision="single"/>
                 <cartesianZ type="ScaledInteger" minimum="0" maximum="1000" scale="0.001"/>
@@ -84,6 +84,20 @@ public class ContainerImportTests
         Assert.Equal(0.25, world[0].Z, 6);
         Assert.Equal(Open.Rgb(10, 20, 30), sink.Points[0].Colors![2]);
         Assert.Equal(3, PointCountEstimator.Estimate(path));
+    }
+
+    [Fact]
+    public void E57_far_from_zero_keeps_its_points_exact_about_the_posed_bounds()
+    {
+        // Bounds are local to the scan; its pose moves them to about (500000, 5000000, 0).
+        static string Xml(string name, params (string Key, double Value)[] values) =>
+            $"<{name} type=\"Structure\">" + string.Concat(values.Select(v => $"<{v.Key} type=\"Float\">{v.Value.ToString(System.Globalization.CultureInfo.InvariantCulture)}</{v.Key}>")) + $"</{name}>";
+        var pose = $"<pose type=\"Structure\">{Xml("translation", ("x", 500000.125), ("y", 5000000.125), ("z", 0))}</pose>"
+            + Xml("cartesianBounds", ("xMinimum", 0), ("xMaximum", 3), ("yMinimum", -2), ("yMaximum", 4), ("zMinimum", 0.25), ("zMaximum", 1));
+        using var dir = new TempDir();
+        var (_, sink) = Open.File(dir.File("far.e57", E57(true, pose)));
+        Assert.Equal(new Vec3d(500002, 5000001, 1), sink.Origin);
+        Assert.Equal(new Vec3d(500001.625, 4999998.125, 0.25), Open.World(sink, points: true)[0]);
     }
 
     [Fact]

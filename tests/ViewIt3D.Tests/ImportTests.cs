@@ -201,6 +201,22 @@ public class ImportTests
     }
 
     [Fact]
+    public void Depth_map_npy_in_fortran_order_reads_the_first_channel()
+    {
+        // Shape (2, 3, 2) stored column by column, channel after channel: the first channel holds
+        // 10 · row + column, the second 99.
+        using var dir = new TempDir();
+        var header = Encoding.ASCII.GetBytes("{'descr': '<f4', 'fortran_order': True, 'shape': (2, 3, 2), }\n");
+        var body = new float[12];
+        for (int row = 0; row < 2; row++)
+            for (int column = 0; column < 3; column++)
+                (body[row + column * 2], body[6 + row + column * 2]) = (10 * row + column, 99);
+        var path = dir.File("d.npy", [0x93, .. "NUMPY"u8, 1, 0, (byte)header.Length, 0, .. header,
+            .. body.SelectMany(BitConverter.GetBytes)]);
+        Assert.Equal([0f, 1, 2, 10, 11, 12], DepthImageReaders.Read(path).Values);
+    }
+
+    [Fact]
     public void Point_count_estimate_reads_the_ply_header()
     {
         using var dir = new TempDir();
@@ -321,6 +337,25 @@ public sealed class StepTests : IDisposable
     }
 
     [Fact]
+    public void SubsetWritesTheRecordsAKeptPresentationShowsThoughTheyStandEarlier()
+    {
+        // The pin is removed; the presentation after its point still shows the kept bracket, so the
+        // point stays and is written where it stands.
+        var path = Write("pair.stp", "#4=PRODUCT_DEFINITION_FORMATION('','',#3);\n#5=PRODUCT_DEFINITION('','',#4,#1);\n"
+            + "#6=PRODUCT('Pin','Pin','',(#2));\n#7=PRODUCT_DEFINITION_FORMATION('','',#6);\n#8=PRODUCT_DEFINITION('','',#7,#1);\n"
+            + "#9=CARTESIAN_POINT('',(1.,2.,3.));\n#10=SHAPE_DEFINITION_REPRESENTATION(#8,#9);\n"
+            + "#11=MECHANICAL_DESIGN_GEOMETRIC_PRESENTATION_REPRESENTATION('',(#9,#5),#1);\n");
+        var structure = StepStructure.Read(path)!;
+        var target = Path.Combine(_folder, "subset.stp");
+        structure.WriteSubset(target, [structure.Leaves.Single(p => p.Name == "Pin")]);
+        var text = File.ReadAllText(target);
+        Assert.Contains("#9=CARTESIAN_POINT", text);
+        Assert.Contains("#11=MECHANICAL_DESIGN_GEOMETRIC_PRESENTATION_REPRESENTATION('',(#9,#5),#1)", text);
+        Assert.DoesNotContain("#8=", text);
+        Assert.Equal("Bracket", Assert.Single(StepStructure.Read(target)!.Leaves).Name);
+    }
+
+    [Fact]
     public void IgesPointAndLineEntitiesOpenAsOnePartOfTheirBox()
     {
         static string Record(string data, char section, int number) => data.PadRight(72) + section + $"{number,7}\n";
@@ -366,18 +401,18 @@ public class CxXrlGeoTiffTests
 {
     // ---------------------------------------------------------------- GeoTIFF
 
-    /// <summary>A little-endian one-strip 8-bit TIFF with a tie point at (1000, 2000) and 0.5 pixels.</summary>
-    private static byte[] Tiff(int width, int height, byte[] strip, int compression)
+    /// <summary>A little-endian one-strip TIFF (8-bit integers unless told) with a tie point at (1000, 2000) and 0.5 pixels.</summary>
+    private static byte[] Tiff(int width, int height, byte[] strip, int compression, int bits = 8, int format = 1)
     {
-        const int entries = 10, scaleAt = 8 + 2 + entries * 12 + 4, tieAt = scaleAt + 24, stripAt = tieAt + 48;
+        const int entries = 11, scaleAt = 8 + 2 + entries * 12 + 4, tieAt = scaleAt + 24, stripAt = tieAt + 48;
         var data = new byte[stripAt + strip.Length];
         "II*\0"u8.CopyTo(data);
         BinaryPrimitives.WriteUInt32LittleEndian(data.AsSpan(4), 8);
         BinaryPrimitives.WriteUInt16LittleEndian(data.AsSpan(8), entries);
         (int Tag, int Type, int Count, int Value)[] tags =
         [
-            (256, 3, 1, width), (257, 3, 1, height), (258, 3, 1, 8), (259, 3, 1, compression), (273, 4, 1, stripAt),
-            (277, 3, 1, 1), (278, 3, 1, height), (279, 4, 1, strip.Length), (33550, 12, 3, scaleAt), (33922, 12, 6, tieAt),
+            (256, 3, 1, width), (257, 3, 1, height), (258, 3, 1, bits), (259, 3, 1, compression), (273, 4, 1, stripAt),
+            (277, 3, 1, 1), (278, 3, 1, height), (279, 4, 1, strip.Length), (339, 3, 1, format), (33550, 12, 3, scaleAt), (33922, 12, 6, tieAt),
         ];
         for (int i = 0; i < tags.Length; i++)
         {
@@ -453,6 +488,16 @@ public class CxXrlGeoTiffTests
             Assert.Equal(pixels.Select(p => (float)p), image.Values);
             Assert.Equal((1000.25, 1999.75), image.Geo!.PixelCenter(0, 0));
         }
+    }
+
+    [Fact]
+    public void GeoTiff_with_half_floats_gives_their_values()
+    {
+        using var dir = new TempDir();
+        var strip = new byte[4];
+        BinaryPrimitives.WriteHalfLittleEndian(strip, (Half)1.5);
+        BinaryPrimitives.WriteHalfLittleEndian(strip.AsSpan(2), (Half)(-2.25));
+        Assert.Equal([1.5f, -2.25f], TiffReader.TryRead(dir.File("half.tif", Tiff(2, 1, strip, 1, 16, 3)))!.Values);
     }
 
     [Fact]
