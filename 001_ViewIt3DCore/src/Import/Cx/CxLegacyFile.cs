@@ -67,7 +67,7 @@ public static class CxLegacyFile
             var (name, kind) = FindName(stream, vertices.Offset, (uint)vertices.ElementCount, (uint)triangles.ElementCount);
             // The chunk spans from 28 bytes before the vertex data to the end of the triangle
             // stream.
-            var chunk = new CxChunk { Index = entries.Count, Offset = vertices.Offset - 28, DeclaredLength = triangles.EndOffset - vertices.Offset + 28, Type = 440000 };
+            var chunk = new CxChunk { Index = entries.Count, Offset = vertices.Offset - CxContainer.ChunkHeaderSize, DeclaredLength = triangles.EndOffset - vertices.Offset + CxContainer.ChunkHeaderSize, Type = CxProject.MeshDataType };
             entries.Add(new CxMeshEntry(entries.Count, name ?? $"Netz {entries.Count + 1}", chunk, 0, kind, (int)vertices.ElementCount, (int)triangles.ElementCount, true, false));
             // Together with the loop's own increment this skips all four streams, so no stream is
             // used by two meshes.
@@ -114,7 +114,7 @@ public static class CxLegacyFile
                 || colors.Offset - vertices.EndOffset != RfzGap || normals.Offset - colors.EndOffset != RfzGap || faces.Offset - normals.EndOffset != RfzGap)
                 continue;
             var (name, kind) = FindName(stream, vertices.Offset, (uint)pointCount, (uint)triangleCount);
-            var chunk = new CxChunk { Index = entries.Count, Offset = vertices.Offset - 28, DeclaredLength = faces.EndOffset - vertices.Offset + 28, Type = 440000 };
+            var chunk = new CxChunk { Index = entries.Count, Offset = vertices.Offset - CxContainer.ChunkHeaderSize, DeclaredLength = faces.EndOffset - vertices.Offset + CxContainer.ChunkHeaderSize, Type = CxProject.MeshDataType };
             entries.Add(new CxMeshEntry(entries.Count, name ?? $"Netz {entries.Count + 1}", chunk, 0, kind, (int)pointCount, (int)triangleCount, true, true));
             start += 3;
         }

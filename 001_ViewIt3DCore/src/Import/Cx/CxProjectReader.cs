@@ -47,7 +47,7 @@ public static class CxProjectReader
         330000 => 79,
         340000 => 80,
         90014 => 82,
-        170000 => 51,
+        CxType.ScanData => 51,
         DimensionType => 55,
         GeometricToleranceType => 54,
         DatumType => 57,
@@ -79,7 +79,7 @@ public static class CxProjectReader
                 continue;
             // Types from 40000 up to 69999, 440000 and 2000000000 are never read as objects;
             // meshes come from ListMeshes instead.
-            if (chunk.Type is >= 40000 and < 70000 or 440000 or 2000000000)
+            if (chunk.Type is >= 40000 and < 70000 or CxProject.MeshDataType or 2000000000)
                 continue;
             // 3D GD&T payloads get the larger MaxGdtPayload cap; everything else uses MaxPayload.
             var payload = container.ReadPayload(chunk, chunk.Type == 240000 ? MaxGdtPayload : MaxPayload);
@@ -140,7 +140,7 @@ public static class CxProjectReader
                 }
 
                 // Both doubles must lie inside the payload; the upper one ends at bodyStart + 57.
-                if (chunk.Type == 170000 && bodyStart + ToleranceUpperAt + 8 <= payload.Length)
+                if (chunk.Type == CxType.ScanData && bodyStart + ToleranceUpperAt + 8 <= payload.Length)
                 {
                     obj.Lower = Finite(BitConverter.ToDouble(payload, bodyStart + ToleranceLowerAt));
                     obj.Upper = Finite(BitConverter.ToDouble(payload, bodyStart + ToleranceUpperAt));
