@@ -185,7 +185,7 @@ public static class GeometryProbe
         double measure = sought == GeometryKind.Torus ? best.MinorRadius : best.Radius;
         // The residue may be at most 3% of the radius, or of the minor radius for a torus. A
         // radius of 5 mm allows 0.15 mm.
-        if (sought != GeometryKind.Plane && best.Rms > Math.Max(measure * 0.03, noise))
+        if (sought != GeometryKind.Plane && best.Rms > Math.Max(measure * MaxRestOfShape, noise))
             return new(null, [], DoesNotFit(kind, best.Rms));
         if (kind == GeometryKind.Circle)
         {

@@ -83,7 +83,7 @@ public static class MeasureFormat
     /// <summary>Coordinate with group separators, using the same decimal count.</summary>
     public static string Coordinate(double v)
     {
-        var count = System.Math.Clamp(Decimals, 0, 6);
+        var count = System.Math.Clamp(Decimals, 0, MaxDecimals);
         // N groups thousands in the current culture, e.g. 12345.6 at 3 decimals is "12,345.600" in
         // English.
         return v.ToString("N" + count, CultureInfo.CurrentCulture);
@@ -114,7 +114,7 @@ public static class MeasureFormat
 
     private static string Pattern(int decimals)
     {
-        var count = System.Math.Clamp(decimals, 0, 6);
+        var count = System.Math.Clamp(decimals, 0, MaxDecimals);
         // Fixed zeros pad the value: 12.5 at 3 decimals is "12.500". A count of 0 or below shows
         // whole numbers.
         return count == 0 ? "0" : "0." + new string('0', count);
