@@ -216,18 +216,14 @@ public sealed class Camera
 
     public void CopyOrientationFrom(Camera other)
     {
-        var f = other._forward;
-        var u = other._up;
-        _forward = f;
-        _up = u;
+        _forward = other._forward;
+        _up = other._up;
     }
 
     public void SetBasis(Vec3d forward, Vec3d up)
     {
-        var f = forward.Normalized();
-        var u = up.Normalized();
-        _forward = f;
-        _up = u;
+        _forward = forward.Normalized();
+        _up = up.Normalized();
     }
 
     /// <summary>Centre the model and pull the camera back just far enough that every corner of the

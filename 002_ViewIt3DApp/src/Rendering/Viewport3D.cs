@@ -711,9 +711,7 @@ public sealed class Viewport3D : HwndHost
                 {
                     _viewAnimation.Stop();
                     // Trigonometrie rundet – die Zielausrichtung wird exakt gesetzt.
-                    var at_ = Camera.Eye;
                     Camera.SetBasis(forward, up);
-                    Camera.Eye = at_;
                 }
                 _renderFullDetail = false;
                 Invalidate();
