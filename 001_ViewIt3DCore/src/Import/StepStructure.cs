@@ -543,11 +543,11 @@ public sealed class StepStructure
             }
         }
 
-        using var target_ = new FileStream(target, FileMode.Create, FileAccess.Write,
+        using var output = new FileStream(target, FileMode.Create, FileAccess.Write,
             FileShare.None, 1 << 20);
         // The header is copied byte for byte up to and including "DATA;".
-        target_.Write(_text, 0, _dataStart);
-        target_.WriteByte((byte)'\n');
+        output.Write(_text, 0, _dataStart);
+        output.WriteByte((byte)'\n');
         var sep = ";\n"u8;
         for (int e = 0; e < entities; e++)
         {
@@ -557,18 +557,18 @@ public sealed class StepStructure
             if (kind is Kind.Presentation or Kind.Layer)
             {
                 if (!Kept(e)) continue;
-                target_.Write(WithoutDead(e, live));
-                target_.Write(sep);
+                output.Write(WithoutDead(e, live));
+                output.Write(sep);
             }
             else if (live[e])
             {
                 // Records keep their source order, each with its ';' restored.
-                target_.Write(Text(e));
-                target_.Write(sep);
+                output.Write(Text(e));
+                output.Write(sep);
             }
         }
         // Whatever followed the data section in the source is replaced by this fixed trailer.
-        target_.Write("ENDSEC;\nEND-ISO-10303-21;\n"u8);
+        output.Write("ENDSEC;\nEND-ISO-10303-21;\n"u8);
     }
 
     private static bool Any(ReadOnlySpan<int> refs, bool[] live)

@@ -186,7 +186,7 @@ public sealed class SceneObjectViewModel : ObservableObject, IVisibilityItem
         {
             // Stored as a fraction capped at 0.95, the same cap used in ApplySavedPartTransparency
             // and TransparencyPercent. A null value removes the part's entry.
-            if (value is { } percent) Model.PartTransparency[target.Index] = (float)Math.Clamp(percent, 0, 95.0 / 100);
+            if (value is { } fraction) Model.PartTransparency[target.Index] = (float)Math.Clamp(fraction, 0, 95.0 / 100);
             else Model.PartTransparency.Remove(target.Index);
             target.RefreshTransparency();
         }

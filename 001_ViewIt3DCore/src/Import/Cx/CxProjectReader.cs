@@ -485,7 +485,7 @@ public static class CxProjectReader
         var compares = task == null ? [] : Targets(task, 49, byId).ToList();
         if (compares.Count > 0)
         {
-            var compares_ = new CxNode("Compare", CxNodeKind.Folder);
+            var compareFolder = new CxNode("Compare", CxNodeKind.Folder);
             foreach (var cmp in compares)
             {
                 var compareIndex = -1;
@@ -500,7 +500,7 @@ public static class CxProjectReader
                 }
 
                 var path = reportTables.GetValueOrDefault(cmp.Id, "");
-                compares_.Children.Add(new CxNode(cmp.Name, CxNodeKind.Compare)
+                compareFolder.Children.Add(new CxNode(cmp.Name, CxNodeKind.Compare)
                 {
                     ImageOffset = cmp.ImageOffset,
                     ImageLength = cmp.ImageLength,
@@ -509,7 +509,7 @@ public static class CxProjectReader
                 });
             }
 
-            analysis.Children.Add(compares_);
+            analysis.Children.Add(compareFolder);
         }
 
         var gdtSource = Targets(section, 79, byId);
@@ -532,13 +532,13 @@ public static class CxProjectReader
                 {
                     // A plain dimension takes its limits from its linked scan-data analysis; a
                     // geometric tolerance keeps its own.
-                    var analysis2 = d.Type == DimensionType
+                    var limitSource = d.Type == DimensionType
                         ? Targets(d, 51, byId).FirstOrDefault(static a => a.Type == CxType.ScanData) ?? d
                         : d;
                     node3d.Children.Add(new CxNode(d.Name, CxNodeKind.Dimension)
                     {
                         Dimension = d.Nominal is { } nominal && d.Actual is { } actual
-                            ? new CxDimension(nominal, actual, analysis2.Lower, analysis2.Upper)
+                            ? new CxDimension(nominal, actual, limitSource.Lower, limitSource.Upper)
                             : null,
                         NoResult = d.NoResult,
                     });
