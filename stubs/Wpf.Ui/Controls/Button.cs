@@ -1,5 +1,5 @@
 // Stand-in for WPF-UI's Button, written from the App's callers (ui:Button with Appearance="Primary" in the
-// windows under Views/, Wpf.Ui.Controls.Button in MainViewModel.38). Its look is in Themes/Generic.xaml.
+// windows under Views/, Wpf.Ui.Controls.Button in MainViewModel.TestScopes). Its look is in Themes/Generic.xaml.
 using System.Windows;
 
 namespace Wpf.Ui.Controls;

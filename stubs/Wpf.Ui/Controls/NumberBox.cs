@@ -1,5 +1,6 @@
-// Stand-in for WPF-UI's NumberBox, written from the App's callers (MainViewModel.13 and .34 set Value and
-// update the binding of ValueProperty; the main window holds ui:NumberBox fields such as ToleranceAboveBox).
+// Stand-in for WPF-UI's NumberBox, written from the App's callers (MainViewModel.MeshReduce and .Helpers set
+// Value and update the binding of ValueProperty; the main window holds ui:NumberBox fields such as
+// ToleranceAboveBox).
 using System.Globalization;
 using System.Windows;
 using System.Windows.Data;
