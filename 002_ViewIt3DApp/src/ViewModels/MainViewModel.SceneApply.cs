@@ -98,6 +98,7 @@ public sealed partial class MainViewModel : ObservableObject
         {
             DeviationFlags.Clear();
             _flagCounter = 0;
+            foreach (var vm in byEntry.Values) vm.Visible = true;  // ApplySceneObject hid some: the check must see everything
             await ComputeDeviationAsync();  // the saved tolerances stay
             foreach (var (entry, vm) in byEntry) vm.Visible = entry.Visible;  // applied after the check: it must see everything
             // the red marks go back up as well, with the texts and arrows the inspector had put on them; the
